@@ -1,0 +1,18 @@
+namespace LormeVio.Connector.MicroSip.Windows.Models;
+
+public sealed record ConnectorActionResult(
+    bool Success,
+    string Message,
+    DateTimeOffset OccurredAt,
+    IReadOnlyDictionary<string, string>? Metadata = null)
+{
+    /// <summary>
+    /// Both factories stamp OccurredAt with UTC now at creation; Metadata stays null when none is
+    /// given.
+    /// </summary>
+    public static ConnectorActionResult Ok(string message, IReadOnlyDictionary<string, string>? metadata = null) =>
+        new(true, message, DateTimeOffset.UtcNow, metadata);
+
+    public static ConnectorActionResult Fail(string message, IReadOnlyDictionary<string, string>? metadata = null) =>
+        new(false, message, DateTimeOffset.UtcNow, metadata);
+}
