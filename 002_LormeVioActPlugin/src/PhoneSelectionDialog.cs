@@ -35,7 +35,7 @@ namespace LormeVio.ActPlugin
             BackColor = Color.FromArgb(244, 247, 251);
             // Layout numbers are written for 96 DPI and scaled by this factor, so at 144 DPI the
             // 940x460 client size becomes 1410x690.
-            var dpi = DeviceDpi / 96F;
+            float dpi; using (var screen = Graphics.FromHwnd(IntPtr.Zero)) dpi = screen.DpiX / 96F;
             ClientSize = new Size((int)(940 * dpi), (int)(460 * dpi));
             MinimumSize = new Size((int)(700 * dpi), (int)(300 * dpi));
 
