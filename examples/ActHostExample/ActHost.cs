@@ -1,0 +1,297 @@
+// Stand-in for the ACT! host program: it does what ACT! does for a plug-in and no more. It builds the
+// stand-in application with one company and one contact, shows the contact's detail view, loads the
+// plug-in and raises ACT!'s events. DialogUser answers the dialogs a user would answer, LoopbackBridge
+// listens where the connector's dial routes would be, and Navigate speaks to the plug-in's pipe as the
+// connector does.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Act.Framework;
+using Act.Framework.Companies;
+using Act.Framework.Contacts;
+using Act.Framework.Database;
+using Act.Framework.Phones;
+using Act.Framework.Plugins;
+using Act.UI;
+using Act.UI.Core;
+using Act.UI.PickList;
+using LormeVio.ActPlugin;
+
+namespace LormeVio.ActHostExample
+{
+    public sealed class ActHost : IDisposable
+    {
+        public static readonly string[] Toolbars =
+        {
+            "Contact Detail Toolbar", "Company Detail Toolbar", "Group Detail Toolbar",
+            "Contact List Toolbar", "Company List Toolbar", "Group List Toolbar"
+        };
+
+        public ActHost()
+        {
+            var framework = new ActFramework();
+            DBFieldDescriptor companyPhone = framework.Companies.AddField("Company.Phone", "Telefon", FieldDataType.PhoneNumber);
+            DBFieldDescriptor phone = framework.Contacts.AddField("Contact.Phone", "Telefon", FieldDataType.PhoneNumber);
+            DBFieldDescriptor mobile = framework.Contacts.AddField("Contact.Mobile", "Mobiltelefon", FieldDataType.PhoneNumber);
+            DBFieldDescriptor city = framework.Contacts.AddField("Contact.City", "Ort", FieldDataType.Character);
+
+            Company = new Company(Guid.NewGuid(), "Müller Haustechnik GmbH");
+            companyPhone.SetValue(Company, new PhoneNumber("030 9876540", 49));
+            framework.Companies.Add(Company);
+            Contact = new Contact(Guid.NewGuid(), "Anna Müller", Company.ID);
+            phone.SetValue(Contact, new PhoneNumber("030 9876543", 49));
+            mobile.SetValue(Contact, new PhoneNumber("+49 171 2345678", 49));
+            city.SetValue(Contact, "Berlin");
+            framework.Contacts.Add(Contact);
+
+            Application = new ActApplication(framework);
+            foreach (string toolbar in Toolbars)
+            {
+                Application.Explorer.CommandBarCollection.Add(new CommandBar(toolbar));
+            }
+
+            // The contact detail view: one picklist control per field, each showing the contact's value.
+            View = new Panel { Dock = DockStyle.Fill };
+            int top = 10;
+            foreach (DBFieldDescriptor field in new[] { phone, mobile, city })
+            {
+                var control = new NuPicklistControl(field) { Left = 10, Top = top, Width = 320, Height = 24 };
+                control.Bind(Contact);
+                View.Controls.Add(control);
+                top += 30;
+            }
+
+            Window = new Form { Text = "ACT! (Stand-in)", Width = 400, Height = 160 };
+            Window.Controls.Add(View);
+        }
+
+        public ActApplication Application { get; }
+
+        public Company Company { get; }
+
+        public Contact Contact { get; }
+
+        public Panel View { get; }
+
+        public Form Window { get; }
+
+        public LormeVioPlugin Plugin { get; private set; }
+
+        /// <summary>Path of the connector's runtime file, where the plug-in reads the bridge port.</summary>
+        public static string RuntimeFile
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LormeVio Bridge", "data", "connector-runtime.json"); }
+        }
+
+        /// <summary>The port the plug-in will dial: the connector's runtime port, else 6061.</summary>
+        public static int BridgePort()
+        {
+            Match match = File.Exists(RuntimeFile) ? Regex.Match(File.ReadAllText(RuntimeFile), "\"port\"\\s*:\\s*(\\d+)") : Match.Empty;
+            return match.Success && int.Parse(match.Groups[1].Value) > 0 ? int.Parse(match.Groups[1].Value) : 6061;
+        }
+
+        /// <summary>Starts ACT! with a logged-on user and the contact's detail view, then loads the plug-in.</summary>
+        public void Start()
+        {
+            Window.Show();
+            Plugin = new LormeVioPlugin();
+            Plugin.OnLoad(Application);
+            ((IFrameworkPlugin)Plugin).OnLoad(Application.ActFramework);
+            Application.Logon();
+            Application.UIContactManager.ShowContact(Contact);
+            Application.ShowView(View);
+        }
+
+        public void Stop()
+        {
+            if (Plugin == null)
+            {
+                return;
+            }
+
+            Application.Logoff();
+            ((IFrameworkPlugin)Plugin).OnUnLoad();
+            Plugin.OnUnLoad();
+            Plugin = null;
+        }
+
+        public IEnumerable<CommandBarButton> ToolbarButtons()
+        {
+            return Application.Explorer.CommandBarCollection.Cast<CommandBar>()
+                .SelectMany(bar => bar.ControlCollection.OfType<CommandBarButton>());
+        }
+
+        public IEnumerable<PictureBox> DialIcons()
+        {
+            return View.Controls.Cast<Control>().SelectMany(field => field.Controls.OfType<PictureBox>());
+        }
+
+        /// <summary>A user's mouse click on a control.</summary>
+        public static void Click(Control control)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+        }
+
+        /// <summary>Sends one request line on the plug-in's pipe and returns the answer line, while this UI thread keeps pumping messages.</summary>
+        public static string Navigate(string request)
+        {
+            Task<string> exchange = Task.Run(() =>
+            {
+                // Mono serves one pipe client at a time and needs a moment to open the next instance.
+                Thread.Sleep(300);
+                using (var pipe = new NamedPipeClientStream(".", "LormeVio.ActPlugin.Navigation", PipeDirection.InOut))
+                {
+                    pipe.Connect(4000);
+                    var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+                    writer.WriteLine(request);
+                    return new StreamReader(pipe, Encoding.UTF8).ReadLine();
+                }
+            });
+            while (!exchange.IsCompleted)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(10);
+            }
+
+            return exchange.GetAwaiter().GetResult();
+        }
+
+        public void Dispose()
+        {
+            Window.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The user in front of the screen: watches for modal dialogs, reports what they show, and answers
+    /// them. In the number picker it chooses NumberToPick (or the first row) and presses "Anrufen";
+    /// a message box it confirms with its first button (OK or Ja/Yes).
+    /// </summary>
+    public sealed class DialogUser : IDisposable
+    {
+        private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 100 };
+        private readonly Action<string> _report;
+
+        public DialogUser(Action<string> report)
+        {
+            _report = report;
+            _timer.Tick += delegate { Answer(); };
+            _timer.Start();
+        }
+
+        public string NumberToPick { get; set; }
+
+        public List<string> Seen { get; } = new List<string>();
+
+        private void Answer()
+        {
+            Form dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && form.Visible);
+            if (dialog == null)
+            {
+                return;
+            }
+
+            _timer.Stop();
+            DataGridView grid = AllControls(dialog).OfType<DataGridView>().FirstOrDefault();
+            if (grid != null)
+            {
+                var rows = grid.Rows.Cast<DataGridViewRow>().ToList();
+                See("Dialog '" + dialog.Text + "': " + string.Join("; ", rows.Select(row => row.Cells[1].Value + " | " + row.Cells[2].Value + " | " + row.Cells[3].Value)));
+                DataGridViewRow pick = rows.FirstOrDefault(row => Equals(row.Cells[3].Value, NumberToPick)) ?? rows[0];
+                grid.CurrentCell = pick.Cells[1];
+                See("User picks " + pick.Cells[3].Value + " and presses " + ((Button)dialog.AcceptButton).Text);
+                dialog.AcceptButton.PerformClick();
+            }
+            else
+            {
+                // Mono draws the message box text itself and keeps it in this field.
+                FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                Button first = dialog.Controls.OfType<Button>().First();
+                See("MessageBox '" + dialog.Text + "': " + (text == null ? string.Empty : text.GetValue(dialog)));
+                See("User presses " + first.Text);
+                first.PerformClick();
+            }
+
+            _timer.Start();
+        }
+
+        private void See(string line)
+        {
+            Seen.Add(line);
+            _report(line);
+        }
+
+        private static IEnumerable<Control> AllControls(Control root)
+        {
+            return root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(AllControls(child)));
+        }
+
+        public void Dispose()
+        {
+            _timer.Dispose();
+        }
+    }
+
+    /// <summary>Listens on 127.0.0.1 where the connector's dial routes would be, records each request and answers it.</summary>
+    public sealed class LoopbackBridge : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly Action<string> _report;
+
+        public LoopbackBridge(int port, Action<string> report)
+        {
+            _report = report;
+            _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            _listener.Start();
+            _listener.BeginGetContext(OnRequest, null);
+        }
+
+        /// <summary>Status and JSON body for a request path; by default every dial succeeds.</summary>
+        public Func<string, Tuple<int, string>> Answer { get; set; } = path => Tuple.Create(200, "{\"success\":true,\"message\":\"Wahl gestartet\"}");
+
+        public List<string> Requests { get; } = new List<string>();
+
+        private void OnRequest(IAsyncResult pending)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = _listener.EndGetContext(pending);
+                _listener.BeginGetContext(OnRequest, null);
+            }
+            catch (Exception)
+            {
+                return;
+            }
+
+            string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+            string request = context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " " + body;
+            Tuple<int, string> answer = Answer(context.Request.Url.AbsolutePath);
+            lock (Requests)
+            {
+                Requests.Add(request);
+            }
+
+            _report("Bridge received " + request + " -> " + answer.Item1);
+            byte[] bytes = Encoding.UTF8.GetBytes(answer.Item2);
+            context.Response.StatusCode = answer.Item1;
+            context.Response.ContentType = "application/json; charset=utf-8";
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+
+        public void Dispose()
+        {
+            _listener.Close();
+        }
+    }
+}
