@@ -16,6 +16,18 @@ public sealed record CallListItem(
     DateTimeOffset? CompletedAt);
 
 /// <summary>
+/// A call list with its items; UpdatedAt moves on every change.
+/// </summary>
+public sealed record CallList(
+    string Id,
+    string Name,
+    string SourceType,
+    string SourceDescription,
+    DateTimeOffset CreatedAt,
+    DateTimeOffset UpdatedAt,
+    IReadOnlyList<CallListItem> Items);
+
+/// <summary>
 /// OpenCount is stored as given, and nothing here keeps it at or below TotalCount.
 /// </summary>
 public sealed record CallListSummary(

@@ -1394,6 +1394,31 @@ public sealed record ConnectorSettings
         init => _lastContactSyncSources = value;
     }
 
+    // Set by the portal provisioning after a run that applied a configuration.
+    private string? _portalProvisioningAppliedVersion;
+
+    public string? PortalProvisioningAppliedVersion
+    {
+        get => _portalProvisioningAppliedVersion;
+        init => _portalProvisioningAppliedVersion = value;
+    }
+
+    private DateTimeOffset? _portalProvisioningAppliedAt;
+
+    public DateTimeOffset? PortalProvisioningAppliedAt
+    {
+        get => _portalProvisioningAppliedAt;
+        init => _portalProvisioningAppliedAt = value;
+    }
+
+    private string? _portalProvisioningPortalUser;
+
+    public string? PortalProvisioningPortalUser
+    {
+        get => _portalProvisioningPortalUser;
+        init => _portalProvisioningPortalUser = value;
+    }
+
     private bool _termsAccepted;
 
     public bool TermsAccepted

@@ -1,6 +1,3 @@
-using LormeVio.Contracts.Application.Ai;
-using LormeVio.Contracts.Application.Compliance;
-
 namespace LormeVio.Connector.MicroSip.Windows.Models;
 
 /// <summary>
@@ -89,7 +86,7 @@ public sealed class ConnectorStatusSnapshot
 
     public ResolvedComplianceSettings? ComplianceSettings { get; init; }
 
-    public LormeVio.Contracts.Application.Audio.TranscriptionQuotaStatus? TranscriptionQuotaStatus { get; init; }
+    public TranscriptionQuotaStatus? TranscriptionQuotaStatus { get; init; }
 
     public AudioAutomationStatusSnapshot? AudioAutomationStatus { get; init; }
 

@@ -19,6 +19,18 @@ public sealed record PortalTenantSubscriptionLookupResult(
         new(false, false, null, null, null, message);
 }
 
+/// <summary>
+/// Answer to a trial-extension request. EndpointAvailable is false when the portal does not offer
+/// the extension endpoint; ErrorCode carries the portal's reason on a refusal.
+/// </summary>
+public sealed record PortalTrialExtensionResult(
+    bool Success,
+    bool EndpointAvailable,
+    string? ErrorCode,
+    string Message,
+    DateTimeOffset? TrialEndsAt,
+    DateTimeOffset? NextExtensionAvailableAt);
+
 public sealed class MeetingDeleteRequest
 {
     /// <summary>

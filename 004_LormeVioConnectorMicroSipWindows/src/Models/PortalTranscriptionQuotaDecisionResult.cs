@@ -1,5 +1,3 @@
-using LormeVio.Connector.Contracts.Transcription;
-
 namespace LormeVio.Connector.MicroSip.Windows.Models;
 
 /// <summary>

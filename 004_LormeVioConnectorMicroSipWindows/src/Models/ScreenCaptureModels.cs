@@ -1,5 +1,3 @@
-using LormeVio.Contracts.MicroSip.Connector;
-
 namespace LormeVio.Connector.MicroSip.Windows.Models;
 
 public sealed record ScreenCaptureTarget(

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using LormeVio.Connector.MicroSip.Windows.Models;
-using LormeVio.Connector.MicroSip.Windows.Services.Interfaces;
 using LormeVio.Contracts.Calls;
 using Microsoft.Extensions.Logging;
 

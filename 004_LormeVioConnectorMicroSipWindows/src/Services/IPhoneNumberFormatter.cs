@@ -1,3 +1,5 @@
+using LormeVio.Connector.MicroSip.Windows.Models;
+
 namespace LormeVio.Connector.MicroSip.Windows.Services;
 
 public interface IPhoneNumberFormatter

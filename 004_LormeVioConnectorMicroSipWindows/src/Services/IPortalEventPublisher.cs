@@ -1,6 +1,8 @@
 using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Contracts.Activities;
 using LormeVio.Contracts.Calls;
+// The connector's upload request (with the local file path) is meant, not the portal's form.
+using CallRecordingUploadRequest = LormeVio.Connector.MicroSip.Windows.Models.CallRecordingUploadRequest;
 
 namespace LormeVio.Connector.MicroSip.Windows.Services;
 

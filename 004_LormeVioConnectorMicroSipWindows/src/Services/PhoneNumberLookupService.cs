@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using LormeVio.Contracts.Contacts;
-using LormeVio.Contracts.Portal;
 
 namespace LormeVio.Connector.MicroSip.Windows.Services;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using LormeVio.Connector.MicroSip.Windows.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -1,5 +1,4 @@
 using System.Net.Http.Headers;
-using LormeVio.Connector.MicroSip.Windows.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 

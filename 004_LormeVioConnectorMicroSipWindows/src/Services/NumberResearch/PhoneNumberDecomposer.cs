@@ -38,8 +38,8 @@ public sealed class PhoneNumberDecomposer
     /// <summary>Synchrone Version – ermittelt das Land selbst.</summary>
     public NumberDecomposition Decompose(string rawPhone, string defaultCountryIso)
     {
-        // A null or all-whitespace input yields the empty result; its Original holds the trimmed
-        // text ("" for null) and its NumberType is "unknown".
+        // A null or all-whitespace input yields the empty result; its Input holds the trimmed
+        // text ("" for null) and its LineType is "unknown".
         var input = rawPhone?.Trim() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(input))
             return Empty(input);
@@ -78,16 +78,16 @@ public sealed class PhoneNumberDecomposer
         // Named arguments bind by name, so the order here does not have to match the record's
         // parameter order.
         return new NumberDecomposition(
-            Original:      input,
-            E164:          e164,
-            DialingCode:   dialingCode,
-            CountryPrefix: countryPrefix,
-            CountryIso:    detectedCountryIso,
-            AreaCode:      areaCode,
-            Area:          area,
-            SubscriberNumber: subscriber,
-            IsMobile:      isMobile,
-            NumberType:    numberType);
+            Input:             input,
+            Normalized:        e164,
+            CountryDialPrefix: dialingCode,
+            CountryName:       countryPrefix,
+            CountryIso:        detectedCountryIso,
+            AreaCode:          areaCode,
+            RegionName:        area,
+            SubscriberNumber:  subscriber,
+            IsMobile:          isMobile,
+            LineType:          numberType);
     }
 
     // ────────────────────────────────────────────────────────────────────────
@@ -321,16 +321,3 @@ public sealed class PhoneNumberDecomposer
         ["91"]  = "Palermo",   ["95"] = "Catania",
     };
 }
-
-/// <summary>Ergebnis der Nummernzerlegung.</summary>
-public sealed record NumberDecomposition(
-    string Original,
-    string E164,
-    string DialingCode,
-    string CountryIso,
-    string CountryPrefix,
-    string AreaCode,
-    string Area,
-    string SubscriberNumber,
-    bool   IsMobile,
-    string NumberType);
