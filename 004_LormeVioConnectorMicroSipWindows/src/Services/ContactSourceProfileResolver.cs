@@ -129,15 +129,7 @@ public sealed class ContactSourceProfileResolver : IContactSourceProfileResolver
     /// "act-webapi"; any other value passes through unchanged.
     /// </summary>
     private static string NormalizeSourceType(string? value)
-        => (value ?? string.Empty).Trim().ToLowerInvariant() switch
-        {
-            "actsdk" => "act-sdk",
-            "actframework" => "act-sdk",
-            "actwebapi" => "act-webapi",
-            "act_web" => "act-webapi",
-            "actweb" => "act-webapi",
-            var v => v
-        };
+        => ContactDirectorySourceModes.NormalizeSourceType(value);
 
     /// <summary>
     /// Entries are normalized before deduplication, so "actsdk, ACT-SDK" yields a single "act-sdk",
