@@ -1,13 +1,10 @@
 using System.Text.Json;
 using System.Linq;
-using LormeVio.Connector.MicroSip.Windows.GraphQl;
 using LormeVio.Connector.MicroSip.Windows.IpcServer;
 using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Services;
 using LormeVio.Connector.MicroSip.Windows.Utilities;
 using LormeVio.Contracts.Auth;
-using LormeVio.Contracts.Calling;
-using LormeVio.Contracts.MicroSip;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -307,7 +304,11 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
         return ConnectorActionResult.Fail("Die gewünschte Aktion ist noch nicht verfügbar.");
     }
 
-    public async Task<CallProtocolTranscriptionStatusSnapshot> StartTranscriptionAsync(CallProtocolTranscriptionRequest request)
+    /// <summary>
+    /// Builds the AI summary from the transcript already at hand (the create-summary action); the
+    /// transcription itself is started by StartTranscriptionAsync.
+    /// </summary>
+    public async Task<CallProtocolTranscriptionStatusSnapshot> CreateSummaryAsync(CallProtocolTranscriptionRequest request)
     {
         if (!TryResolveSession(request.SessionId, out var session, out var missingSessionError))
             return BuildMissingTranscriptionSnapshot(request.SessionId, missingSessionError.Message);

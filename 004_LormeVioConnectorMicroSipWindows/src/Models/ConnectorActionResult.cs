@@ -7,11 +7,19 @@ public sealed record ConnectorActionResult(
     IReadOnlyDictionary<string, string>? Metadata = null)
 {
     /// <summary>
+    /// The call-protocol session an action worked on, so the workspace can show its new state.
+    /// </summary>
+    public CallProtocolSessionSnapshot? Session { get; init; }
+
+    /// <summary>
     /// Both factories stamp OccurredAt with UTC now at creation; Metadata stays null when none is
     /// given.
     /// </summary>
-    public static ConnectorActionResult Ok(string message, IReadOnlyDictionary<string, string>? metadata = null) =>
+    public static ConnectorActionResult Ok(string message = "", IReadOnlyDictionary<string, string>? metadata = null) =>
         new(true, message, DateTimeOffset.UtcNow, metadata);
+
+    public static ConnectorActionResult Ok(string message, CallProtocolSessionSnapshot session) =>
+        new(true, message, DateTimeOffset.UtcNow) { Session = session };
 
     public static ConnectorActionResult Fail(string message, IReadOnlyDictionary<string, string>? metadata = null) =>
         new(false, message, DateTimeOffset.UtcNow, metadata);

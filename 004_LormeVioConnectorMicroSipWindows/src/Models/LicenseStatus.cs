@@ -7,13 +7,14 @@ namespace LormeVio.Connector.MicroSip.Windows.Models;
 public enum LicenseStatus
 {
     Unknown = 0,
-    Licensed = 1,
+    Active = 1,
     Trial = 2,
-    Bypass = 3,
-    NotConfigured = 4,
+    MasterBypass = 3,
+    KeyMissing = 4,
     KeyInvalid = 5,
     NoSubscription = 6,
     TenantUnknown = 7,
     Expired = 8,
-    OfflineGraceExpired = 9
+    OfflineGraceExpired = 9,
+    PortalUnavailable = 10
 }

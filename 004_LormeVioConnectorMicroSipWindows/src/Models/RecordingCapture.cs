@@ -82,7 +82,7 @@ public sealed record RecordingConsentEvaluationResult(
 
     public static RecordingConsentEvaluationResult Unclear(
         string summary,
-        string? evidence,
+        string? evidence = null,
         IReadOnlyDictionary<string, string>? metadata = null)
     {
         return new RecordingConsentEvaluationResult(

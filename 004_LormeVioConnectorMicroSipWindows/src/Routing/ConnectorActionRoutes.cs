@@ -224,7 +224,7 @@ public static class ConnectorActionRoutes
             return Results.Ok(result);
         });
 
-        api.MapPost("/actions/act-local/search-open", async (ActLocalPhoneSearchRequest request, IConnectorAdministrationService administrationService, CancellationToken cancellationToken) =>
+        api.MapPost("/actions/act-local/search-open", async (ContactPhoneSearchRequest request, IConnectorAdministrationService administrationService, CancellationToken cancellationToken) =>
         {
             var result = await administrationService.SearchActLocalAndOpenAsync(request.PhoneNumber, cancellationToken);
             return Results.Ok(result);

@@ -25,7 +25,7 @@ public static class ConnectorLicenseRoutes
             CancellationToken cancellationToken) =>
         {
             // A manual refresh always forces a new check rather than reusing the cached state.
-            var state = await licenseStateService.RefreshAsync(force: true, cancellationToken);
+            var state = await licenseStateService.RefreshAsync(forceRefresh: true, cancellationToken);
             return Results.Ok(await ToResponseAsync(state, settingsStore, cancellationToken));
         });
 
@@ -59,7 +59,7 @@ public static class ConnectorLicenseRoutes
             // Only a successful extension forces a refresh; on failure the cached state is
             // returned unchanged and the status is 409.
             var state = result.Success
-                ? await licenseStateService.RefreshAsync(force: true, cancellationToken)
+                ? await licenseStateService.RefreshAsync(forceRefresh: true, cancellationToken)
                 : current;
 
             return Results.Json(

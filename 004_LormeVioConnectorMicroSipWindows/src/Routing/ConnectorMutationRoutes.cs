@@ -33,7 +33,7 @@ public static class ConnectorMutationRoutes
             // The licence is refreshed online right after the full settings save, so licence state
             // follows the new connection settings; the act-web save below does not trigger a
             // refresh.
-            await licenseStateService.RefreshAsync(forceOnline: true, cancellationToken);
+            await licenseStateService.RefreshAsync(forceRefresh: true, cancellationToken);
             return Results.Ok(saved);
         });
         api.MapPut("/config/act-web", async (ActWebApiSettingsUpdateRequest request, IConnectorAdministrationService administrationService, CancellationToken cancellationToken) =>

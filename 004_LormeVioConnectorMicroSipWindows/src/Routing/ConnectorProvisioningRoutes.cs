@@ -37,7 +37,7 @@ public static class ConnectorProvisioningRoutes
     }
 
     /// <summary>
-    /// Success is true for both Applied and NoChange, so a forced apply that changes nothing still
+    /// Success is true for both Applied and UpToDate, so a forced apply that changes nothing still
     /// counts as success.
     /// </summary>
     private static object ToResponse(
@@ -47,7 +47,7 @@ public static class ConnectorProvisioningRoutes
         {
             outcome = result.Outcome.ToString(),
             success = result.Outcome is LormeVio.Connector.MicroSip.Windows.Models.PortalProvisioningOutcome.Applied
-                or LormeVio.Connector.MicroSip.Windows.Models.PortalProvisioningOutcome.NoChange,
+                or LormeVio.Connector.MicroSip.Windows.Models.PortalProvisioningOutcome.UpToDate,
             message = result.Message,
             at = result.At,
             trigger = result.Trigger,

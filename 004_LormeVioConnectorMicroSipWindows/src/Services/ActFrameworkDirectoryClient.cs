@@ -1702,9 +1702,7 @@ public sealed class ActFrameworkDirectoryClient : IActFrameworkDirectoryClient
             RecordUrl: GetFirstNonEmptyProperty(source, RecordUrlPropertyNames),
             Starred: TryGetBooleanProperty(source, "Starred")
                      || TryGetBooleanProperty(source, "Favorite")
-                     || TryGetBooleanProperty(source, "IsFavorite"),
-            QueryResult: null,
-            Account: null);
+                     || TryGetBooleanProperty(source, "IsFavorite"));
         return true;
     }
 

@@ -1,5 +1,4 @@
 using LormeVio.Connector.MicroSip.Windows.Models;
-using LormeVio.Connector.MicroSip.Windows.Services.Interfaces;
 using LormeVio.Contracts.Contacts;
 using Microsoft.Extensions.Logging;
 
@@ -165,15 +164,15 @@ public sealed class CallListGroupSourceService : ICallListGroupSourceService
         // Berlin" gives "Sales"; an empty result becomes null.
         string? subtitle = contact.Info?.Split('|')[0].Trim();
         return new ActDirectoryListItem(
-            Type: "contact",
+            EntityType: "contact",
             Name: contact.Name ?? string.Empty,
-            Subtitle: string.IsNullOrWhiteSpace(subtitle) ? null : subtitle,
-            Phone: phoneNumbers.FirstOrDefault(),
+            CompanyName: string.IsNullOrWhiteSpace(subtitle) ? null : subtitle,
+            PrimaryNumber: phoneNumbers.FirstOrDefault(),
             PhoneNumbers: phoneNumbers,
             Email: contact.Email,
             Info: contact.Info,
             ExternalId: contact.ExternalId,
-            CompanyName: null,
+            LinkedCompanyId: null,
             Starred: contact.Starred);
     }
 }

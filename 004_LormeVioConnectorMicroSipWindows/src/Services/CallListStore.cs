@@ -267,7 +267,7 @@ public sealed class CallListStore : ICallListStore
         SourceDescription: list.SourceDescription,
         CreatedAt: list.CreatedAt,
         UpdatedAt: list.UpdatedAt,
-        ItemCount: list.Items.Count,
+        TotalCount: list.Items.Count,
         OpenCount: list.Items.Count(i => i.Status is "open" or "called"));
 
     /// <summary>Trimmt String-Inputs auf <c>null</c> wenn leer (vermeidet sprechende Leerstrings im JSON).</summary>

@@ -75,17 +75,17 @@ public sealed class ConnectorComplianceResolver : IConnectorComplianceResolver
             return new ResolvedComplianceSettings(
                 Source: "portal",
                 EnforcementMode: NormalizeEnforcementMode(portalResult.Data.EnforcementMode),
-                IsEnforced: enforced,
-                PortalAvailable: true,
+                Enforced: enforced,
+                EndpointAvailable: true,
                 ComplianceLabels: portalResult.Data.ComplianceLabels,
                 DataResidencyRegion: portalResult.Data.DataResidencyRegion,
                 PortalBaseUrlAllowed: portalBaseUrlAllowed,
-                EffectiveCallRecordingEnabled: effectiveRecording,
-                EffectiveConsentCheckEnabled: effectiveConsent,
-                EffectiveForwardToPortal: effectiveForwarding,
-                EffectiveTranscriptionEnabled: effectiveTranscription,
-                EffectiveCreateActHistory: effectiveHistory,
-                EffectiveCreateTranscriptHistory: effectiveTranscriptExport,
+                AllowCallRecording: effectiveRecording,
+                RequireRecordingConsent: effectiveConsent,
+                AllowPortalRecordingUpload: effectiveForwarding,
+                AllowAiTranscription: effectiveTranscription,
+                AllowActHistoryExport: effectiveHistory,
+                AllowActTranscriptHistoryExport: effectiveTranscriptExport,
                 MinimizePersonalData: enforced && portalResult.Data.MinimizePersonalData,
                 RecordingRetentionDays: enforced ? Math.Clamp(portalResult.Data.RecordingRetentionDays, 0, 3650) : 0,
                 TranscriptArtifactRetentionDays: enforced ? Math.Clamp(portalResult.Data.TranscriptArtifactRetentionDays, 0, 3650) : 0,
@@ -110,17 +110,17 @@ public sealed class ConnectorComplianceResolver : IConnectorComplianceResolver
         return new ResolvedComplianceSettings(
             Source: "local",
             EnforcementMode: "local",
-            IsEnforced: false,
-            PortalAvailable: portalResult.EndpointAvailable,
+            Enforced: false,
+            EndpointAvailable: portalResult.EndpointAvailable,
             ComplianceLabels: [],
             DataResidencyRegion: string.Empty,
             PortalBaseUrlAllowed: true,
-            EffectiveCallRecordingEnabled: settings.EnableCallRecording,
-            EffectiveConsentCheckEnabled: settings.EnableRecordingConsentCheck,
-            EffectiveForwardToPortal: settings.ForwardCallRecordingsToPortal,
-            EffectiveTranscriptionEnabled: settings.EnableRecordingTranscription,
-            EffectiveCreateActHistory: settings.CreateActHistoryEntries,
-            EffectiveCreateTranscriptHistory: settings.CreateActHistoryEntries && settings.EnableRecordingTranscription,
+            AllowCallRecording: settings.EnableCallRecording,
+            RequireRecordingConsent: settings.EnableRecordingConsentCheck,
+            AllowPortalRecordingUpload: settings.ForwardCallRecordingsToPortal,
+            AllowAiTranscription: settings.EnableRecordingTranscription,
+            AllowActHistoryExport: settings.CreateActHistoryEntries,
+            AllowActTranscriptHistoryExport: settings.CreateActHistoryEntries && settings.EnableRecordingTranscription,
             MinimizePersonalData: false,
             RecordingRetentionDays: 0,
             TranscriptArtifactRetentionDays: 0,
@@ -128,7 +128,7 @@ public sealed class ConnectorComplianceResolver : IConnectorComplianceResolver
     }
 
     /// <summary>
-    /// Collapses every non-"enforce" value to "observe", matching how IsEnforced is decided.
+    /// Collapses every non-"enforce" value to "observe", matching how Enforced is decided.
     /// </summary>
     private static string NormalizeEnforcementMode(string value)
     {

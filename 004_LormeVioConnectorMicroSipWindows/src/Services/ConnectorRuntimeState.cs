@@ -189,7 +189,7 @@ public sealed class ConnectorRuntimeState : IConnectorRuntimeState
         }
     }
 
-    public (bool Active, string Source, int LoadedCount) GetContactFetchProgress()
+    public (bool IsFetching, string Source, int LoadedCount) GetContactFetchProgress()
     {
         using (_gate.EnterScope())
         {

@@ -43,7 +43,7 @@ public sealed class OptimizationAuditService(
             DateTimeOffset.UtcNow,
             CriticalCount: ordered.Count(entry => IsSeverity(entry.Severity, "critical")),
             WarningCount: ordered.Count(entry => IsSeverity(entry.Severity, "warning")),
-            InformationalCount: ordered.Count(entry => IsSeverity(entry.Severity, "info")),
+            InfoCount: ordered.Count(entry => IsSeverity(entry.Severity, "info")),
             Findings: ordered);
     }
 
@@ -60,8 +60,8 @@ public sealed class OptimizationAuditService(
                     Category: "security",
                     Severity: "warning",
                     Title: "Settings-Datei fehlt",
-                    Message: "Die lokale Konfigurationsdatei existiert noch nicht.",
-                    Action: "Bridge einmal starten und Einstellungen speichern, damit ein verschlüsseltes Schema geschrieben wird.",
+                    Description: "Die lokale Konfigurationsdatei existiert noch nicht.",
+                    Recommendation: "Bridge einmal starten und Einstellungen speichern, damit ein verschlüsseltes Schema geschrieben wird.",
                     Evidence: _settingsStore.SettingsFilePath));
                 return;
             }
@@ -74,8 +74,8 @@ public sealed class OptimizationAuditService(
                     Category: "security",
                     Severity: "critical",
                     Title: "Settings-Datei ist ungültig",
-                    Message: "Die Settings-Datei enthält kein gültiges JSON-Objekt.",
-                    Action: "Datei sichern, neu generieren lassen und lokale Secrets erneut setzen.",
+                    Description: "Die Settings-Datei enthält kein gültiges JSON-Objekt.",
+                    Recommendation: "Datei sichern, neu generieren lassen und lokale Secrets erneut setzen.",
                     Evidence: _settingsStore.SettingsFilePath));
                 return;
             }
@@ -97,8 +97,8 @@ public sealed class OptimizationAuditService(
                     Category: "security",
                     Severity: "critical",
                     Title: "Secrets im Klartext erkannt",
-                    Message: "In der lokalen Settings-Datei sind sensible Werte unverschlüsselt gespeichert.",
-                    Action: "Settings neu speichern, damit DPAPI-Verschlüsselung angewendet wird.",
+                    Description: "In der lokalen Settings-Datei sind sensible Werte unverschlüsselt gespeichert.",
+                    Recommendation: "Settings neu speichern, damit DPAPI-Verschlüsselung angewendet wird.",
                     Evidence: _settingsStore.SettingsFilePath));
                 return;
             }
@@ -110,8 +110,8 @@ public sealed class OptimizationAuditService(
                     Category: "security",
                     Severity: "info",
                     Title: "Secrets verschlüsselt gespeichert",
-                    Message: "Lokale Zugangsdaten und API-Keys werden als geschützte Secret-Blöcke abgelegt.",
-                    Action: "Status ist korrekt. Keine direkte Aktion notwendig.",
+                    Description: "Lokale Zugangsdaten und API-Keys werden als geschützte Secret-Blöcke abgelegt.",
+                    Recommendation: "Status ist korrekt. Keine direkte Aktion notwendig.",
                     Evidence: _settingsStore.SettingsFilePath));
                 return;
             }
@@ -121,8 +121,8 @@ public sealed class OptimizationAuditService(
                 Category: "security",
                 Severity: "info",
                 Title: "Keine lokalen Secrets hinterlegt",
-                Message: "Es sind aktuell keine verschlüsselten lokalen Secrets vorhanden.",
-                Action: "Nur relevant, wenn lokale API-Keys oder Passwörter genutzt werden.",
+                Description: "Es sind aktuell keine verschlüsselten lokalen Secrets vorhanden.",
+                Recommendation: "Nur relevant, wenn lokale API-Keys oder Passwörter genutzt werden.",
                 Evidence: _settingsStore.SettingsFilePath));
         }
         catch (Exception exception)
@@ -133,8 +133,8 @@ public sealed class OptimizationAuditService(
                 Category: "security",
                 Severity: "warning",
                 Title: "Settings-Audit fehlgeschlagen",
-                Message: "Der Secret-Storage-Check konnte nicht abgeschlossen werden.",
-                Action: "Logs prüfen und Dateiberechtigungen/JSON-Struktur verifizieren.",
+                Description: "Der Secret-Storage-Check konnte nicht abgeschlossen werden.",
+                Recommendation: "Logs prüfen und Dateiberechtigungen/JSON-Struktur verifizieren.",
                 Evidence: exception.Message));
         }
     }
@@ -156,8 +156,8 @@ public sealed class OptimizationAuditService(
                 Category: "security",
                 Severity: "warning",
                 Title: "Standard API-Key aktiv",
-                Message: "Der Connector nutzt noch den Default-Wert `change-me`.",
-                Action: "Einen projektspezifischen API-Key setzen oder Header-Authentifizierung deaktivieren.",
+                Description: "Der Connector nutzt noch den Default-Wert `change-me`.",
+                Recommendation: "Einen projektspezifischen API-Key setzen oder Header-Authentifizierung deaktivieren.",
                 Evidence: "apiKey=change-me"));
         }
         else
@@ -167,8 +167,8 @@ public sealed class OptimizationAuditService(
                 Category: "security",
                 Severity: "info",
                 Title: "API-Key konfiguriert",
-                Message: "Der lokale Connector-API-Key weicht vom Default ab.",
-                Action: "Status ist korrekt. Rotationsprozess für Keys definieren.",
+                Description: "Der lokale Connector-API-Key weicht vom Default ab.",
+                Recommendation: "Status ist korrekt. Rotationsprozess für Keys definieren.",
                 Evidence: "apiKey != change-me"));
         }
 
@@ -179,8 +179,8 @@ public sealed class OptimizationAuditService(
                 Category: "security",
                 Severity: "warning",
                 Title: "Portal-URL ohne HTTPS",
-                Message: "Die Portal-Basis-URL ist nicht mit HTTPS abgesichert.",
-                Action: "Portal-URL auf HTTPS umstellen.",
+                Description: "Die Portal-Basis-URL ist nicht mit HTTPS abgesichert.",
+                Recommendation: "Portal-URL auf HTTPS umstellen.",
                 Evidence: settings.PortalBaseUrl));
         }
     }
@@ -204,8 +204,8 @@ public sealed class OptimizationAuditService(
                 Category: "architecture",
                 Severity: "info",
                 Title: "Zentraler Router nicht prüfbar",
-                Message: "Der Audit läuft ohne Quellcode-Zugriff (z. B. Publish-Deployment).",
-                Action: "Für Code-Audits die Entwicklungsumgebung mit Repository-Pfad verwenden.",
+                Description: "Der Audit läuft ohne Quellcode-Zugriff (z. B. Publish-Deployment).",
+                Recommendation: "Für Code-Audits die Entwicklungsumgebung mit Repository-Pfad verwenden.",
                 Evidence: routerPath ?? "(unbekannt)"));
             return;
         }
@@ -223,10 +223,10 @@ public sealed class OptimizationAuditService(
             Category: "architecture",
             Severity: hasCentralRouter ? "info" : "warning",
             Title: hasCentralRouter ? "Zentrale Router-Verdrahtung aktiv" : "Router-Verdrahtung unvollständig",
-            Message: hasCentralRouter
+            Description: hasCentralRouter
                 ? "Query/Mutation/Action/Hook-Routen werden zentral im Connector-Router gebündelt."
                 : "Mindestens eine Route-Map fehlt im zentralen Router.",
-            Action: hasCentralRouter
+            Recommendation: hasCentralRouter
                 ? "Neue API-Endpunkte weiterhin nur über den zentralen Router anbinden."
                 : "Fehlende `MapConnector*Routes()` Aufrufe in `ConnectorRouter.cs` ergänzen.",
             Evidence: routerPath));
@@ -251,8 +251,8 @@ public sealed class OptimizationAuditService(
                 Category: "architecture",
                 Severity: "info",
                 Title: "DI-Registrierung nicht prüfbar",
-                Message: "Der Audit läuft ohne Quellcode-Zugriff (z. B. Publish-Deployment).",
-                Action: "Für Code-Audits die Entwicklungsumgebung mit Repository-Pfad verwenden.",
+                Description: "Der Audit läuft ohne Quellcode-Zugriff (z. B. Publish-Deployment).",
+                Recommendation: "Für Code-Audits die Entwicklungsumgebung mit Repository-Pfad verwenden.",
                 Evidence: registrationPath ?? "(unbekannt)"));
             return;
         }
@@ -269,10 +269,10 @@ public sealed class OptimizationAuditService(
             Category: "architecture",
             Severity: hasCentralRegistration ? "info" : "warning",
             Title: hasCentralRegistration ? "Zentrale DI-Verdrahtung aktiv" : "DI-Verdrahtung prüfen",
-            Message: hasCentralRegistration
+            Description: hasCentralRegistration
                 ? "Services werden zentral über `AddConnectorServices(...)` registriert."
                 : "Die zentrale DI-Verdrahtung wirkt unvollständig.",
-            Action: hasCentralRegistration
+            Recommendation: hasCentralRegistration
                 ? "Neue Services weiterhin nur zentral in `AddConnectorServices(...)` registrieren."
                 : "Registrierungen vereinheitlichen und doppelte/verteilte Registrierungen auflösen.",
             Evidence: registrationPath));
@@ -318,8 +318,8 @@ public sealed class OptimizationAuditService(
                 Category: "maintainability",
                 Severity: "info",
                 Title: "Keine großen Monolithen in den Kernkandidaten",
-                Message: "Die beobachteten Kern-Dateien liegen unter dem Schwellenwert von 1200 Zeilen.",
-                Action: "Status beibehalten und bei neuen Features auf Modulgrenzen achten.",
+                Description: "Die beobachteten Kern-Dateien liegen unter dem Schwellenwert von 1200 Zeilen.",
+                Recommendation: "Status beibehalten und bei neuen Features auf Modulgrenzen achten.",
                 Evidence: "(keine)"));
             return;
         }
@@ -331,8 +331,8 @@ public sealed class OptimizationAuditService(
             Category: "maintainability",
             Severity: "warning",
             Title: "Große Codeblöcke erkannt",
-            Message: "Mindestens eine Kern-Datei ist deutlich größer als 1200 Zeilen.",
-            Action: "Dateien in thematische Module aufsplitten (Routen, Rendering, Domain-Services).",
+            Description: "Mindestens eine Kern-Datei ist deutlich größer als 1200 Zeilen.",
+            Recommendation: "Dateien in thematische Module aufsplitten (Routen, Rendering, Domain-Services).",
             Evidence: list));
     }
 

@@ -104,9 +104,7 @@ public sealed class PortalAiSettingsCacheService : IPortalAiSettingsCacheService
                 }
 
                 return _lastFailure ?? PortalAiSettingsFetchResult.Fail(
-                    "Portal-AI-Einstellungen konnten noch nicht geladen werden. Der nächste Versuch läuft automatisch.",
-                    statusCode: null,
-                    transient: true);
+                    "Portal-AI-Einstellungen konnten noch nicht geladen werden. Der nächste Versuch läuft automatisch.");
             }
 
             var portalResult = await _portalEventPublisher.FetchTenantAiSettingsAsync(cancellationToken);

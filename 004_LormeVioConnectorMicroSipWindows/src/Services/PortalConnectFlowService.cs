@@ -143,7 +143,7 @@ public sealed class PortalConnectFlowService : IPortalConnectFlowService, IDispo
         return new PortalConnectStartResult(
             SessionId: sessionId,
             ConnectUrl: connectUrl,
-            Port: port,
+            CallbackPort: port,
             ExpiresAt: session.CreatedAt.Add(SessionTimeout));
     }
 

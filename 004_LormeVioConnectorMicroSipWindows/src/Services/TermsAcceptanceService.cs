@@ -56,8 +56,7 @@ public sealed class TermsAcceptanceService : ITermsAcceptanceService
         if (!settings.TermsAccepted)
         {
             return ConnectorActionResult.Fail(
-                "Nutzungsbedingungen wurden nicht akzeptiert.",
-                code: null);
+                "Nutzungsbedingungen wurden nicht akzeptiert.");
         }
 
         // A stored TermsAcceptedAt is parsed as is and a malformed value throws here, before any

@@ -74,8 +74,8 @@ public sealed class TranscriptionQuotaStore : ITranscriptionQuotaStore
             usage.Recordings.ContainsKey(normalizedRecordingId))
         {
             return new TranscriptionQuotaDecision(
-                CanProcess: true,
-                AlreadyProcessed: true,
+                Allowed: true,
+                AlreadyCounted: true,
                 Message: "Recording wurde für das heutige Transkriptionskontingent bereits angerechnet.",
                 Status: status);
         }
@@ -85,15 +85,15 @@ public sealed class TranscriptionQuotaStore : ITranscriptionQuotaStore
         if ((status.UsedSeconds + normalizedDurationSeconds) > (status.TotalMinutesPerDay * IncludedTranscriptionMinutesPerDay))
         {
             return new TranscriptionQuotaDecision(
-                CanProcess: false,
-                AlreadyProcessed: false,
+                Allowed: false,
+                AlreadyCounted: false,
                 Message: BuildLimitReachedMessage(status),
                 Status: status);
         }
 
         return new TranscriptionQuotaDecision(
-            CanProcess: true,
-            AlreadyProcessed: false,
+            Allowed: true,
+            AlreadyCounted: false,
             Message: "Recording liegt innerhalb des heutigen Transkriptionskontingents.",
             Status: status);
     }

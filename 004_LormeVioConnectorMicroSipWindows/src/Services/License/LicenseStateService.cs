@@ -154,8 +154,8 @@ public sealed class LicenseStateService : ILicenseStateService
 
             // Positiv-Evidenz bleibt für die Offline-Toleranz.
             bool positiveEvidence = !next.IsBlocked && !next.Offline &&
-                                    next.Status is LicenseStatus.Allowed or LicenseStatus.MasterBypass;
-            // Only online, unblocked Allowed or MasterBypass results renew the timestamp. Offline
+                                    next.Status is LicenseStatus.Active or LicenseStatus.Trial or LicenseStatus.MasterBypass;
+            // Only online, unblocked Active, Trial or MasterBypass results renew the timestamp. Offline
             // or blocked results leave the previous cache untouched, so its age keeps growing.
             if (positiveEvidence)
             {

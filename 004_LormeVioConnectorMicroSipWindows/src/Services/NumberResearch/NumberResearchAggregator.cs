@@ -69,13 +69,13 @@ public sealed class NumberResearchAggregator
         var deeplinks = _deeplinkBuilder.Build(decomposition);
 
         return new NumberResearchResult(
-            LookedUpAt: DateTimeOffset.UtcNow,
-            InputNumber: phoneNumber,
+            RetrievedAt: DateTimeOffset.UtcNow,
+            Query: phoneNumber,
             Decomposition: decomposition,
             RegionalHints: regional,
             WebHits: webResponse.Hits,
             WebProvider: webResponse.Provider,
             WebStatus: webResponse.Status,
-            Deeplinks: deeplinks);
+            DirectoryDeeplinks: deeplinks);
     }
 }
