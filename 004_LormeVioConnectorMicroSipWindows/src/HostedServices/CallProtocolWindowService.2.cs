@@ -262,8 +262,8 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
 
             // If no contact link can be built, the general ACT! Web site link is used instead;
             // only when both are empty does the action fail.
-            var deepLink = UrlBuilderHelper.BuildActWebContactDeepLink(settings.ActWebBaseUrl, contactId)
-                ?? UrlBuilderHelper.BuildActWebFallbackWebsiteDeepLink(settings.ActWebBaseUrl);
+            var deepLink = UrlBuilderHelper.BuildActWebContactDeepLink(settings.ActWebApiBaseUrl, contactId)
+                ?? UrlBuilderHelper.BuildActWebFallbackWebsiteDeepLink(settings.ActWebApiBaseUrl);
             if (string.IsNullOrWhiteSpace(deepLink))
             {
                 return ConnectorActionResult.Fail("Die ACT! Web-Basis-URL fehlt für den gewünschten Datensatz.");
@@ -290,7 +290,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
                 companyId = session.ContactId!;
             }
 
-            var deepLink = UrlBuilderHelper.BuildActWebCompanyDeepLink(settings.ActWebBaseUrl, companyId);
+            var deepLink = UrlBuilderHelper.BuildActWebCompanyDeepLink(settings.ActWebApiBaseUrl, companyId);
             if (string.IsNullOrWhiteSpace(deepLink))
             {
                 return ConnectorActionResult.Fail("Für den ACT! Web-Account ist noch keine Portal-ID verfügbar.");

@@ -151,8 +151,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
                 uploadRequest.FilePath,
                 uploadRequest,
                 _shutdownTokenSource.Token,
-                btWait: true,
-                deleteAfterUpload: false);
+                allowWhenDisabled: true);
         }
         catch (OperationCanceledException) when (_shutdownTokenSource.IsCancellationRequested)
         {
@@ -180,7 +179,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
                     uploadRequest,
                     result.TranscriptText,
                     _shutdownTokenSource.Token,
-                    btWait: true);
+                    allowWhenDisabled: true);
                 if (summaryResult.Success && !string.IsNullOrWhiteSpace(summaryResult.OutputText))
                 {
                     result = result with { SummaryText = summaryResult.OutputText.Trim() };
@@ -235,9 +234,9 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
                 session.TranscriptText = string.IsNullOrWhiteSpace(result.TranscriptText)
                     ? session.TranscriptText
                     : result.TranscriptText.Trim();
-                session.ProtocolText = string.IsNullOrWhiteSpace(result.ProtocolText)
+                session.ProtocolText = string.IsNullOrWhiteSpace(result.SmoothedText)
                     ? session.ProtocolText
-                    : result.ProtocolText.Trim();
+                    : result.SmoothedText.Trim();
                 session.SummaryText = string.IsNullOrWhiteSpace(result.SummaryText)
                     ? session.SummaryText
                     : result.SummaryText.Trim();
