@@ -45,6 +45,7 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<IConnectorRuntimeState, ConnectorRuntimeState>();
         services.AddSingleton<IAudioDeviceCatalogService, AudioDeviceCatalogService>();
         // pending: MicroSipProcessService services.AddSingleton<IMicroSipProcessService, MicroSipProcessService>();
+        services.AddSingleton<IMicroSipCallControlService, MicroSipCallControlService>();
         // pending: TapiLineService services.AddSingleton<ITapiLineService, TapiLineService>();
         // pending: DesktopCallClientService services.AddSingleton<IDesktopCallClientService, DesktopCallClientService>();
         // pending: MicroSipConfigurationService services.AddSingleton<IMicroSipConfigurationService, MicroSipConfigurationService>();
