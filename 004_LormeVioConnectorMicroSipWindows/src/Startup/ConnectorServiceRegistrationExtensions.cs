@@ -32,7 +32,7 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddHttpClient<IExternalRecordingTranscriptionService, ExternalRecordingTranscriptionService>();
         services.AddSingleton<IActPluginNavigationClient, ActPluginNavigationClient>();
         services.AddSingleton<IActPluginInstallerService, ActPluginInstallerService>();
-        // pending: ActCallHistoryStore services.AddSingleton<IActCallHistoryStore, ActCallHistoryStore>();
+        services.AddSingleton<IActCallHistoryStore, ActCallHistoryStore>();
         services.AddSingleton<ITranscriptionQuotaStore, TranscriptionQuotaStore>();
         services.AddSingleton<IConnectorSettingsStore, ConnectorSettingsStore>();
         services.AddSingleton<IPhoneNumberFormatter, PhoneNumberFormatter>();
@@ -54,7 +54,7 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<ICallJournalPortalForwarder, CallJournalPortalForwarder>();
         // pending: BridgeUpdateService services.AddSingleton<IBridgeUpdateService, BridgeUpdateService>();
         // pending: MicroSipUpdateService services.AddSingleton<IMicroSipUpdateService, MicroSipUpdateService>();
-        // pending: WindowsAutoStartService services.AddSingleton<IWindowsAutoStartService, WindowsAutoStartService>();
+        services.AddSingleton<IWindowsAutoStartService, WindowsAutoStartService>();
         // pending: GoogleContactsOAuthService services.AddSingleton<GoogleContactsOAuthService>();
         // pending: MicrosoftContactsOAuthService services.AddSingleton<MicrosoftContactsOAuthService>();
         services.AddSingleton<PhoneNumberLookupService>();
@@ -97,11 +97,11 @@ public static class ConnectorServiceRegistrationExtensions
         // for MicroSipInstallerService or IMicroSipInstallerService shares one instance.
         // pending: MicroSipConfigurationService services.AddSingleton<IMicroSipInstallerService>(sp => sp.GetRequiredService<MicroSipInstallerService>());
         // pending: MeetingRecorderService services.AddSingleton<MeetingRecorderService>();
-        // pending: LocalContactDirectoryStore services.AddSingleton<ILocalContactDirectoryStore, LocalContactDirectoryStore>();
-        // pending: PrivateContactStore services.AddSingleton<IPrivateContactStore, PrivateContactStore>();
+        services.AddSingleton<ILocalContactDirectoryStore, LocalContactDirectoryStore>();
+        services.AddSingleton<IPrivateContactStore, PrivateContactStore>();
         services.AddSingleton<ICallListStore, CallListStore>();
         services.AddSingleton<ICallListGroupSourceService, CallListGroupSourceService>();
-        // pending: AudioRetentionCleanupService services.AddSingleton<IAudioRetentionCleanupService, AudioRetentionCleanupService>();
+        services.AddSingleton<IAudioRetentionCleanupService, AudioRetentionCleanupService>();
         services.AddHostedService<AudioRetentionCleanupHostedService>();
         // pending: MicroSipContactSyncService services.AddSingleton<IMicroSipContactSyncService, MicroSipContactSyncService>();
         services.AddSingleton<ISipProviderCatalogService, SipProviderCatalogService>();
@@ -121,7 +121,7 @@ public static class ConnectorServiceRegistrationExtensions
         // ScreenCaptureService.
         // pending: ScreenCaptureUploadService services.AddHttpClient<ScreenCaptureUploadService>();
         // pending: ScreenCaptureRetentionHostedService services.AddHostedService<ScreenCaptureRetentionHostedService>();
-        // pending: VirtualAudioAdapterService services.AddSingleton<IVirtualAudioAdapterService, VirtualAudioAdapterService>();
+        services.AddSingleton<IVirtualAudioAdapterService, VirtualAudioAdapterService>();
         // pending: ConnectorAdministrationService services.AddSingleton<IConnectorAdministrationService, ConnectorAdministrationService>();
         // All eight administration interfaces resolve to the single
         // IConnectorAdministrationService instance, so state changed through one facet is visible
@@ -171,7 +171,7 @@ public static class ConnectorServiceRegistrationExtensions
 
         // pending: PortalAiSettingsRefreshHostedService services.AddHostedService<PortalAiSettingsRefreshHostedService>();
 
-        // pending: TranscriptionCacheCleanupHostedService services.AddHostedService<TranscriptionCacheCleanupHostedService>();
+        services.AddHostedService<TranscriptionCacheCleanupHostedService>();
 
         // pending: FeedbackQueueRetryHostedService services.AddHostedService<FeedbackQueueRetryHostedService>();
 
