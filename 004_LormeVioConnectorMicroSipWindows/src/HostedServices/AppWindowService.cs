@@ -56,6 +56,21 @@ public sealed class AppWindowService(
             return;
         }
 
+        await ExitUiThreadAsync(cancellationToken);
+
+        try
+        {
+            await Task.WhenAny(_uiStopped.Task, Task.Delay(TimeSpan.FromSeconds(2), cancellationToken));
+        }
+        catch (OperationCanceledException)
+        {
+        }
+    }
+
+    // Kept out of StopAsync so that StopAsync names no Windows Forms type: off Windows that
+    // assembly is absent, and compiling StopAsync would fail even though the UI never started.
+    private async Task ExitUiThreadAsync(CancellationToken cancellationToken)
+    {
         if (_uiDispatcher is { IsDisposed: false } dispatcher)
         {
             try
@@ -65,14 +80,6 @@ public sealed class AppWindowService(
             catch
             {
             }
-        }
-
-        try
-        {
-            await Task.WhenAny(_uiStopped.Task, Task.Delay(TimeSpan.FromSeconds(2), cancellationToken));
-        }
-        catch (OperationCanceledException)
-        {
         }
     }
 
