@@ -1,0 +1,94 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Net.Http.Json;
+using System.Text.Json;
+using LormeVio.Connector.MicroSip.Windows;
+using LormeVio.Connector.MicroSip.Windows.Routing;
+using LormeVio.Connector.MicroSip.Windows.Startup;
+using LormeVio.Contracts.Routes;
+using Xunit;
+
+namespace LormeVio.Tests;
+
+/// <summary>
+/// The connector's start as Program runs it: host, running-url file, port choice, auto-start
+/// launch and the licence gate in front of the routes.
+/// </summary>
+public sealed class ConnectorStartTests
+{
+    private static readonly string DataRoot = Path.Combine(TestEnvironment.LocalAppData, "LormeVio Bridge", "data");
+
+    [Fact]
+    public async Task Start_pins_its_url_and_a_blocked_licence_locks_the_job_routes()
+    {
+        var app = Program.CreateApp(["--urls", "http://127.0.0.1:0"])!;
+        await using (app)
+        {
+            await Program.StartAsync(app, CancellationToken.None);
+            using var runtime = JsonDocument.Parse(File.ReadAllText(Path.Combine(DataRoot, BridgePortResolver.RuntimeFileName)));
+            var url = runtime.RootElement.GetProperty("url").GetString()!;
+            Assert.Equal(url, BridgePortResolver.TryReadRunningUrl(DataRoot));
+            Assert.NotEqual(0, runtime.RootElement.GetProperty("port").GetInt32());
+
+            using var client = new HttpClient { BaseAddress = new Uri(url) };
+            // No portal key yet: the offline evaluation at start blocks, and says why.
+            var state = await client.GetFromJsonAsync<JsonElement>("/api/license/state");
+            Assert.True(state.GetProperty("isBlocked").GetBoolean());
+            Assert.Equal("KeyMissing", state.GetProperty("status").GetString());
+
+            var locked = await client.PostAsync("/api/actions/call/hangup", null);
+            Assert.Equal((HttpStatusCode)LicenseGateMiddleware.LockedStatusCode, locked.StatusCode);
+            var body = await locked.Content.ReadFromJsonAsync<JsonElement>();
+            Assert.Equal("license_blocked", body.GetProperty("error").GetString());
+            Assert.StartsWith("Bridge gesperrt: ", body.GetProperty("message").GetString());
+            await app.StopAsync();
+        }
+    }
+
+    [Fact]
+    public void Port_falls_back_to_the_next_free_one_in_the_bridge_range()
+    {
+        var first = new Uri(BridgePortResolver.ResolveListenUrl(null)).Port;
+        var taken = new TcpListener(IPAddress.Loopback, first);
+        taken.Start();
+        try
+        {
+            var next = new Uri(BridgePortResolver.ResolveListenUrl(null)).Port;
+            Assert.InRange(next, first + 1, BridgeDefaults.MaxPort);
+        }
+        finally
+        {
+            taken.Stop();
+        }
+
+        // A configured URL keeps its port, and the host is always loopback.
+        Assert.Equal("http://127.0.0.1:7001", BridgePortResolver.ResolveListenUrl("http://localhost:7001/"));
+    }
+
+    [Fact]
+    public void Autostart_launch_ends_when_auto_start_is_off()
+    {
+        var settingsFile = Path.Combine(Directory.CreateTempSubdirectory("lormevio-autostart-").FullName, "connector-settings.json");
+        File.WriteAllText(settingsFile, """{"settings":{"runOnStartup":false}}""");
+
+        Assert.Null(Program.CreateApp(["--ConnectorSite:SettingsFilePath=" + settingsFile, AutoStartLaunch.Argument]));
+    }
+
+    [Theory]
+    [InlineData("/app/index.html", true)]
+    [InlineData("/api/license/extend-trial", true)]
+    [InlineData("/api/config", true)]
+    [InlineData("/api/provisioning/apply", true)]
+    [InlineData("/api/actions/accept-terms", true)]
+    [InlineData("/api/actions/dial", false)]
+    [InlineData("/api/hooks/microsip", false)]
+    [InlineData("/api/config/act-web", false)]
+    [InlineData("/application", false)]
+    [InlineData(null, false)]
+    public void Gate_lets_through_only_what_a_blocked_user_needs(string? path, bool exempt)
+    {
+        Assert.Equal(exempt, LicenseGatePolicy.IsExempt(path, isDevelopment: false));
+        // Development unlocks nothing more.
+        Assert.Equal(exempt, LicenseGatePolicy.IsExempt(path, isDevelopment: true));
+    }
+}
