@@ -208,7 +208,7 @@ public static class PortalStandInApp
         api.MapGet(PortalRoutes.Users, () => store.Read(d => Ok(new { users = d.Users })));
 
         api.MapGet(PortalRoutes.LormeVioClientInfo, (HttpRequest request) => store.Read(d =>
-            Ok(d.ClientInfo with { ClientId = d.ClientInfo.ClientId ?? request.Headers["X-Client-Id"].ToString() })));
+            Ok(d.ClientInfo with { TenantId = d.ClientInfo.TenantId ?? tenant, ClientId = d.ClientInfo.ClientId ?? request.Headers["X-Client-Id"].ToString() })));
 
         api.MapGet(PortalRoutes.LormeVioAiSettings, () => store.Read(d =>
         {

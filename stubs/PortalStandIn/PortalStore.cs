@@ -14,7 +14,7 @@ namespace LormeVio.Stubs.PortalStandIn;
 public sealed record PortalUser(string Id, string Email, string DisplayName);
 
 public sealed record PortalClientInfo(
-    string? ClientId, string? Source, string? DownloadUrl, string? DownloadPath, string? Filename,
+    string? TenantId, string? ClientId, string? Source, string? DownloadUrl, string? DownloadPath, string? Filename,
     long? SizeBytes, DateTimeOffset? UploadedAt, string? ContentType);
 
 public sealed record PortalSipAccount(
@@ -50,7 +50,7 @@ public sealed class PortalData
             "portal-company:7", "", false, new Dictionary<string, string> { ["portal"] = "7" }, 7),
     ];
     public List<PortalUser> Users { get; set; } = [new("u1", "anna.berger@example.test", "Anna Berger")];
-    public PortalClientInfo ClientInfo { get; set; } = new(null, "portal", null,
+    public PortalClientInfo ClientInfo { get; set; } = new(null, null, "portal", null,
         "/downloads/LormeVioBridgeSetup.msi", "LormeVioBridgeSetup.msi", 1_048_576, DateTimeOffset.Parse("2026-01-05T08:00:00Z"), "application/x-msi");
     /// <summary>MistralBaseUrl is not read from here: the stand-in answers with --mistral-url.</summary>
     public UpsertTenantAiSettingsRequest Ai { get; set; } = new() { EnableRecordingTranscription = true, MistralApiKey = "standin-mistral-key" };

@@ -21,6 +21,8 @@ public sealed class FeedbackSubmissionService : IFeedbackSubmissionService
     /// </summary>
     private static readonly TimeSpan PortalTimeout = TimeSpan.FromSeconds(15);
 
+    private static readonly JsonSerializerOptions RetrySerializerOptions = new(JsonSerializerDefaults.Web);
+
     private readonly IConnectorSettingsStore _settingsStore;
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogger<FeedbackSubmissionService> _logger;
@@ -89,6 +91,70 @@ public sealed class FeedbackSubmissionService : IFeedbackSubmissionService
             PortalStatusCode = portalStatusCode,
             PortalMessage = portalMessage
         };
+    }
+
+    /// <summary>
+    /// Sends buffered feedback again: every reference whose last status line is "pending" is read
+    /// back from the audit log and posted; each attempt appends a status line. Stops at the first
+    /// failed attempt, so an unreachable portal costs one request per run.
+    /// </summary>
+    public async Task<int> RetryPendingAsync(CancellationToken cancellationToken)
+    {
+        var feedbackDir = Path.Combine(_sharedDataRoot, "feedback");
+        var logPath = Path.Combine(feedbackDir, "feedback-log.jsonl");
+        var statusPath = Path.Combine(feedbackDir, "feedback-status.jsonl");
+        if (!File.Exists(logPath) || !File.Exists(statusPath))
+        {
+            return 0;
+        }
+
+        var lastStatus = new Dictionary<string, string?>(StringComparer.Ordinal);
+        foreach (var line in await File.ReadAllLinesAsync(statusPath, cancellationToken))
+        {
+            if (TryReadLine(line) is { } status && ReadString(status, "referenceId") is { } statusRefId)
+            {
+                lastStatus[statusRefId] = ReadString(status, "status");
+            }
+        }
+
+        var settings = await _settingsStore.GetAsync(cancellationToken);
+        var delivered = 0;
+        foreach (var line in await File.ReadAllLinesAsync(logPath, cancellationToken))
+        {
+            if (TryReadLine(line) is not { } entry || ReadString(entry, "referenceId") is not { } refId
+                || !lastStatus.TryGetValue(refId, out var status) || status != "pending")
+            {
+                continue;
+            }
+
+            var request = entry.Deserialize<FeedbackSubmissionRequest>(RetrySerializerOptions)!;
+            var (portalDelivered, portalStatusCode, _) = await TryDeliverToPortalAsync(refId, request, settings, cancellationToken);
+            await AppendStatusAsync(feedbackDir, refId, portalDelivered, portalStatusCode, cancellationToken);
+            lastStatus[refId] = portalDelivered ? "delivered" : "pending";
+            if (!portalDelivered)
+            {
+                break;
+            }
+
+            delivered++;
+        }
+
+        return delivered;
+
+        static JsonElement? TryReadLine(string line)
+        {
+            try
+            {
+                return string.IsNullOrWhiteSpace(line) ? null : JsonDocument.Parse(line).RootElement.Clone();
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
+
+        static string? ReadString(JsonElement element, string name) =>
+            element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
     }
 
     /// <summary>

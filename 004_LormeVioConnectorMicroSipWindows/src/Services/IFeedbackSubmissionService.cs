@@ -10,4 +10,9 @@ public interface IFeedbackSubmissionService
     Task<FeedbackSubmissionResponse?> SubmitAsync(
         FeedbackSubmissionRequest request,
         CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Sends the feedback buffered as pending again; returns how many the portal accepted.
+    /// </summary>
+    Task<int> RetryPendingAsync(CancellationToken cancellationToken);
 }
