@@ -1,13 +1,10 @@
 using System.Text.Json;
 using System.Linq;
-using LormeVio.Connector.MicroSip.Windows.GraphQl;
 using LormeVio.Connector.MicroSip.Windows.IpcServer;
 using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Services;
 using LormeVio.Connector.MicroSip.Windows.Utilities;
 using LormeVio.Contracts.Auth;
-using LormeVio.Contracts.Calling;
-using LormeVio.Contracts.MicroSip;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -265,8 +262,8 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
 
             // If no contact link can be built, the general ACT! Web site link is used instead;
             // only when both are empty does the action fail.
-            var deepLink = UrlBuilderHelper.BuildActWebContactDeepLink(settings.ActWebBaseUrl, contactId)
-                ?? UrlBuilderHelper.BuildActWebFallbackWebsiteDeepLink(settings.ActWebBaseUrl);
+            var deepLink = UrlBuilderHelper.BuildActWebContactDeepLink(settings.ActWebApiBaseUrl, contactId)
+                ?? UrlBuilderHelper.BuildActWebFallbackWebsiteDeepLink(settings.ActWebApiBaseUrl);
             if (string.IsNullOrWhiteSpace(deepLink))
             {
                 return ConnectorActionResult.Fail("Die ACT! Web-Basis-URL fehlt für den gewünschten Datensatz.");
@@ -293,7 +290,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
                 companyId = session.ContactId!;
             }
 
-            var deepLink = UrlBuilderHelper.BuildActWebCompanyDeepLink(settings.ActWebBaseUrl, companyId);
+            var deepLink = UrlBuilderHelper.BuildActWebCompanyDeepLink(settings.ActWebApiBaseUrl, companyId);
             if (string.IsNullOrWhiteSpace(deepLink))
             {
                 return ConnectorActionResult.Fail("Für den ACT! Web-Account ist noch keine Portal-ID verfügbar.");
@@ -307,7 +304,11 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
         return ConnectorActionResult.Fail("Die gewünschte Aktion ist noch nicht verfügbar.");
     }
 
-    public async Task<CallProtocolTranscriptionStatusSnapshot> StartTranscriptionAsync(CallProtocolTranscriptionRequest request)
+    /// <summary>
+    /// Builds the AI summary from the transcript already at hand (the create-summary action); the
+    /// transcription itself is started by StartTranscriptionAsync.
+    /// </summary>
+    public async Task<CallProtocolTranscriptionStatusSnapshot> CreateSummaryAsync(CallProtocolTranscriptionRequest request)
     {
         if (!TryResolveSession(request.SessionId, out var session, out var missingSessionError))
             return BuildMissingTranscriptionSnapshot(request.SessionId, missingSessionError.Message);
