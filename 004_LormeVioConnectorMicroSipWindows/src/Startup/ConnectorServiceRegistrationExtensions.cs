@@ -4,6 +4,7 @@ using LormeVio.Connector.MicroSip.Windows.Services;
 using LormeVio.Connector.MicroSip.Windows.Services.License;
 using LormeVio.Connector.MicroSip.Windows.Services.NumberResearch;
 using LormeVio.Connector.MicroSip.Windows.Services.PhoneDirectory;
+using LormeVio.Connector.MicroSip.Windows.Services.Provisioning;
 using LormeVio.Connector.MicroSip.Windows.Services.UserDirectory;
 using LormeVio.Contracts;
 using Microsoft.Extensions.Configuration;
@@ -25,7 +26,7 @@ public static class ConnectorServiceRegistrationExtensions
         // A typed client is transient, so each resolution of IPortalEventPublisher gets a new
         // publisher with a handler-managed HttpClient. A singleton that takes it as a dependency
         // holds the first one it receives.
-        // pending: PortalEventPublisher services.AddHttpClient<IPortalEventPublisher, PortalEventPublisher>();
+        services.AddHttpClient<IPortalEventPublisher, PortalEventPublisher>();
         services.AddSingleton<IActFrameworkDirectoryClient, ActFrameworkDirectoryClient>();
         // pending: ActWebApiDirectoryClient services.AddHttpClient<IActWebApiDirectoryClient, ActWebApiDirectoryClient>();
         services.AddHttpClient<IMistralAudioProcessingService, MistralAudioProcessingService>();
@@ -138,6 +139,7 @@ public static class ConnectorServiceRegistrationExtensions
         // pending: MeetingPortalDispatcher services.AddSingleton<IMeetingPortalDispatcher, MeetingPortalDispatcher>();
         services.AddSingleton<IFeedbackSubmissionService, FeedbackSubmissionService>();
         services.AddSingleton<ITermsAcceptanceService, TermsAcceptanceService>();
+        services.AddSingleton<IPortalProvisioningService, PortalProvisioningService>();
         // pending: CallProtocolWindowService services.AddSingleton<CallProtocolWindowService>();
         // pending: CallProtocolWindowService services.AddSingleton<ICallProtocolPresenter>(sp => sp.GetRequiredService<CallProtocolWindowService>());
         // Hosted services start in registration order. The call protocol window, app window and
@@ -157,9 +159,9 @@ public static class ConnectorServiceRegistrationExtensions
             // pending: ConnectorTrayHostedService sp => sp.GetRequiredService<ConnectorTrayHostedService>());
         // pending: ConnectorTrayHostedService services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<ConnectorTrayHostedService>());
 
-        // pending: ConnectorPermissionsRefreshHostedService services.AddHostedService<ConnectorPermissionsRefreshHostedService>();
+        services.AddHostedService<ConnectorPermissionsRefreshHostedService>();
 
-        // pending: LicenseRefreshHostedService services.AddHostedService<LicenseRefreshHostedService>();
+        services.AddHostedService<LicenseRefreshHostedService>();
 
         // pending: BridgeUpdateCheckHostedService services.AddHostedService<BridgeUpdateCheckHostedService>();
 
@@ -169,11 +171,11 @@ public static class ConnectorServiceRegistrationExtensions
 
         // pending: MicroSipProcessWatchdogHostedService services.AddHostedService<MicroSipProcessWatchdogHostedService>();
 
-        // pending: PortalAiSettingsRefreshHostedService services.AddHostedService<PortalAiSettingsRefreshHostedService>();
+        services.AddHostedService<PortalAiSettingsRefreshHostedService>();
 
         // pending: TranscriptionCacheCleanupHostedService services.AddHostedService<TranscriptionCacheCleanupHostedService>();
 
-        // pending: FeedbackQueueRetryHostedService services.AddHostedService<FeedbackQueueRetryHostedService>();
+        services.AddHostedService<FeedbackQueueRetryHostedService>();
 
         // MicroSipConnectorWorker is registered after every other hosted service, so the host
         // starts it last and stops it first.
