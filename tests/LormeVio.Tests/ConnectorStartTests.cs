@@ -2,7 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.Http.Json;
 using System.Text.Json;
-using LormeVio.Connector.MicroSip.Windows;
+using ConnectorProgram = LormeVio.Connector.MicroSip.Windows.Program;
 using LormeVio.Connector.MicroSip.Windows.Routing;
 using LormeVio.Connector.MicroSip.Windows.Startup;
 using LormeVio.Contracts.Routes;
@@ -21,10 +21,10 @@ public sealed class ConnectorStartTests
     [Fact]
     public async Task Start_pins_its_url_and_a_blocked_licence_locks_the_job_routes()
     {
-        var app = Program.CreateApp(["--urls", "http://127.0.0.1:0"])!;
+        var app = ConnectorProgram.CreateApp(["--urls", "http://127.0.0.1:0"])!;
         await using (app)
         {
-            await Program.StartAsync(app, CancellationToken.None);
+            await ConnectorProgram.StartAsync(app, CancellationToken.None);
             using var runtime = JsonDocument.Parse(File.ReadAllText(Path.Combine(DataRoot, BridgePortResolver.RuntimeFileName)));
             var url = runtime.RootElement.GetProperty("url").GetString()!;
             Assert.Equal(url, BridgePortResolver.TryReadRunningUrl(DataRoot));
@@ -71,7 +71,7 @@ public sealed class ConnectorStartTests
         var settingsFile = Path.Combine(Directory.CreateTempSubdirectory("lormevio-autostart-").FullName, "connector-settings.json");
         File.WriteAllText(settingsFile, """{"settings":{"runOnStartup":false}}""");
 
-        Assert.Null(Program.CreateApp(["--ConnectorSite:SettingsFilePath=" + settingsFile, AutoStartLaunch.Argument]));
+        Assert.Null(ConnectorProgram.CreateApp(["--ConnectorSite:SettingsFilePath=" + settingsFile, AutoStartLaunch.Argument]));
     }
 
     [Theory]

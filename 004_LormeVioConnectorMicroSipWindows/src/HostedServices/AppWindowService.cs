@@ -51,7 +51,8 @@ public sealed class AppWindowService(
     public async Task StopAsync(CancellationToken cancellationToken)
     {
         _shutdownTokenSource.Cancel();
-        if (!_uiStarted.Task.IsCompleted || _uiStopped.Task.IsCompleted)
+        // Without a UI thread (off Windows, or not interactive) there is nothing to stop.
+        if (!_uiAvailable || !_uiStarted.Task.IsCompleted || _uiStopped.Task.IsCompleted)
         {
             return;
         }
