@@ -1,3 +1,5 @@
+using LormeVio.Connector.MicroSip.Windows.Services.Crm;
+
 namespace LormeVio.Connector.MicroSip.Windows.Services.PhoneDirectory;
 
 /// <summary>
@@ -9,7 +11,7 @@ public interface IPhoneRecordResolver
     /// <summary>
     /// Each source is resolved separately, so callers can query only the ones they need.
     /// </summary>
-    Task<PortalPhoneLookup> ResolvePortalAsync(string phoneNumber, CancellationToken cancellationToken);
-    Task<ActPhoneLookup> ResolveActLocalAsync(string phoneNumber, CancellationToken cancellationToken);
-    Task<ActPhoneLookup> ResolveActWebAsync(string phoneNumber, CancellationToken cancellationToken);
+    Task<CrmPhoneLookupResult> ResolvePortalAsync(string phoneNumber, CancellationToken cancellationToken);
+    Task<CrmPhoneLookupResult> ResolveActLocalAsync(string phoneNumber, CancellationToken cancellationToken);
+    Task<CrmPhoneLookupResult> ResolveActWebAsync(string phoneNumber, CancellationToken cancellationToken);
 }
