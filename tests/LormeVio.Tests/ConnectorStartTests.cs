@@ -3,9 +3,12 @@ using System.Net.Sockets;
 using System.Net.Http.Json;
 using System.Text.Json;
 using ConnectorProgram = LormeVio.Connector.MicroSip.Windows.Program;
+using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Routing;
+using LormeVio.Connector.MicroSip.Windows.Services;
 using LormeVio.Connector.MicroSip.Windows.Startup;
 using LormeVio.Contracts.Routes;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace LormeVio.Tests;
@@ -73,6 +76,36 @@ public sealed class ConnectorStartTests
 
         Assert.Null(ConnectorProgram.CreateApp(["--ConnectorSite:SettingsFilePath=" + settingsFile, AutoStartLaunch.Argument]));
     }
+
+    [Fact]
+    public async Task In_call_control_checks_the_digits_and_needs_a_running_softphone()
+    {
+        var builder = WebApplication.CreateBuilder();
+        var folder = Directory.CreateTempSubdirectory("lormevio-callcontrol-").FullName;
+        builder.Configuration["ConnectorSite:SettingsFilePath"] = Path.Combine(folder, "connector-settings.json");
+        builder.Services.AddConnectorServices(builder.Configuration);
+        await using var app = builder.Build();
+        app.UseRouting();
+        app.MapConnectorRoutes();
+        app.UseEndpoints(_ => { });
+        var pipeline = new RoutePipeline(app);
+
+        var dtmf = await pipeline.SendAsync("POST", "/api/actions/call/dtmf", new { digits = "12a" });
+        Assert.Contains("DTMF-Eingabe ungültig", dtmf.Body);
+        // The default MicroSIP path does not exist here, so no command is sent.
+        var hangup = await pipeline.SendAsync("POST", "/api/actions/call/hangup");
+        Assert.Equal(HttpStatusCode.OK, hangup.Status);
+        Assert.Contains("MicroSIP wurde nicht gefunden.", hangup.Body);
+        Assert.Contains("\"isCallActive\":false", (await pipeline.SendAsync("GET", "/api/call/state")).Body);
+    }
+
+    [Theory]
+    [InlineData("+49 (30) 123-45", false, "+493012345")]
+    [InlineData("+49 (30) 123-45", true, "03012345")]
+    [InlineData("0171 / 2345 #", false, "01712345#")]
+    [InlineData(" - ", false, "")]
+    public void Transfer_target_is_cleaned_like_a_dial_and_follows_the_dial_rules(string input, bool national, string expected)
+        => Assert.Equal(expected, MicroSipCallControlService.PrepareTransferTarget(input, new ConnectorSettings { ConvertInternationalToNational = national }));
 
     [Theory]
     [InlineData("/app/index.html", true)]

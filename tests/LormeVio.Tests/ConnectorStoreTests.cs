@@ -46,23 +46,8 @@ public sealed class ConnectorStoreTests : IDisposable
         app.UseRouting();
         app.MapGroup("/api").MapConnectorMutationRoutes();
         app.UseEndpoints(_ => { });
-        // The request pipeline without a server or hosted services.
-        var pipeline = ((IApplicationBuilder)app).Build();
-        async Task<(HttpStatusCode Status, string Body)> Send(string method, string url, object? body = null)
-        {
-            await using var scope = app.Services.CreateAsyncScope();
-            var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-            (context.Request.Method, context.Request.Path, context.Response.Body) = (method, url, new MemoryStream());
-            if (body is not null)
-            {
-                var json = JsonSerializer.SerializeToUtf8Bytes(body, JsonSerializerOptions.Web);
-                (context.Request.ContentType, context.Request.Body) = ("application/json", new MemoryStream(json));
-                context.Features.Set<IHttpRequestBodyDetectionFeature>(new HasBody());
-            }
-
-            await pipeline(context);
-            return ((HttpStatusCode)context.Response.StatusCode, Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray()));
-        }
+        var pipeline = new RoutePipeline(app);
+        Task<(HttpStatusCode Status, string Body)> Send(string method, string url, object? body = null) => pipeline.SendAsync(method, url, body);
 
         Assert.Contains("Name ist Pflichtfeld", (await Send("POST", "/api/private-contacts", new { number = "+49301234" })).Body);
         Assert.Equal(HttpStatusCode.BadRequest, (await Send("POST", "/api/private-contacts", new { name = "Ada" })).Status);
@@ -249,11 +234,6 @@ public sealed class ConnectorStoreTests : IDisposable
         File.WriteAllText(path, name);
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-daysAgo));
         return path;
-    }
-
-    private sealed class HasBody : IHttpRequestBodyDetectionFeature
-    {
-        public bool CanHaveBody => true;
     }
 
     public class NotCalled : DispatchProxy
