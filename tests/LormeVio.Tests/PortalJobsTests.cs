@@ -8,6 +8,7 @@ using LormeVio.Connector.MicroSip.Windows.Services;
 using LormeVio.Connector.MicroSip.Windows.Services.License;
 using LormeVio.Connector.MicroSip.Windows.Services.Provisioning;
 using LormeVio.Contracts.Calls;
+using LormeVio.Stubs.MistralStandIn;
 using LormeVio.Stubs.PortalStandIn;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -18,24 +19,35 @@ using Xunit;
 
 namespace LormeVio.Tests;
 
-/// <summary>The portal stand-in, started in-process on a free loopback port for the portal tests.</summary>
+/// <summary>
+/// The portal stand-in, started in-process on a free loopback port for the portal tests, with the
+/// Mistral stand-in that its AI settings hand out.
+/// </summary>
 public sealed class PortalStandInFixture : IAsyncLifetime
 {
-    public const string MistralUrl = "http://127.0.0.1:7999";
     private WebApplication _app = null!;
+    private WebApplication _mistral = null!;
 
     public string BaseUrl => _app.Urls.First();
+
+    public string MistralUrl => _mistral.Urls.First();
 
     public PortalStore Store => _app.Services.GetRequiredService<PortalStore>();
 
     public async Task InitializeAsync()
     {
+        _mistral = MistralStandInApp.Build(["--port", "0", "--Logging:LogLevel:Default", "Warning"]);
+        await _mistral.StartAsync();
         _app = PortalStandInApp.Build(["--port", "0", "--tenant", "T1", "--api-key", "key-1", "--mistral-url", MistralUrl,
             "--Logging:LogLevel:Default", "Warning"]);
         await _app.StartAsync();
     }
 
-    public async Task DisposeAsync() => await _app.DisposeAsync();
+    public async Task DisposeAsync()
+    {
+        await _app.DisposeAsync();
+        await _mistral.DisposeAsync();
+    }
 
     public ConnectorSettings Settings(string apiKey = "key-1") =>
         new() { PortalBaseUrl = BaseUrl, ApiKey = apiKey, TenantIdentifier = "T1", ClientId = "PC-1" };
@@ -170,7 +182,7 @@ public sealed class PortalJobsTests(PortalStandInFixture portal) : IClassFixture
         var compliance = await new ConnectorComplianceResolver(publisher, NullLogger<ConnectorComplianceResolver>.Instance)
             .GetResolvedSettingsAsync(await settings.GetAsync(CancellationToken.None), CancellationToken.None);
 
-        Assert.Equal(("portal", PortalStandInFixture.MistralUrl, "standin-mistral-key"), (ai.Source, ai.MistralBaseUrl, ai.MistralApiKey));
+        Assert.Equal(("portal", portal.MistralUrl, "standin-mistral-key"), (ai.Source, ai.MistralBaseUrl, ai.MistralApiKey));
         Assert.Equal((true, false, true, true), (before.Allowed, before.AlreadyCounted, again.Allowed, again.AlreadyCounted));
         Assert.True(usage.UsedSeconds >= 120);
         Assert.Equal(("portal", "observe", true), (compliance.Source, compliance.EnforcementMode, compliance.EndpointAvailable));
