@@ -120,8 +120,8 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
                 return ConnectorActionResult.Fail("Für den Portal-Kontakt konnte noch keine Kontakt-ID aufgelöst werden.");
             }
 
-            var tenantIdentifier = _settingsStore.GetCurrent().TenantIdentifier;
-            var deepLink = UrlBuilderHelper.BuildPortalContactDeepLink(_settingsStore.GetCurrent().PortalBaseUrl, contactId, tenantIdentifier);
+            var tenantIdentifier = (await _settingsStore.GetAsync(_shutdownTokenSource.Token)).TenantIdentifier;
+            var deepLink = UrlBuilderHelper.BuildPortalContactDeepLink((await _settingsStore.GetAsync(_shutdownTokenSource.Token)).PortalBaseUrl, contactId, tenantIdentifier);
             if (string.IsNullOrWhiteSpace(deepLink))
             {
                 return ConnectorActionResult.Fail("Die Portal-Basis-URL fehlt für den gewünschten Datensatz.");
@@ -146,7 +146,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
                 return ConnectorActionResult.Fail("Für den Portal-Account ist noch keine Portal-ID verfügbar.");
             }
 
-            var settings = _settingsStore.GetCurrent();
+            var settings = await _settingsStore.GetAsync(_shutdownTokenSource.Token);
             var deepLink = UrlBuilderHelper.BuildPortalAccountDeepLink(settings.PortalBaseUrl, companyId);
             if (string.IsNullOrWhiteSpace(deepLink))
             {
@@ -160,8 +160,8 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
 
         if (normalizedAction == "portal-sso-contact" || normalizedAction == "portal-sso-company")
         {
-            var settings = _settingsStore.GetCurrent();
-            var bearerToken = settings.AccessToken;
+            var settings = await _settingsStore.GetAsync(_shutdownTokenSource.Token);
+            var bearerToken = settings.ApiKey;
 
             // SSO links need a stored access token; without one the action fails before any link
             // is built.

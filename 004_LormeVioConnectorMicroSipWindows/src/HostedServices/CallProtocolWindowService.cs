@@ -422,7 +422,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
     public Task RequestOpenWindowAsync()
     {
         // When the UI never started or was torn down, opening is a silent no-op.
-        if (!_uiAvailable || _uiDispatcher is null || _uiDispatcher.IsDisposed)
+        if (!IsUiThreadAlive())
         {
             return Task.CompletedTask;
         }
@@ -492,6 +492,16 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
         // the newest.
         _activeSessionId = session.SessionId;
 
+        // Without the UI thread (off Windows or without a desktop) the session stays in the
+        // workspace only; the window part names Windows Forms and must not even be compiled there.
+        if (_uiAvailable)
+        {
+            ShowWindow(bringToFront);
+        }
+    }
+
+    private void ShowWindow(bool bringToFront)
+    {
         if (_window is null || _window.IsDisposed)
         {
             var icon = ResolveWindowIcon();
@@ -711,7 +721,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
         {
             // Without a live dispatcher the flag is cleared directly; otherwise it is marshalled
             // to the UI thread and not awaited.
-            if (_uiDispatcher is null || _uiDispatcher.IsDisposed)
+            if (!IsUiThreadAlive())
             {
                 if (_sessions.TryGetValue(sessionId, out var session))
                 {
@@ -738,7 +748,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
     {
         // Same split as ResetResearchFlight: apply directly when the UI is gone, otherwise on the
         // UI thread.
-        if (_uiDispatcher is null || _uiDispatcher.IsDisposed)
+        if (!IsUiThreadAlive())
         {
             if (_sessions.TryGetValue(sessionId, out var session))
             {

@@ -47,6 +47,9 @@ public sealed class TrackedCallSession
 
     public bool Captured { get; set; }
 
+    /// <summary>"contact" or "company" as the dial request names the record ContactId points to.</summary>
+    public string? EntityType { get; set; }
+
     public string? ContactId { get; set; }
 
     public string? ActWebEntityId { get; set; }

@@ -1,14 +1,48 @@
 namespace LormeVio.Connector.MicroSip.Windows.Models;
 
 /// <summary>
-/// A tracked call as the call protocol window and the web workspace show it.
+/// A tracked call as the call protocol window and the web workspace show it. TranscriptionStatus is
+/// the job status (idle, running, completed, failed), TranscriptionMessage the last message of it.
 /// </summary>
 public sealed record CallProtocolSessionSnapshot(
     string SessionId,
     string DisplayName,
     string? CompanyName,
     string? TranscriptText,
-    string? SummaryText);
+    string? SummaryText,
+    string? ProtocolText,
+    string? PhoneNumber,
+    string Direction,
+    DateTimeOffset RequestedAt,
+    DateTimeOffset? StartedAt,
+    DateTimeOffset? AnsweredAt,
+    DateTimeOffset? EndedAt,
+    int DurationSeconds,
+    bool HasAudioFile,
+    string TranscriptionStatus,
+    string? TranscriptionMessage,
+    bool ConsentGranted,
+    bool Captured,
+    string? PortalEventStatus,
+    string? ActHistoryStatus,
+    UnknownNumberResearchSnapshot? UnknownNumberResearch);
+
+/// <summary>
+/// A follow-up (ACT! activity) for one session; a blank subject is built from the call.
+/// </summary>
+public sealed record CallProtocolFollowUpRequest(
+    string SessionId,
+    string? Subject = null,
+    string? ScheduledForUserId = null,
+    string? Priority = null);
+
+/// <summary>
+/// Where a history export of the call protocol goes: Chronik is the CRM's history (ACT!).
+/// </summary>
+public enum LormeVioHistoryExportTarget
+{
+    Chronik
+}
 
 /// <summary>
 /// The transcription or summary job of one session. StartedAt and CompletedAt stay null until

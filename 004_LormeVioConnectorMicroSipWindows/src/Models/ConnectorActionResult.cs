@@ -12,6 +12,11 @@ public sealed record ConnectorActionResult(
     public CallProtocolSessionSnapshot? Session { get; init; }
 
     /// <summary>
+    /// The one-time sign-in link of a portal single sign-on, which opens the page it was made for.
+    /// </summary>
+    public string? LaunchUrl { get; init; }
+
+    /// <summary>
     /// Both factories stamp OccurredAt with UTC now at creation; Metadata stays null when none is
     /// given.
     /// </summary>

@@ -1,4 +1,5 @@
 using LormeVio.Connector.MicroSip.Windows.HostedServices;
+using LormeVio.Connector.MicroSip.Windows.IpcServer;
 using LormeVio.Connector.MicroSip.Windows.Options;
 using LormeVio.Connector.MicroSip.Windows.Services;
 using LormeVio.Connector.MicroSip.Windows.Services.License;
@@ -141,12 +142,14 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<IFeedbackSubmissionService, FeedbackSubmissionService>();
         services.AddSingleton<ITermsAcceptanceService, TermsAcceptanceService>();
         services.AddSingleton<IPortalProvisioningService, PortalProvisioningService>();
-        // pending: CallProtocolWindowService services.AddSingleton<CallProtocolWindowService>();
-        // pending: CallProtocolWindowService services.AddSingleton<ICallProtocolPresenter>(sp => sp.GetRequiredService<CallProtocolWindowService>());
+        services.AddSingleton<ProcessLauncher>();
+        services.AddHttpClient<PortalSsoLinkResolver>();
+        services.AddSingleton<CallProtocolWindowService>();
+        services.AddSingleton<ICallProtocolPresenter>(sp => sp.GetRequiredService<CallProtocolWindowService>());
         // Hosted services start in registration order. The call protocol window, app window and
         // tray start before the hosted services added below, and MicroSipConnectorWorker starts
         // last.
-        // pending: CallProtocolWindowService services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<CallProtocolWindowService>());
+        services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<CallProtocolWindowService>());
         services.AddSingleton<AppWindowService>();
         services.AddSingleton<IAppWindowService>(sp => sp.GetRequiredService<AppWindowService>());
         services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AppWindowService>());
