@@ -12,6 +12,7 @@ using System.Text;
 using System.Text.Json;
 using LormeVio.Contracts.Activities;
 using LormeVio.Contracts.Ai;
+using LormeVio.Contracts.Auth;
 using LormeVio.Contracts.Calls;
 using LormeVio.Contracts.Common;
 using LormeVio.Contracts.Compliance;
@@ -57,10 +58,18 @@ public static class PortalStandInApp
             return Results.Redirect($"{redirect_uri}?code={code}&state={Uri.EscapeDataString(state)}");
         });
 
-        app.MapPost(PortalRoutes.AuthExchangeCode, (ExchangeCodeRequest body) =>
-            body.Code is not null && connectCodes.TryRemove(body.Code, out var state) && state == body.State
-                ? Results.Json(new { data = new { access_token = apiKey, key_name = "Stand-in", scopes = new[] { "connector" }, customer_code = tenant } })
-                : Error(400, "invalid_code", "Der Anmeldecode ist ungültig oder abgelaufen."));
+        // The same route also answers a connector's single sign-on request (its key as bearer token,
+        // RedirectUrl instead of a code) with a one-time launch link to that page.
+        app.MapPost(PortalRoutes.AuthExchangeCode, (AuthExchangeCodeRequest body, HttpRequest request) =>
+            body.RedirectUrl is not null
+                ? request.Headers.Authorization != $"Bearer {apiKey}"
+                    ? Error(401, "invalid_api_key", "Der API-Key fehlt oder ist ungültig.")
+                    : Ok(new PortalSsoLaunchResponse(
+                        $"{request.Scheme}://{request.Host}/auth/sso?code={Convert.ToHexString(RandomNumberGenerator.GetBytes(16))}&redirect={Uri.EscapeDataString(body.RedirectUrl)}",
+                        DateTimeOffset.UtcNow.AddMinutes(2)))
+                : body.Code is not null && connectCodes.TryRemove(body.Code, out var state) && state == body.State
+                    ? Results.Json(new { data = new { access_token = apiKey, key_name = "Stand-in", scopes = new[] { "connector" }, customer_code = tenant } })
+                    : Error(400, "invalid_code", "Der Anmeldecode ist ungültig oder abgelaufen."));
 
         app.MapGet("/stand-in/received", () => store.Read(d => Results.Json(new
         {
@@ -302,8 +311,6 @@ public static class PortalStandInApp
             ? null
             : Error(400, "validation_failed", string.Join(" ", results.Select(r => r.ErrorMessage)));
     }
-
-    private sealed record ExchangeCodeRequest(string? Code, string? State);
 
     private sealed record TenantLookupRequest(string? CustomerCode);
 }
