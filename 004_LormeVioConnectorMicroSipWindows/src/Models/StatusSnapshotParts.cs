@@ -1,16 +1,62 @@
 namespace LormeVio.Connector.MicroSip.Windows.Models;
 
-// Parts of ConnectorStatusSnapshot whose services are not written yet. No code reads or writes a
-// member of them so far; the service that fills each one gives it its fields.
+// Parts of ConnectorStatusSnapshot. A part whose service is not written yet stays empty; the
+// service that fills it gives it its fields.
 
 public sealed class AiSettingsStatusSnapshot
 {
 }
 
+/// <summary>
+/// What the audio automation reports: the ringing signal as the settings and the last softphone hook
+/// decide it, and the LormeVioWaveMapper devices that got the level control. Off Windows Available is
+/// false and nothing is played, but the decisions are still made and shown.
+/// </summary>
 public sealed class AudioAutomationStatusSnapshot
 {
+    public bool Available { get; init; }
+
+    public string Message { get; init; } = string.Empty;
+
+    public bool CustomRingingSignalEnabled { get; init; }
+
+    public bool RingingSignalActive { get; init; }
+
+    public string RingingSignalPattern { get; init; } = string.Empty;
+
+    public int RingingSignalVolumePercent { get; init; }
+
+    public string RingingSignalDevice { get; init; } = string.Empty;
+
+    public string? LastHookEvent { get; init; }
+
+    public DateTimeOffset? LastHookAt { get; init; }
+
+    public bool ActiveLevelControlEnabled { get; init; }
+
+    public IReadOnlyList<string> LevelControlDevices { get; init; } = [];
+
+    /// <summary>
+    /// The last playback or speech outcome; null until something was played.
+    /// </summary>
+    public ConnectorActionResult? LastAction { get; init; }
 }
 
+/// <summary>
+/// The audio watchdog's last check: the default devices by role and the chosen devices (as
+/// "setting: id") that no active endpoint has.
+/// </summary>
 public sealed class AudioWatchdogStatusSnapshot
 {
+    public bool Enabled { get; init; }
+
+    public bool Available { get; init; }
+
+    public string Message { get; init; } = string.Empty;
+
+    public DateTimeOffset? LastCheckAt { get; init; }
+
+    public IReadOnlyDictionary<string, string> DefaultDevices { get; init; } = new Dictionary<string, string>();
+
+    public IReadOnlyList<string> MissingDevices { get; init; } = [];
 }

@@ -18,6 +18,7 @@ public static class ConnectorHookRoutes
         api.MapPost("/hooks/microsip", async (
             MicroSipHookRequest request,
             IConnectorAdministrationService administrationService,
+            IAudioAutomationService audioAutomationService,
             IConnectorRuntimeState runtimeState,
             CancellationToken cancellationToken) =>
         {
@@ -36,8 +37,9 @@ public static class ConnectorHookRoutes
                     break;
             }
 
-            // The administration service also gets unknown and call events, after the active flag
-            // has been updated.
+            // The administration service and the audio automation also get unknown and call events,
+            // after the active flag has been updated.
+            await audioAutomationService.HandleMicroSipHookAsync(request, cancellationToken);
             await administrationService.HandleMicroSipHookAsync(request, cancellationToken);
             return Results.Ok(new { accepted = true });
         });

@@ -543,6 +543,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
             EnableCustomRingingSignal = settings.EnableCustomRingingSignal,
             CustomRingingSignalDeviceId = NormalizeDeviceId(settings.CustomRingingSignalDeviceId),
             CustomRingingSignalVolumePercent = Math.Clamp(settings.CustomRingingSignalVolumePercent, 0, 100),
+            CustomRingingSignalPattern = settings.CustomRingingSignalPattern,
             EnableOpticalOnlySignalingOnActiveAudio = settings.EnableOpticalOnlySignalingOnActiveAudio,
             AcousticSuppressionSourceProcessNames = NormalizeAcousticSuppressionSourceProcessNames(settings.AcousticSuppressionSourceProcessNames),
             EnableActiveLevelControl = settings.EnableActiveLevelControl,

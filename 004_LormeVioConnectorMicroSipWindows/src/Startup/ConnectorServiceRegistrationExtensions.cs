@@ -108,16 +108,16 @@ public static class ConnectorServiceRegistrationExtensions
         // pending: MicroSipContactSyncService services.AddSingleton<IMicroSipContactSyncService, MicroSipContactSyncService>();
         services.AddSingleton<ISipProviderCatalogService, SipProviderCatalogService>();
         services.AddSingleton<IPortalConnectFlowService, PortalConnectFlowService>();
-        // pending: AudioAutomationService services.AddSingleton<AudioAutomationService>();
-        // pending: AudioAutomationService services.AddSingleton<IAudioAutomationService>(sp => sp.GetRequiredService<AudioAutomationService>());
+        services.AddSingleton<AudioAutomationService>();
+        services.AddSingleton<IAudioAutomationService>(sp => sp.GetRequiredService<AudioAutomationService>());
         // Registering the same AudioAutomationService instance as IHostedService lets the host
         // start and stop the singleton that other services resolve. Using
         // AddHostedService<AudioAutomationService>() here would create a second, separate
         // instance.
-        // pending: AudioAutomationService services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AudioAutomationService>());
-        // pending: AudioWatchdogService services.AddSingleton<AudioWatchdogService>();
-        // pending: AudioWatchdogService services.AddSingleton<IAudioWatchdogService>(sp => sp.GetRequiredService<AudioWatchdogService>());
-        // pending: AudioWatchdogService services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AudioWatchdogService>());
+        services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AudioAutomationService>());
+        services.AddSingleton<AudioWatchdogService>();
+        services.AddSingleton<IAudioWatchdogService>(sp => sp.GetRequiredService<AudioWatchdogService>());
+        services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AudioWatchdogService>());
         // pending: ScreenCaptureService services.AddSingleton<ScreenCaptureService>();
         // ScreenCaptureUploadService is a transient typed client, unlike the singleton
         // ScreenCaptureService.
