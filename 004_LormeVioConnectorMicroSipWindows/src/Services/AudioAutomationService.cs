@@ -55,20 +55,26 @@ public sealed class AudioAutomationService(
     public async Task RefreshConfigurationAsync(CancellationToken cancellationToken)
     {
         var settings = await settingsStore.GetAsync(cancellationToken);
-        var ringingDevice = DefaultDeviceName;
-        IReadOnlyList<string> levelControlDevices = [];
-        if (OperatingSystem.IsWindows())
+        // Off Windows, or without a working audio system, no device is listed and the host still
+        // starts.
+        IReadOnlyCollection<AudioDeviceDescriptor> devices = [];
+        try
         {
-            var devices = audioDeviceCatalog.GetDevices();
-            ringingDevice = devices.FirstOrDefault(device => IsRingingDevice(device, settings))?.DisplayName ?? DefaultDeviceName;
-            levelControlDevices = devices
-                .Where(device => LormeVioWaveMapperDeviceNames.Matches(device.DisplayName))
-                .Select(device => device.DisplayName)
-                .ToArray();
-            if (levelControlDevices.Count > 0)
-            {
-                await virtualAudioAdapter.SyncLevelControlSettingsAsync(settings, cancellationToken);
-            }
+            devices = OperatingSystem.IsWindows() ? audioDeviceCatalog.GetDevices() : [];
+        }
+        catch (Exception exception)
+        {
+            logger.LogWarning(exception, "Audiogeräte konnten nicht gelesen werden.");
+        }
+
+        var ringingDevice = devices.FirstOrDefault(device => IsRingingDevice(device, settings))?.DisplayName ?? DefaultDeviceName;
+        var levelControlDevices = devices
+            .Where(device => LormeVioWaveMapperDeviceNames.Matches(device.DisplayName))
+            .Select(device => device.DisplayName)
+            .ToArray();
+        if (levelControlDevices.Length > 0)
+        {
+            await virtualAudioAdapter.SyncLevelControlSettingsAsync(settings, cancellationToken);
         }
 
         lock (_gate)
