@@ -69,6 +69,7 @@ public static class Program
 
         var app = builder.Build();
         app.UseMiddleware<LicenseGateMiddleware>();
+        app.UseConnectorWebUi();
         app.MapConnectorRoutes();
         return app;
     }

@@ -49,6 +49,26 @@ public sealed class ConnectorStartTests
     }
 
     [Fact]
+    public async Task App_page_is_served_at_app_while_the_licence_is_blocked()
+    {
+        var app = ConnectorProgram.CreateApp(["--urls", "http://127.0.0.1:0"])!;
+        await using (app)
+        {
+            await ConnectorProgram.StartAsync(app, CancellationToken.None);
+            using var client = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+            Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/license/state")).GetProperty("isBlocked").GetBoolean());
+
+            var page = await client.GetAsync("/app/");
+            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+            Assert.Contains("<script src=\"app.js\">", await page.Content.ReadAsStringAsync());
+            var script = await client.GetAsync("/app/app.js");
+            Assert.Equal(HttpStatusCode.OK, script.StatusCode);
+            Assert.Contains("/license/state", await script.Content.ReadAsStringAsync());
+            await app.StopAsync();
+        }
+    }
+
+    [Fact]
     public void Port_falls_back_to_the_next_free_one_in_the_bridge_range()
     {
         var first = new Uri(BridgePortResolver.ResolveListenUrl(null)).Port;

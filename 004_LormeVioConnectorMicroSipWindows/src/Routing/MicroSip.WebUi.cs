@@ -4,6 +4,23 @@ using Microsoft.Extensions.FileProviders;
 
 namespace LormeVio.Connector.MicroSip.Windows.Routing;
 
+/// <summary>
+/// Serves the web root ("wwwroot" beside the program) at "/app" with index.html as the default
+/// document: the page that the app window, the tray and "open in browser" load.
+/// </summary>
+public static class ConnectorWebUi
+{
+    public static WebApplication UseConnectorWebUi(this WebApplication app)
+    {
+        app.UseFileServer(new FileServerOptions
+        {
+            RequestPath = "/app",
+            FileProvider = app.Environment.WebRootFileProvider,
+        });
+        return app;
+    }
+}
+
 public sealed record WizardStateResponse(
     bool IsComplete,
     DateTimeOffset? CompletedAt,
