@@ -50,7 +50,7 @@ public static class ConnectorServiceRegistrationExtensions
         // pending: TapiLineService services.AddSingleton<ITapiLineService, TapiLineService>();
         // pending: DesktopCallClientService services.AddSingleton<IDesktopCallClientService, DesktopCallClientService>();
         // pending: MicroSipConfigurationService services.AddSingleton<IMicroSipConfigurationService, MicroSipConfigurationService>();
-        // pending: CallRecordingForwarder services.AddSingleton<ICallRecordingForwarder, CallRecordingForwarder>();
+        services.AddSingleton<ICallRecordingForwarder, CallRecordingForwarder>();
         services.AddSingleton<IConnectorPermissionsService, ConnectorPermissionsService>();
         services.AddSingleton<ILicenseStateService, LicenseStateService>();
         services.AddSingleton<ICallJournalPortalForwarder, CallJournalPortalForwarder>();
