@@ -136,8 +136,16 @@ public sealed class CallRecordingForwarder(
             int uploaded = 0, failed = 0, withheld = 0;
             foreach (var file in files.Where(file => states.GetValueOrDefault(file.ExternalRecordingId)?.PortalUploadedAt is null))
             {
-                var state = await ForwardAsync(file, states.GetValueOrDefault(file.ExternalRecordingId) ?? new UploadState(file.ExternalRecordingId),
-                    settings, compliance, cancellationToken);
+                var state = states.GetValueOrDefault(file.ExternalRecordingId) ?? new UploadState(file.ExternalRecordingId);
+                try
+                {
+                    state = await ForwardAsync(file, state, settings, compliance, cancellationToken);
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                {
+                    state = state with { PortalOutcome = $"Aufnahme {file.FileName} ist nicht lesbar: {exception.Message}" };
+                }
+
                 await SaveStateAsync(state, cancellationToken);
                 if (state.PortalUploadedAt is not null)
                 {
@@ -476,8 +484,11 @@ public sealed class CallRecordingForwarder(
             return null;
         }
 
-        using var reader = new BinaryReader(info.OpenRead());
-        if (Encoding.ASCII.GetString(reader.ReadBytes(4)) != "RIFF" || reader.ReadInt32() < 0 || Encoding.ASCII.GetString(reader.ReadBytes(4)) != "WAVE")
+        // MicroSIP may still be writing the file.
+        using var reader = new BinaryReader(File.Open(info.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        var riff = Encoding.ASCII.GetString(reader.ReadBytes(4));
+        reader.ReadUInt32();
+        if (riff != "RIFF" || Encoding.ASCII.GetString(reader.ReadBytes(4)) != "WAVE")
         {
             return null;
         }
