@@ -273,6 +273,33 @@ public static class PortalStandInApp
             d.Provisioning.SipAccounts,
         })));
 
+        // The upload target of screen captures (the connector's ScreenCaptureUploadEndpointUrl, here
+        // /stand-in/screen-captures): takes the multipart upload ("kind", "file") with the key in the header
+        // --screen-upload-key-header (X-Api-Key) and keeps what it got (/stand-in/received/screen-captures).
+        var screenKeyHeader = config["screen-upload-key-header"] ?? "X-Api-Key";
+        app.MapPost("/stand-in/screen-captures", async (HttpRequest request) =>
+        {
+            if (request.Headers[screenKeyHeader] != apiKey)
+            {
+                return Error(401, "invalid_api_key", "Der API-Key fehlt oder ist ungültig.");
+            }
+
+            var form = await request.ReadFormAsync();
+            if (form.Files.GetFile("file") is not { } file)
+            {
+                return Error(400, "file_missing", "Die Datei fehlt.");
+            }
+
+            await using var content = file.OpenReadStream();
+            var hash = Convert.ToHexStringLower(await SHA256.HashDataAsync(content));
+            return store.Write(d =>
+            {
+                d.ScreenCaptures.Add(new(form["kind"].ToString(), file.FileName, file.ContentType, file.Length, hash, DateTimeOffset.UtcNow));
+                return Ok(new { stored = d.ScreenCaptures.Count });
+            });
+        });
+        app.MapGet("/stand-in/received/screen-captures", () => store.Read(d => Results.Json(d.ScreenCaptures)));
+
         return app;
     }
 

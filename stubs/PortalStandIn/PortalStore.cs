@@ -65,6 +65,11 @@ public sealed class PortalData
     public List<JsonElement> Feedback { get; set; } = [];
     public List<JsonElement> TermsAcceptances { get; set; } = [];
     public List<QuotaRegistration> QuotaRegistrations { get; set; } = [];
+
+    /// <summary>Screen captures uploaded to /stand-in/screen-captures.</summary>
+    public List<StoredScreenCapture> ScreenCaptures { get; set; } = [];
+
+    public sealed record StoredScreenCapture(string Kind, string FileName, string ContentType, long FileSize, string Sha256, DateTimeOffset UploadedAt);
 }
 
 public sealed class PortalStore

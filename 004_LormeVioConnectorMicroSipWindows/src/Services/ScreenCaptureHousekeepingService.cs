@@ -19,3 +19,45 @@ public sealed record ScreenCaptureRetentionMarker(
 /// Ran is false when cleanup was skipped; DeletedCount is then expected to be zero.
 /// </summary>
 public sealed record ScreenCaptureCleanupResult(bool Ran, int DeletedCount, int RetentionDays);
+
+/// <summary>
+/// Periodic screen-capture retention cleanup (ScreenCaptureRetentionDays): runs shortly after startup, then
+/// every few hours.
+/// </summary>
+public sealed class ScreenCaptureRetentionHostedService(
+    ScreenCaptureService screenCaptureService,
+    IConnectorSettingsStore settingsStore,
+    ILogger<ScreenCaptureRetentionHostedService> logger) : BackgroundService
+{
+    private static readonly TimeSpan StartupDelay = TimeSpan.FromMinutes(3);
+    private static readonly TimeSpan Interval = TimeSpan.FromHours(6);
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        try
+        {
+            await Task.Delay(StartupDelay, stoppingToken);
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                try
+                {
+                    screenCaptureService.RunRetentionCleanup(await settingsStore.GetAsync(stoppingToken));
+                }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
+                catch (Exception exception)
+                {
+                    logger.LogWarning(exception, "Bereinigung der Bildschirmaufnahmen fehlgeschlagen — nächster Lauf in {Interval}.", Interval);
+                }
+
+                await Task.Delay(Interval, stoppingToken);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // host shutting down
+        }
+    }
+}

@@ -118,11 +118,11 @@ public static class ConnectorServiceRegistrationExtensions
         // pending: AudioWatchdogService services.AddSingleton<AudioWatchdogService>();
         // pending: AudioWatchdogService services.AddSingleton<IAudioWatchdogService>(sp => sp.GetRequiredService<AudioWatchdogService>());
         // pending: AudioWatchdogService services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AudioWatchdogService>());
-        // pending: ScreenCaptureService services.AddSingleton<ScreenCaptureService>();
+        services.AddSingleton<ScreenCaptureService>();
         // ScreenCaptureUploadService is a transient typed client, unlike the singleton
         // ScreenCaptureService.
-        // pending: ScreenCaptureUploadService services.AddHttpClient<ScreenCaptureUploadService>();
-        // pending: ScreenCaptureRetentionHostedService services.AddHostedService<ScreenCaptureRetentionHostedService>();
+        services.AddHttpClient<ScreenCaptureUploadService>();
+        services.AddHostedService<ScreenCaptureRetentionHostedService>();
         services.AddSingleton<IVirtualAudioAdapterService, VirtualAudioAdapterService>();
         // pending: ConnectorAdministrationService services.AddSingleton<IConnectorAdministrationService, ConnectorAdministrationService>();
         // All eight administration interfaces resolve to the single
@@ -150,15 +150,15 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<AppWindowService>();
         services.AddSingleton<IAppWindowService>(sp => sp.GetRequiredService<AppWindowService>());
         services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AppWindowService>());
-        // pending: ConnectorTrayHostedService services.AddSingleton<ConnectorTrayHostedService>();
+        services.AddSingleton<ConnectorTrayHostedService>();
         // The tray service backs two presenter interfaces and the hosted-service slot. Windows and
         // notifications raised through these interfaces therefore go through the instance the host
         // started.
-        // pending: ConnectorTrayHostedService services.AddSingleton<IIncomingCallNotificationPresenter>(
-            // pending: ConnectorTrayHostedService sp => sp.GetRequiredService<ConnectorTrayHostedService>());
-        // pending: ConnectorTrayHostedService services.AddSingleton<IScreenRegionCaptureTrigger>(
-            // pending: ConnectorTrayHostedService sp => sp.GetRequiredService<ConnectorTrayHostedService>());
-        // pending: ConnectorTrayHostedService services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<ConnectorTrayHostedService>());
+        services.AddSingleton<IIncomingCallNotificationPresenter>(
+            sp => sp.GetRequiredService<ConnectorTrayHostedService>());
+        services.AddSingleton<IScreenRegionCaptureTrigger>(
+            sp => sp.GetRequiredService<ConnectorTrayHostedService>());
+        services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<ConnectorTrayHostedService>());
 
         services.AddHostedService<ConnectorPermissionsRefreshHostedService>();
 
