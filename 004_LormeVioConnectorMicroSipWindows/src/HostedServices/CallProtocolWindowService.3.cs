@@ -136,9 +136,9 @@ public sealed partial class CallProtocolWindowService(
         {
             var callEvent = update.Event;
             var eventType = callEvent.EventType.Trim().ToLowerInvariant();
-            var session = FindSession(callEvent.CallId, callEvent.PhoneNumber, callEvent.OccurredAt, s => s.EndedAt is null && s.ExternalCallId is null)
+            var session = FindSession(callEvent.CallId, callEvent.PhoneNumber, callEvent.OccurredAt, s => s.EndedAt is null)
                 ?? NewSession(callEvent.PhoneNumber, callEvent.Direction, callEvent.OccurredAt);
-            session.ExternalCallId = callEvent.CallId;
+            session.ExternalCallId ??= callEvent.CallId;
             if (!string.Equals(callEvent.Direction, "Unknown", StringComparison.OrdinalIgnoreCase))
             {
                 session.Direction = callEvent.Direction;
