@@ -98,7 +98,7 @@ public static class ConnectorServiceRegistrationExtensions
         // The concrete type is registered first and the interface forwards to it, so code asking
         // for MicroSipInstallerService or IMicroSipInstallerService shares one instance.
         // pending: MicroSipConfigurationService services.AddSingleton<IMicroSipInstallerService>(sp => sp.GetRequiredService<MicroSipInstallerService>());
-        // pending: MeetingRecorderService services.AddSingleton<MeetingRecorderService>();
+        services.AddSingleton<MeetingRecorderService>();
         services.AddSingleton<ILocalContactDirectoryStore, LocalContactDirectoryStore>();
         services.AddSingleton<IPrivateContactStore, PrivateContactStore>();
         services.AddSingleton<ICallListStore, CallListStore>();
@@ -137,7 +137,7 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<IConnectorRecordingAdministration>(sp => sp.GetRequiredService<IConnectorAdministrationService>());
         services.AddSingleton<IConnectorAudioAdapterAdministration>(sp => sp.GetRequiredService<IConnectorAdministrationService>());
         services.AddSingleton<IConnectorContactAdministration>(sp => sp.GetRequiredService<IConnectorAdministrationService>());
-        // pending: MeetingPortalDispatcher services.AddSingleton<IMeetingPortalDispatcher, MeetingPortalDispatcher>();
+        services.AddSingleton<IMeetingPortalDispatcher, MeetingPortalDispatcher>();
         services.AddSingleton<IFeedbackSubmissionService, FeedbackSubmissionService>();
         services.AddSingleton<ITermsAcceptanceService, TermsAcceptanceService>();
         services.AddSingleton<IPortalProvisioningService, PortalProvisioningService>();
