@@ -42,6 +42,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
     private const string SecretScreenCaptureUploadApiKey = "screenCaptureUploadApiKey";
     private const string SecretMistralApiKey = "mistralApiKey";
     private const string SecretNumberResearchApiKey = "numberResearchApiKey";
+    private const string SecretGoogleOAuthClientSecret = "googleOAuthClientSecret";
     private const string SecretProfileSipPasswordPrefix = "microSipProfile:";
     private static readonly byte[] SettingsSecretEntropy = Encoding.UTF8.GetBytes("LormeVio.Connector.Settings.v2");
     // Secrets, die zwar in der Settings-Datei verschlüsselt vorliegen, aber nicht
@@ -658,6 +659,9 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
             UnknownNumberResearchAutoRun = settings.UnknownNumberResearchAutoRun,
             NumberResearchApiKey = settings.NumberResearchApiKey?.Trim() ?? string.Empty,
             NumberResearchSearchEngineId = settings.NumberResearchSearchEngineId?.Trim() ?? string.Empty,
+            GoogleOAuthClientId = settings.GoogleOAuthClientId?.Trim() ?? string.Empty,
+            GoogleOAuthClientSecret = settings.GoogleOAuthClientSecret?.Trim() ?? string.Empty,
+            MicrosoftOAuthClientId = settings.MicrosoftOAuthClientId?.Trim() ?? string.Empty,
             WizardState = settings.WizardState ?? new ConnectorWizardState(),
             InterfaceLanguage = NormalizeInterfaceLanguage(settings.InterfaceLanguage),
             UiLanguage = NormalizeInterfaceLanguage(settings.UiLanguage),
@@ -1448,6 +1452,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
         AddSecret(secrets, SecretScreenCaptureUploadApiKey, settings.ScreenCaptureUploadApiKey);
         AddSecret(secrets, SecretMistralApiKey, settings.MistralApiKey);
         AddSecret(secrets, SecretNumberResearchApiKey, settings.NumberResearchApiKey);
+        AddSecret(secrets, SecretGoogleOAuthClientSecret, settings.GoogleOAuthClientSecret);
 
         foreach (var profile in settings.MicroSipProfiles ?? [])
         {
@@ -1569,6 +1574,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
         ApplyRootSecret(settingsNode, protectedSecrets, SecretScreenCaptureUploadApiKey, SecretScreenCaptureUploadApiKey, undecryptableSecrets);
         ApplyRootSecret(settingsNode, protectedSecrets, SecretMistralApiKey, SecretMistralApiKey, undecryptableSecrets);
         ApplyRootSecret(settingsNode, protectedSecrets, SecretNumberResearchApiKey, SecretNumberResearchApiKey, undecryptableSecrets);
+        ApplyRootSecret(settingsNode, protectedSecrets, SecretGoogleOAuthClientSecret, SecretGoogleOAuthClientSecret, undecryptableSecrets);
 
         if (settingsNode["microSipProfiles"] is not JsonArray profileArray)
         {
@@ -1643,6 +1649,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
         settingsNode[SecretScreenCaptureUploadApiKey] = string.Empty;
         settingsNode[SecretMistralApiKey] = string.Empty;
         settingsNode[SecretNumberResearchApiKey] = string.Empty;
+        settingsNode[SecretGoogleOAuthClientSecret] = string.Empty;
 
         if (settingsNode["microSipProfiles"] is not JsonArray profileArray)
         {
@@ -1664,7 +1671,8 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
             || HasText(settingsNode[SecretTranscriptionUploadApiKey])
             || HasText(settingsNode[SecretScreenCaptureUploadApiKey])
             || HasText(settingsNode[SecretMistralApiKey])
-            || HasText(settingsNode[SecretNumberResearchApiKey]))
+            || HasText(settingsNode[SecretNumberResearchApiKey])
+            || HasText(settingsNode[SecretGoogleOAuthClientSecret]))
         {
             return true;
         }
@@ -1724,6 +1732,9 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
                     break;
                 case SecretNumberResearchApiKey:
                     settingsNode[SecretNumberResearchApiKey] = plainSecret;
+                    break;
+                case SecretGoogleOAuthClientSecret:
+                    settingsNode[SecretGoogleOAuthClientSecret] = plainSecret;
                     break;
                 default:
                     if (failedKey.StartsWith(SecretProfileSipPasswordPrefix, StringComparison.OrdinalIgnoreCase))
