@@ -273,6 +273,29 @@ public static class PortalStandInApp
             d.Provisioning.SipAccounts,
         })));
 
+        // The bridge's version feed and its installer download (the download needs no key). The
+        // installer is a stand-in file made from the version; size and SHA-256 are its own unless
+        // the release data announces another size.
+        static byte[] BridgeInstaller(string version) =>
+            Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat($"LormeVio Bridge {version}: Stand-in-Installer.\n", 4000)));
+        api.MapGet(PortalRoutes.LormeVioConnectorVersion, (HttpRequest request) => store.Read(d =>
+        {
+            var release = d.BridgeRelease;
+            var installer = BridgeInstaller(release.LatestVersion);
+            return Ok(new
+            {
+                release.LatestVersion,
+                downloadUrl = $"{request.Scheme}://{request.Host}/downloads/lormevio-bridge/{release.LatestVersion}/LormeVioBridgeSetup.msi",
+                release.ReleaseNotes,
+                release.Mandatory,
+                release.PublishedAt,
+                downloadSha256 = Convert.ToHexString(SHA256.HashData(installer)),
+                downloadSize = release.DownloadSize ?? installer.Length,
+            });
+        }));
+        app.MapGet("/downloads/lormevio-bridge/{version}/LormeVioBridgeSetup.msi", (string version) =>
+            Results.File(BridgeInstaller(version), "application/x-msi"));
+
         return app;
     }
 

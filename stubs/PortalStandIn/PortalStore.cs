@@ -65,6 +65,11 @@ public sealed class PortalData
     public List<JsonElement> Feedback { get; set; } = [];
     public List<JsonElement> TermsAcceptances { get; set; } = [];
     public List<QuotaRegistration> QuotaRegistrations { get; set; } = [];
+
+    /// <summary>The bridge release the version feed offers; DownloadSize, when set, is announced instead of the installer's own.</summary>
+    public sealed record BridgeReleaseData(string LatestVersion, bool Mandatory, string? ReleaseNotes, DateTimeOffset? PublishedAt, long? DownloadSize = null);
+
+    public BridgeReleaseData BridgeRelease { get; set; } = new("1.1.0", false, "Stand-in-Release", DateTimeOffset.Parse("2026-02-02T08:00:00Z"));
 }
 
 public sealed class PortalStore

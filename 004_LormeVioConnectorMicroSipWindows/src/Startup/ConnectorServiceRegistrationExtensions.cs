@@ -54,7 +54,7 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<IConnectorPermissionsService, ConnectorPermissionsService>();
         services.AddSingleton<ILicenseStateService, LicenseStateService>();
         services.AddSingleton<ICallJournalPortalForwarder, CallJournalPortalForwarder>();
-        // pending: BridgeUpdateService services.AddSingleton<IBridgeUpdateService, BridgeUpdateService>();
+        services.AddSingleton<IBridgeUpdateService, BridgeUpdateService>();
         // pending: MicroSipUpdateService services.AddSingleton<IMicroSipUpdateService, MicroSipUpdateService>();
         services.AddSingleton<IWindowsAutoStartService, WindowsAutoStartService>();
         // pending: GoogleContactsOAuthService services.AddSingleton<GoogleContactsOAuthService>();
@@ -164,7 +164,7 @@ public static class ConnectorServiceRegistrationExtensions
 
         services.AddHostedService<LicenseRefreshHostedService>();
 
-        // pending: BridgeUpdateCheckHostedService services.AddHostedService<BridgeUpdateCheckHostedService>();
+        services.AddHostedService<BridgeUpdateCheckHostedService>();
 
         // pending: MicroSipUpdateCheckHostedService services.AddHostedService<MicroSipUpdateCheckHostedService>();
 
