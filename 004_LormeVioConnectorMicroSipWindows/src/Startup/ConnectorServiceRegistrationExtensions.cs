@@ -57,8 +57,8 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<IBridgeUpdateService, BridgeUpdateService>();
         // pending: MicroSipUpdateService services.AddSingleton<IMicroSipUpdateService, MicroSipUpdateService>();
         services.AddSingleton<IWindowsAutoStartService, WindowsAutoStartService>();
-        // pending: GoogleContactsOAuthService services.AddSingleton<GoogleContactsOAuthService>();
-        // pending: MicrosoftContactsOAuthService services.AddSingleton<MicrosoftContactsOAuthService>();
+        services.AddSingleton<GoogleContactsOAuthService>();
+        services.AddSingleton<MicrosoftContactsOAuthService>();
         services.AddSingleton<PhoneNumberLookupService>();
 
         services.AddSingleton<PhoneNumberDecomposer>();
@@ -68,7 +68,7 @@ public static class ConnectorServiceRegistrationExtensions
         // This is the only INumberResearchProvider registration. Anything that enumerates
         // providers, such as NumberResearchAggregator if it takes
         // IEnumerable<INumberResearchProvider>, sees just this one.
-        // pending: GoogleCustomSearchProvider services.AddHttpClient<INumberResearchProvider, GoogleCustomSearchProvider>();
+        services.AddHttpClient<INumberResearchProvider, GoogleCustomSearchProvider>();
 
         services.AddSingleton<NumberResearchAggregator>();
 
