@@ -70,6 +70,11 @@ public sealed class PortalData
     public sealed record BridgeReleaseData(string LatestVersion, bool Mandatory, string? ReleaseNotes, DateTimeOffset? PublishedAt, long? DownloadSize = null);
 
     public BridgeReleaseData BridgeRelease { get; set; } = new("1.1.0", false, "Stand-in-Release", DateTimeOffset.Parse("2026-02-02T08:00:00Z"));
+
+    /// <summary>Screen captures uploaded to /stand-in/screen-captures.</summary>
+    public List<StoredScreenCapture> ScreenCaptures { get; set; } = [];
+
+    public sealed record StoredScreenCapture(string Kind, string FileName, string ContentType, long FileSize, string Sha256, DateTimeOffset UploadedAt);
 }
 
 public sealed class PortalStore
