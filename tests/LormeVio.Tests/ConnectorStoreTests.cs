@@ -152,6 +152,27 @@ public sealed class ConnectorStoreTests : IDisposable
         Assert.Contains("nur unter Windows", Assert.Throws<PlatformNotSupportedException>(() => autoStart.Apply(true)).Message);
     }
 
+    [Fact]
+    public async Task Settings_that_jobs_read_survive_a_save_and_reload()
+    {
+        ConnectorSettingsStore Store() => new(Options.Create(new MicroSipConnectorOptions()), Options.Create(new ConnectorSecurityOptions()),
+            Options.Create(new ConnectorSiteOptions { SettingsFilePath = Path.Combine(_root, "connector-settings.json") }),
+            new WindowsAutoStartService(NullLogger<WindowsAutoStartService>.Instance), NullLogger<ConnectorSettingsStore>.Instance);
+
+        await Store().SaveAsync(new ConnectorSettings
+        {
+            GoogleOAuthClientId = " g-client ", GoogleOAuthClientSecret = "g-secret", MicrosoftOAuthClientId = "m-client",
+            MeetingRecordingDirectory = " /srv/meetings ", MeetingRecorderMicrophoneDeviceId = "mic-2", ActMeetingHistoryTypeId = 7,
+            OfferCompanyName = "Müller Haustechnik GmbH", PhoneNumberFormatProfile = "e164",
+            ContactSourceProfiles = [new ContactSourceProfile { Id = "p1", SourceType = "portal", Enabled = true }],
+        }, CancellationToken.None);
+        var loaded = await Store().GetAsync(CancellationToken.None);
+
+        Assert.Equal(("g-client", "g-secret", "m-client"), (loaded.GoogleOAuthClientId, loaded.GoogleOAuthClientSecret, loaded.MicrosoftOAuthClientId));
+        Assert.Equal(("/srv/meetings", "mic-2", 7), (loaded.MeetingRecordingDirectory, loaded.MeetingRecorderMicrophoneDeviceId, loaded.ActMeetingHistoryTypeId));
+        Assert.Equal(("Müller Haustechnik GmbH", "e164", "p1"), (loaded.OfferCompanyName, loaded.PhoneNumberFormatProfile, loaded.ContactSourceProfiles.Single().Id));
+    }
+
     [Theory]
     [InlineData(true, null, AutostartRepairAction.Requote)]
     [InlineData(true, @"C:\Program Files\LormeVio\LormeVio.ConnectorBridge.exe --autostart", AutostartRepairAction.Requote)]

@@ -95,24 +95,6 @@ public sealed class GoogleAndUpdateJobsTests(GoogleMicrosoftStandInFixture stand
     }
 
     [Fact]
-    public async Task Oauth_client_ids_and_secret_survive_a_settings_save()
-    {
-        var folder = Directory.CreateTempSubdirectory("lormevio-oauth-settings-").FullName;
-        ConnectorSettingsStore Store() => new(Options.Create(new MicroSipConnectorOptions()), Options.Create(new ConnectorSecurityOptions()),
-            Options.Create(new ConnectorSiteOptions { SettingsFilePath = Path.Combine(folder, "connector-settings.json") }),
-            new WindowsAutoStartService(NullLogger<WindowsAutoStartService>.Instance), NullLogger<ConnectorSettingsStore>.Instance);
-
-        await Store().SaveAsync(new ConnectorSettings
-        {
-            GoogleOAuthClientId = " g-client ", GoogleOAuthClientSecret = "g-secret", MicrosoftOAuthClientId = "m-client",
-        }, None);
-        var loaded = await Store().GetAsync(None);
-        Directory.Delete(folder, recursive: true);
-
-        Assert.Equal(("g-client", "g-secret", "m-client"), (loaded.GoogleOAuthClientId, loaded.GoogleOAuthClientSecret, loaded.MicrosoftOAuthClientId));
-    }
-
-    [Fact]
     public async Task Web_research_hits_reach_the_aggregator_and_a_missing_key_skips_the_search()
     {
         await using var withKey = Connector(new ConnectorSettings { NumberResearchApiKey = "standin-search-key", NumberResearchSearchEngineId = "standin-engine" });
