@@ -28,7 +28,7 @@ public static class ConnectorServiceRegistrationExtensions
         // holds the first one it receives.
         services.AddHttpClient<IPortalEventPublisher, PortalEventPublisher>();
         services.AddSingleton<IActFrameworkDirectoryClient, ActFrameworkDirectoryClient>();
-        // pending: ActWebApiDirectoryClient services.AddHttpClient<IActWebApiDirectoryClient, ActWebApiDirectoryClient>();
+        services.AddHttpClient<IActWebApiDirectoryClient, ActWebApiDirectoryClient>();
         services.AddHttpClient<IMistralAudioProcessingService, MistralAudioProcessingService>();
         services.AddHttpClient<IExternalRecordingTranscriptionService, ExternalRecordingTranscriptionService>();
         services.AddSingleton<IActPluginNavigationClient, ActPluginNavigationClient>();
