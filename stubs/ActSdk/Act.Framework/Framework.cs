@@ -1,10 +1,17 @@
 // Stand-in for the ACT! SDK (Act.Framework): the framework object, the plug-in hook and the field
-// types, with only the members the LormeVio plug-in and its host use. Records live in memory.
+// types, with only the members the LormeVio plug-in, its host, the connector's SDK path and its
+// PowerShell bridge use. Records live in memory; LogOn loads them from the data file of the
+// database that a .pad file names (DataFile.cs).
+using System;
+using Act.Framework.Activities;
 using Act.Framework.Companies;
 using Act.Framework.Contacts;
+using Act.Framework.Database;
 using Act.Framework.Groups;
+using Act.Framework.Histories;
 using Act.Framework.MutableEntities;
 using Act.Framework.Phones;
+using Act.Framework.Users;
 
 namespace Act.Framework
 {
@@ -16,6 +23,9 @@ namespace Act.Framework
             Companies = new CompanyManager();
             Groups = new GroupManager();
             PhoneManager = new PhoneManager(this);
+            Histories = new HistoryManager();
+            Activities = new ActivityManager();
+            Users = new UserManager();
         }
 
         public ContactManager Contacts { get; }
@@ -25,6 +35,33 @@ namespace Act.Framework
         public GroupManager Groups { get; }
 
         public PhoneManager PhoneManager { get; }
+
+        public HistoryManager Histories { get; }
+
+        public ActivityManager Activities { get; }
+
+        public UserManager Users { get; }
+
+        /// <summary>The user that LogOn signed in; null before.</summary>
+        public User CurrentUser { get; private set; }
+
+        /// <summary>
+        /// Opens the database that the .pad file names and signs the user in: loads its fields, users,
+        /// history types, companies, contacts and groups. New histories, activities and contacts are
+        /// written back to its data file.
+        /// </summary>
+        public void LogOn(string padFilePath, string userName, string password)
+        {
+            DataFile database = DataFile.Open(padFilePath);
+            User user = database.FindUser(userName, password);
+            if (user == null)
+            {
+                throw new UnauthorizedAccessException("ACT!-Anmeldung fehlgeschlagen: Benutzername oder Kennwort ist falsch.");
+            }
+
+            database.Load(this);
+            CurrentUser = user;
+        }
     }
 }
 

@@ -1,10 +1,13 @@
 // Stand-in for the ACT! SDK (Act.Framework): contacts, companies and groups with their managers,
-// held in memory, with only the members the LormeVio plug-in and its host use.
+// held in memory, with only the members the LormeVio plug-in, its host, the connector's SDK path and
+// its PowerShell bridge use.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Act.Framework.Contacts;
 using Act.Framework.Database;
 using Act.Framework.MutableEntities;
+using Act.Framework.Phones;
 using Act.Shared;
 
 namespace Act.Framework.MutableEntities
@@ -17,6 +20,12 @@ namespace Act.Framework.MutableEntities
         }
 
         public Guid ID { get; }
+
+        /// <summary>The values of the record's phone fields.</summary>
+        public PhoneNumber[] PhoneNumbers
+        {
+            get { return Values.Values.OfType<PhoneNumber>().ToArray(); }
+        }
 
         internal Dictionary<string, object> Values { get; } = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
     }
@@ -48,6 +57,27 @@ namespace Act.Framework.Contacts
         {
             return FindByID(ids);
         }
+
+        public Contact[] GetContacts()
+        {
+            return All();
+        }
+
+        /// <summary>A new contact in the list; its field values are set through the field descriptors, then Update saves it.</summary>
+        public Contact CreateContact(string fullName, Guid companyId)
+        {
+            var contact = new Contact(Guid.NewGuid(), fullName, companyId);
+            Add(contact);
+            return contact;
+        }
+
+        public void Update(Contact contact)
+        {
+            if (Database != null)
+            {
+                Database.Save(contact);
+            }
+        }
     }
 }
 
@@ -74,6 +104,11 @@ namespace Act.Framework.Companies
         {
             return FindByID(ids);
         }
+
+        public Company[] GetCompanies()
+        {
+            return All();
+        }
     }
 }
 
@@ -87,6 +122,16 @@ namespace Act.Framework.Groups
         }
 
         public string Name { get; }
+
+        public string Description { get; set; }
+
+        internal List<Contact> Members { get; } = new List<Contact>();
+
+        /// <summary>The group's member contacts.</summary>
+        public Contact[] GetContacts()
+        {
+            return Members.ToArray();
+        }
     }
 
     public class GroupManager : EntityManager<Group>
@@ -94,6 +139,11 @@ namespace Act.Framework.Groups
         public DBFieldDescriptor[] GetGroupFieldDescriptors()
         {
             return FieldDescriptors();
+        }
+
+        public Group[] GetGroups()
+        {
+            return All();
         }
     }
 }
@@ -155,5 +205,13 @@ namespace Act.Shared
         {
             return _entities.Where(entity => ids != null && ids.Contains(entity.ID)).ToArray();
         }
+
+        protected TEntity[] All()
+        {
+            return _entities.ToArray();
+        }
+
+        /// <summary>The database that LogOn opened; null for records built in memory.</summary>
+        internal DataFile Database { get; set; }
     }
 }
