@@ -72,26 +72,26 @@ public static class ConnectorServiceRegistrationExtensions
 
         services.AddSingleton<NumberResearchAggregator>();
 
-        // pending: PhoneRecordResolver services.AddSingleton<IPhoneRecordResolver, PhoneRecordResolver>();
+        services.AddSingleton<IPhoneRecordResolver, PhoneRecordResolver>();
 
         // Directorio de usuarios: 3 providers.
         services.AddHttpClient<PortalUserDirectoryProvider>();
         // AddHttpClient registers the typed client as transient. Resolving it through the
         // singleton factories below captures one instance and its HttpClient for the life of the
         // container.
-        // pending: ActWebUserDirectoryProvider services.AddHttpClient<ActWebUserDirectoryProvider>();
-        // pending: ActLocalUserDirectoryProvider services.AddSingleton<ActLocalUserDirectoryProvider>();
+        services.AddHttpClient<ActWebUserDirectoryProvider>();
+        services.AddSingleton<ActLocalUserDirectoryProvider>();
         // These three factories forward to the concrete singletons, so
         // IEnumerable<IUserDirectoryProvider> and a direct request for a concrete provider both
         // yield the same object. The enumeration follows registration order: portal, Act web, then
         // Act local.
         services.AddSingleton<IUserDirectoryProvider>(sp => sp.GetRequiredService<PortalUserDirectoryProvider>());
-        // pending: ActWebUserDirectoryProvider services.AddSingleton<IUserDirectoryProvider>(sp => sp.GetRequiredService<ActWebUserDirectoryProvider>());
-        // pending: ActLocalUserDirectoryProvider services.AddSingleton<IUserDirectoryProvider>(sp => sp.GetRequiredService<ActLocalUserDirectoryProvider>());
+        services.AddSingleton<IUserDirectoryProvider>(sp => sp.GetRequiredService<ActWebUserDirectoryProvider>());
+        services.AddSingleton<IUserDirectoryProvider>(sp => sp.GetRequiredService<ActLocalUserDirectoryProvider>());
         services.AddSingleton<UserDirectoryRouter>();
         // AddHostedService adds an IHostedService registration that the host starts at startup.
         // Registering the same type twice adds two separate hosted instances.
-        // pending: UserDirectoryWarmupHostedService services.AddHostedService<UserDirectoryWarmupHostedService>();
+        services.AddHostedService<UserDirectoryWarmupHostedService>();
 
         services.AddSingleton<ITranscriptionCacheStore, TranscriptionCacheStore>();
         // pending: MicroSipConfigurationService services.AddSingleton<MicroSipInstallerService>();
