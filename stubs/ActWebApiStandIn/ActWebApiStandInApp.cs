@@ -4,7 +4,7 @@
 // a bearer token; every /api route needs one. Lists take $top and $search: text is looked for in
 // names, company and e-mail, and a number is matched by its digits (equal, or one ending with the
 // other, at least 7 digits). New contacts and histories are kept (ActWebStore).
-// Command line: --port N (default 7003), --data-file <file>.
+// Command line: --port N (default 7004), --data-file <file>.
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -17,7 +17,7 @@ public static class ActWebApiStandInApp
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
-        builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration["port"] ?? "7003"}");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration["port"] ?? "7004"}");
         var store = new ActWebStore(builder.Configuration["data-file"]);
         builder.Services.AddSingleton(store);
         var tokens = new ConcurrentDictionary<string, string>();

@@ -273,6 +273,56 @@ public static class PortalStandInApp
             d.Provisioning.SipAccounts,
         })));
 
+        // The bridge's version feed and its installer download (the download needs no key). The
+        // installer is a stand-in file made from the version; size and SHA-256 are its own unless
+        // the release data announces another size.
+        static byte[] BridgeInstaller(string version) =>
+            Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat($"LormeVio Bridge {version}: Stand-in-Installer.\n", 4000)));
+        api.MapGet(PortalRoutes.LormeVioConnectorVersion, (HttpRequest request) => store.Read(d =>
+        {
+            var release = d.BridgeRelease;
+            var installer = BridgeInstaller(release.LatestVersion);
+            return Ok(new
+            {
+                release.LatestVersion,
+                downloadUrl = $"{request.Scheme}://{request.Host}/downloads/lormevio-bridge/{release.LatestVersion}/LormeVioBridgeSetup.msi",
+                release.ReleaseNotes,
+                release.Mandatory,
+                release.PublishedAt,
+                downloadSha256 = Convert.ToHexString(SHA256.HashData(installer)),
+                downloadSize = release.DownloadSize ?? installer.Length,
+            });
+        }));
+        app.MapGet("/downloads/lormevio-bridge/{version}/LormeVioBridgeSetup.msi", (string version) =>
+            Results.File(BridgeInstaller(version), "application/x-msi"));
+
+        // The upload target of screen captures (the connector's ScreenCaptureUploadEndpointUrl, here
+        // /stand-in/screen-captures): takes the multipart upload ("kind", "file") with the key in the header
+        // --screen-upload-key-header (X-Api-Key) and keeps what it got (/stand-in/received/screen-captures).
+        var screenKeyHeader = config["screen-upload-key-header"] ?? "X-Api-Key";
+        app.MapPost("/stand-in/screen-captures", async (HttpRequest request) =>
+        {
+            if (request.Headers[screenKeyHeader] != apiKey)
+            {
+                return Error(401, "invalid_api_key", "Der API-Key fehlt oder ist ungültig.");
+            }
+
+            var form = await request.ReadFormAsync();
+            if (form.Files.GetFile("file") is not { } file)
+            {
+                return Error(400, "file_missing", "Die Datei fehlt.");
+            }
+
+            await using var content = file.OpenReadStream();
+            var hash = Convert.ToHexStringLower(await SHA256.HashDataAsync(content));
+            return store.Write(d =>
+            {
+                d.ScreenCaptures.Add(new(form["kind"].ToString(), file.FileName, file.ContentType, file.Length, hash, DateTimeOffset.UtcNow));
+                return Ok(new { stored = d.ScreenCaptures.Count });
+            });
+        });
+        app.MapGet("/stand-in/received/screen-captures", () => store.Read(d => Results.Json(d.ScreenCaptures)));
+
         return app;
     }
 

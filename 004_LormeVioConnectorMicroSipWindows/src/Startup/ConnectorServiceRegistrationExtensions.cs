@@ -50,15 +50,15 @@ public static class ConnectorServiceRegistrationExtensions
         // pending: TapiLineService services.AddSingleton<ITapiLineService, TapiLineService>();
         // pending: DesktopCallClientService services.AddSingleton<IDesktopCallClientService, DesktopCallClientService>();
         // pending: MicroSipConfigurationService services.AddSingleton<IMicroSipConfigurationService, MicroSipConfigurationService>();
-        // pending: CallRecordingForwarder services.AddSingleton<ICallRecordingForwarder, CallRecordingForwarder>();
+        services.AddSingleton<ICallRecordingForwarder, CallRecordingForwarder>();
         services.AddSingleton<IConnectorPermissionsService, ConnectorPermissionsService>();
         services.AddSingleton<ILicenseStateService, LicenseStateService>();
         services.AddSingleton<ICallJournalPortalForwarder, CallJournalPortalForwarder>();
-        // pending: BridgeUpdateService services.AddSingleton<IBridgeUpdateService, BridgeUpdateService>();
+        services.AddSingleton<IBridgeUpdateService, BridgeUpdateService>();
         // pending: MicroSipUpdateService services.AddSingleton<IMicroSipUpdateService, MicroSipUpdateService>();
         services.AddSingleton<IWindowsAutoStartService, WindowsAutoStartService>();
-        // pending: GoogleContactsOAuthService services.AddSingleton<GoogleContactsOAuthService>();
-        // pending: MicrosoftContactsOAuthService services.AddSingleton<MicrosoftContactsOAuthService>();
+        services.AddSingleton<GoogleContactsOAuthService>();
+        services.AddSingleton<MicrosoftContactsOAuthService>();
         services.AddSingleton<PhoneNumberLookupService>();
 
         services.AddSingleton<PhoneNumberDecomposer>();
@@ -68,7 +68,7 @@ public static class ConnectorServiceRegistrationExtensions
         // This is the only INumberResearchProvider registration. Anything that enumerates
         // providers, such as NumberResearchAggregator if it takes
         // IEnumerable<INumberResearchProvider>, sees just this one.
-        // pending: GoogleCustomSearchProvider services.AddHttpClient<INumberResearchProvider, GoogleCustomSearchProvider>();
+        services.AddHttpClient<INumberResearchProvider, GoogleCustomSearchProvider>();
 
         services.AddSingleton<NumberResearchAggregator>();
 
@@ -108,21 +108,21 @@ public static class ConnectorServiceRegistrationExtensions
         // pending: MicroSipContactSyncService services.AddSingleton<IMicroSipContactSyncService, MicroSipContactSyncService>();
         services.AddSingleton<ISipProviderCatalogService, SipProviderCatalogService>();
         services.AddSingleton<IPortalConnectFlowService, PortalConnectFlowService>();
-        // pending: AudioAutomationService services.AddSingleton<AudioAutomationService>();
-        // pending: AudioAutomationService services.AddSingleton<IAudioAutomationService>(sp => sp.GetRequiredService<AudioAutomationService>());
+        services.AddSingleton<AudioAutomationService>();
+        services.AddSingleton<IAudioAutomationService>(sp => sp.GetRequiredService<AudioAutomationService>());
         // Registering the same AudioAutomationService instance as IHostedService lets the host
         // start and stop the singleton that other services resolve. Using
         // AddHostedService<AudioAutomationService>() here would create a second, separate
         // instance.
-        // pending: AudioAutomationService services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AudioAutomationService>());
-        // pending: AudioWatchdogService services.AddSingleton<AudioWatchdogService>();
-        // pending: AudioWatchdogService services.AddSingleton<IAudioWatchdogService>(sp => sp.GetRequiredService<AudioWatchdogService>());
-        // pending: AudioWatchdogService services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AudioWatchdogService>());
-        // pending: ScreenCaptureService services.AddSingleton<ScreenCaptureService>();
+        services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AudioAutomationService>());
+        services.AddSingleton<AudioWatchdogService>();
+        services.AddSingleton<IAudioWatchdogService>(sp => sp.GetRequiredService<AudioWatchdogService>());
+        services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AudioWatchdogService>());
+        services.AddSingleton<ScreenCaptureService>();
         // ScreenCaptureUploadService is a transient typed client, unlike the singleton
         // ScreenCaptureService.
-        // pending: ScreenCaptureUploadService services.AddHttpClient<ScreenCaptureUploadService>();
-        // pending: ScreenCaptureRetentionHostedService services.AddHostedService<ScreenCaptureRetentionHostedService>();
+        services.AddHttpClient<ScreenCaptureUploadService>();
+        services.AddHostedService<ScreenCaptureRetentionHostedService>();
         services.AddSingleton<IVirtualAudioAdapterService, VirtualAudioAdapterService>();
         // pending: ConnectorAdministrationService services.AddSingleton<IConnectorAdministrationService, ConnectorAdministrationService>();
         // All eight administration interfaces resolve to the single
@@ -150,21 +150,21 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<AppWindowService>();
         services.AddSingleton<IAppWindowService>(sp => sp.GetRequiredService<AppWindowService>());
         services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<AppWindowService>());
-        // pending: ConnectorTrayHostedService services.AddSingleton<ConnectorTrayHostedService>();
+        services.AddSingleton<ConnectorTrayHostedService>();
         // The tray service backs two presenter interfaces and the hosted-service slot. Windows and
         // notifications raised through these interfaces therefore go through the instance the host
         // started.
-        // pending: ConnectorTrayHostedService services.AddSingleton<IIncomingCallNotificationPresenter>(
-            // pending: ConnectorTrayHostedService sp => sp.GetRequiredService<ConnectorTrayHostedService>());
-        // pending: ConnectorTrayHostedService services.AddSingleton<IScreenRegionCaptureTrigger>(
-            // pending: ConnectorTrayHostedService sp => sp.GetRequiredService<ConnectorTrayHostedService>());
-        // pending: ConnectorTrayHostedService services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<ConnectorTrayHostedService>());
+        services.AddSingleton<IIncomingCallNotificationPresenter>(
+            sp => sp.GetRequiredService<ConnectorTrayHostedService>());
+        services.AddSingleton<IScreenRegionCaptureTrigger>(
+            sp => sp.GetRequiredService<ConnectorTrayHostedService>());
+        services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<ConnectorTrayHostedService>());
 
         services.AddHostedService<ConnectorPermissionsRefreshHostedService>();
 
         services.AddHostedService<LicenseRefreshHostedService>();
 
-        // pending: BridgeUpdateCheckHostedService services.AddHostedService<BridgeUpdateCheckHostedService>();
+        services.AddHostedService<BridgeUpdateCheckHostedService>();
 
         // pending: MicroSipUpdateCheckHostedService services.AddHostedService<MicroSipUpdateCheckHostedService>();
 
