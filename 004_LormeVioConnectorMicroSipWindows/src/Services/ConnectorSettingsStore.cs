@@ -42,6 +42,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
     private const string SecretScreenCaptureUploadApiKey = "screenCaptureUploadApiKey";
     private const string SecretMistralApiKey = "mistralApiKey";
     private const string SecretNumberResearchApiKey = "numberResearchApiKey";
+    private const string SecretGoogleOAuthClientSecret = "googleOAuthClientSecret";
     private const string SecretProfileSipPasswordPrefix = "microSipProfile:";
     private static readonly byte[] SettingsSecretEntropy = Encoding.UTF8.GetBytes("LormeVio.Connector.Settings.v2");
     // Secrets, die zwar in der Settings-Datei verschlüsselt vorliegen, aber nicht
@@ -615,6 +616,25 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
             TranscriptionCacheEnabled = settings.TranscriptionCacheEnabled,
             TranscriptionCacheTtlDays = Math.Min(3650, settings.TranscriptionCacheTtlDays),
             AudioRetentionDays = Math.Clamp(settings.AudioRetentionDays, 0, 3650),
+            PhoneNumberFormatProfile = settings.PhoneNumberFormatProfile,
+            PhoneDefaultCountryCode = settings.PhoneDefaultCountryCode,
+            ActContactPhoneFields = settings.ActContactPhoneFields,
+            ActCompanyPhoneFields = settings.ActCompanyPhoneFields,
+            ActiveContactSourceProfiles = settings.ActiveContactSourceProfiles,
+            ContactSourceProfiles = settings.ContactSourceProfiles ?? [],
+            ActMeetingHistoryTypeId = settings.ActMeetingHistoryTypeId,
+            MeetingRecordingDirectory = settings.MeetingRecordingDirectory?.Trim() ?? string.Empty,
+            MeetingRecorderLoopbackDeviceId = settings.MeetingRecorderLoopbackDeviceId,
+            MeetingRecorderMicrophoneDeviceId = settings.MeetingRecorderMicrophoneDeviceId,
+            OfferLanguage = settings.OfferLanguage,
+            OfferPrompt = settings.OfferPrompt,
+            OfferCustomProducts = settings.OfferCustomProducts,
+            OfferCompanyName = settings.OfferCompanyName,
+            OfferCompanyAddress = settings.OfferCompanyAddress,
+            OfferCompanyPhone = settings.OfferCompanyPhone,
+            OfferCompanyEmail = settings.OfferCompanyEmail,
+            OfferPaymentTerms = settings.OfferPaymentTerms,
+            OfferValidityDays = settings.OfferValidityDays,
             ScreenCaptureDirectory = settings.ScreenCaptureDirectory?.Trim() ?? string.Empty,
             ScreenCaptureRetentionDays = Math.Clamp(settings.ScreenCaptureRetentionDays, 0, 3650),
             ScreenshotFormat = string.Equals(settings.ScreenshotFormat?.Trim(), "png", StringComparison.OrdinalIgnoreCase)
@@ -659,6 +679,9 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
             UnknownNumberResearchAutoRun = settings.UnknownNumberResearchAutoRun,
             NumberResearchApiKey = settings.NumberResearchApiKey?.Trim() ?? string.Empty,
             NumberResearchSearchEngineId = settings.NumberResearchSearchEngineId?.Trim() ?? string.Empty,
+            GoogleOAuthClientId = settings.GoogleOAuthClientId?.Trim() ?? string.Empty,
+            GoogleOAuthClientSecret = settings.GoogleOAuthClientSecret?.Trim() ?? string.Empty,
+            MicrosoftOAuthClientId = settings.MicrosoftOAuthClientId?.Trim() ?? string.Empty,
             WizardState = settings.WizardState ?? new ConnectorWizardState(),
             InterfaceLanguage = NormalizeInterfaceLanguage(settings.InterfaceLanguage),
             UiLanguage = NormalizeInterfaceLanguage(settings.UiLanguage),
@@ -1449,6 +1472,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
         AddSecret(secrets, SecretScreenCaptureUploadApiKey, settings.ScreenCaptureUploadApiKey);
         AddSecret(secrets, SecretMistralApiKey, settings.MistralApiKey);
         AddSecret(secrets, SecretNumberResearchApiKey, settings.NumberResearchApiKey);
+        AddSecret(secrets, SecretGoogleOAuthClientSecret, settings.GoogleOAuthClientSecret);
 
         foreach (var profile in settings.MicroSipProfiles ?? [])
         {
@@ -1570,6 +1594,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
         ApplyRootSecret(settingsNode, protectedSecrets, SecretScreenCaptureUploadApiKey, SecretScreenCaptureUploadApiKey, undecryptableSecrets);
         ApplyRootSecret(settingsNode, protectedSecrets, SecretMistralApiKey, SecretMistralApiKey, undecryptableSecrets);
         ApplyRootSecret(settingsNode, protectedSecrets, SecretNumberResearchApiKey, SecretNumberResearchApiKey, undecryptableSecrets);
+        ApplyRootSecret(settingsNode, protectedSecrets, SecretGoogleOAuthClientSecret, SecretGoogleOAuthClientSecret, undecryptableSecrets);
 
         if (settingsNode["microSipProfiles"] is not JsonArray profileArray)
         {
@@ -1644,6 +1669,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
         settingsNode[SecretScreenCaptureUploadApiKey] = string.Empty;
         settingsNode[SecretMistralApiKey] = string.Empty;
         settingsNode[SecretNumberResearchApiKey] = string.Empty;
+        settingsNode[SecretGoogleOAuthClientSecret] = string.Empty;
 
         if (settingsNode["microSipProfiles"] is not JsonArray profileArray)
         {
@@ -1665,7 +1691,8 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
             || HasText(settingsNode[SecretTranscriptionUploadApiKey])
             || HasText(settingsNode[SecretScreenCaptureUploadApiKey])
             || HasText(settingsNode[SecretMistralApiKey])
-            || HasText(settingsNode[SecretNumberResearchApiKey]))
+            || HasText(settingsNode[SecretNumberResearchApiKey])
+            || HasText(settingsNode[SecretGoogleOAuthClientSecret]))
         {
             return true;
         }
@@ -1725,6 +1752,9 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
                     break;
                 case SecretNumberResearchApiKey:
                     settingsNode[SecretNumberResearchApiKey] = plainSecret;
+                    break;
+                case SecretGoogleOAuthClientSecret:
+                    settingsNode[SecretGoogleOAuthClientSecret] = plainSecret;
                     break;
                 default:
                     if (failedKey.StartsWith(SecretProfileSipPasswordPrefix, StringComparison.OrdinalIgnoreCase))

@@ -29,7 +29,7 @@ public static class ConnectorServiceRegistrationExtensions
         // holds the first one it receives.
         services.AddHttpClient<IPortalEventPublisher, PortalEventPublisher>();
         services.AddSingleton<IActFrameworkDirectoryClient, ActFrameworkDirectoryClient>();
-        // pending: ActWebApiDirectoryClient services.AddHttpClient<IActWebApiDirectoryClient, ActWebApiDirectoryClient>();
+        services.AddHttpClient<IActWebApiDirectoryClient, ActWebApiDirectoryClient>();
         services.AddHttpClient<IMistralAudioProcessingService, MistralAudioProcessingService>();
         services.AddHttpClient<IExternalRecordingTranscriptionService, ExternalRecordingTranscriptionService>();
         services.AddSingleton<IActPluginNavigationClient, ActPluginNavigationClient>();
@@ -55,11 +55,11 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<IConnectorPermissionsService, ConnectorPermissionsService>();
         services.AddSingleton<ILicenseStateService, LicenseStateService>();
         services.AddSingleton<ICallJournalPortalForwarder, CallJournalPortalForwarder>();
-        // pending: BridgeUpdateService services.AddSingleton<IBridgeUpdateService, BridgeUpdateService>();
+        services.AddSingleton<IBridgeUpdateService, BridgeUpdateService>();
         // pending: MicroSipUpdateService services.AddSingleton<IMicroSipUpdateService, MicroSipUpdateService>();
         services.AddSingleton<IWindowsAutoStartService, WindowsAutoStartService>();
-        // pending: GoogleContactsOAuthService services.AddSingleton<GoogleContactsOAuthService>();
-        // pending: MicrosoftContactsOAuthService services.AddSingleton<MicrosoftContactsOAuthService>();
+        services.AddSingleton<GoogleContactsOAuthService>();
+        services.AddSingleton<MicrosoftContactsOAuthService>();
         services.AddSingleton<PhoneNumberLookupService>();
 
         services.AddSingleton<PhoneNumberDecomposer>();
@@ -69,37 +69,37 @@ public static class ConnectorServiceRegistrationExtensions
         // This is the only INumberResearchProvider registration. Anything that enumerates
         // providers, such as NumberResearchAggregator if it takes
         // IEnumerable<INumberResearchProvider>, sees just this one.
-        // pending: GoogleCustomSearchProvider services.AddHttpClient<INumberResearchProvider, GoogleCustomSearchProvider>();
+        services.AddHttpClient<INumberResearchProvider, GoogleCustomSearchProvider>();
 
         services.AddSingleton<NumberResearchAggregator>();
 
-        // pending: PhoneRecordResolver services.AddSingleton<IPhoneRecordResolver, PhoneRecordResolver>();
+        services.AddSingleton<IPhoneRecordResolver, PhoneRecordResolver>();
 
         // Directorio de usuarios: 3 providers.
         services.AddHttpClient<PortalUserDirectoryProvider>();
         // AddHttpClient registers the typed client as transient. Resolving it through the
         // singleton factories below captures one instance and its HttpClient for the life of the
         // container.
-        // pending: ActWebUserDirectoryProvider services.AddHttpClient<ActWebUserDirectoryProvider>();
-        // pending: ActLocalUserDirectoryProvider services.AddSingleton<ActLocalUserDirectoryProvider>();
+        services.AddHttpClient<ActWebUserDirectoryProvider>();
+        services.AddSingleton<ActLocalUserDirectoryProvider>();
         // These three factories forward to the concrete singletons, so
         // IEnumerable<IUserDirectoryProvider> and a direct request for a concrete provider both
         // yield the same object. The enumeration follows registration order: portal, Act web, then
         // Act local.
         services.AddSingleton<IUserDirectoryProvider>(sp => sp.GetRequiredService<PortalUserDirectoryProvider>());
-        // pending: ActWebUserDirectoryProvider services.AddSingleton<IUserDirectoryProvider>(sp => sp.GetRequiredService<ActWebUserDirectoryProvider>());
-        // pending: ActLocalUserDirectoryProvider services.AddSingleton<IUserDirectoryProvider>(sp => sp.GetRequiredService<ActLocalUserDirectoryProvider>());
+        services.AddSingleton<IUserDirectoryProvider>(sp => sp.GetRequiredService<ActWebUserDirectoryProvider>());
+        services.AddSingleton<IUserDirectoryProvider>(sp => sp.GetRequiredService<ActLocalUserDirectoryProvider>());
         services.AddSingleton<UserDirectoryRouter>();
         // AddHostedService adds an IHostedService registration that the host starts at startup.
         // Registering the same type twice adds two separate hosted instances.
-        // pending: UserDirectoryWarmupHostedService services.AddHostedService<UserDirectoryWarmupHostedService>();
+        services.AddHostedService<UserDirectoryWarmupHostedService>();
 
         services.AddSingleton<ITranscriptionCacheStore, TranscriptionCacheStore>();
         // pending: MicroSipConfigurationService services.AddSingleton<MicroSipInstallerService>();
         // The concrete type is registered first and the interface forwards to it, so code asking
         // for MicroSipInstallerService or IMicroSipInstallerService shares one instance.
         // pending: MicroSipConfigurationService services.AddSingleton<IMicroSipInstallerService>(sp => sp.GetRequiredService<MicroSipInstallerService>());
-        // pending: MeetingRecorderService services.AddSingleton<MeetingRecorderService>();
+        services.AddSingleton<MeetingRecorderService>();
         services.AddSingleton<ILocalContactDirectoryStore, LocalContactDirectoryStore>();
         services.AddSingleton<IPrivateContactStore, PrivateContactStore>();
         services.AddSingleton<ICallListStore, CallListStore>();
@@ -138,7 +138,7 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<IConnectorRecordingAdministration>(sp => sp.GetRequiredService<IConnectorAdministrationService>());
         services.AddSingleton<IConnectorAudioAdapterAdministration>(sp => sp.GetRequiredService<IConnectorAdministrationService>());
         services.AddSingleton<IConnectorContactAdministration>(sp => sp.GetRequiredService<IConnectorAdministrationService>());
-        // pending: MeetingPortalDispatcher services.AddSingleton<IMeetingPortalDispatcher, MeetingPortalDispatcher>();
+        services.AddSingleton<IMeetingPortalDispatcher, MeetingPortalDispatcher>();
         services.AddSingleton<IFeedbackSubmissionService, FeedbackSubmissionService>();
         services.AddSingleton<ITermsAcceptanceService, TermsAcceptanceService>();
         services.AddSingleton<IPortalProvisioningService, PortalProvisioningService>();
@@ -167,7 +167,7 @@ public static class ConnectorServiceRegistrationExtensions
 
         services.AddHostedService<LicenseRefreshHostedService>();
 
-        // pending: BridgeUpdateCheckHostedService services.AddHostedService<BridgeUpdateCheckHostedService>();
+        services.AddHostedService<BridgeUpdateCheckHostedService>();
 
         // pending: MicroSipUpdateCheckHostedService services.AddHostedService<MicroSipUpdateCheckHostedService>();
 
