@@ -179,17 +179,19 @@ public sealed class ActJobsTests(ActWebApiStandInFixture actWeb, PortalStandInFi
         StartedAt = DateTimeOffset.Now, AnsweredAt = DateTimeOffset.Now, DurationSeconds = 95, Source = "MicroSIP",
     };
 
-    /// <summary>Settings pointing at a copy of the SDK stand-in's database "Demo".</summary>
-    private ConnectorSettings SdkSettings()
+    private ConnectorSettings SdkSettings() => SdkSettings(_database);
+
+    /// <summary>Settings pointing at a copy of the SDK stand-in's database "Demo" in the given folder.</summary>
+    internal static ConnectorSettings SdkSettings(string database)
     {
         foreach (var file in new[] { "Demo.pad", "Demo.xml" })
         {
-            File.Copy(Path.Combine(SdkFolder, "Data", file), Path.Combine(_database, file), overwrite: true);
+            File.Copy(Path.Combine(SdkFolder, "Data", file), Path.Combine(database, file), overwrite: true);
         }
 
         return new ConnectorSettings
         {
-            ActSdkAssemblyPath = Path.Combine(SdkFolder, "Act.Framework.dll"), ActPadFilePath = Path.Combine(_database, "Demo.pad"),
+            ActSdkAssemblyPath = Path.Combine(SdkFolder, "Act.Framework.dll"), ActPadFilePath = Path.Combine(database, "Demo.pad"),
             ActSdkUsername = "anna", ActSdkPassword = "demo",
         };
     }

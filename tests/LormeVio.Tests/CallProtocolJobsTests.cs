@@ -1,12 +1,13 @@
-using System.Reflection;
+using System.Xml.Linq;
 using LormeVio.Connector.MicroSip.Windows.HostedServices;
 using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Services;
-using LormeVio.Connector.MicroSip.Windows.Services.NumberResearch;
 using LormeVio.Connector.MicroSip.Windows.Startup;
+using LormeVio.Contracts.Contacts;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace LormeVio.Tests;
@@ -51,19 +52,24 @@ public sealed class CallProtocolJobsTests(PortalStandInFixture portal) : IClassF
     }
 
     [Fact]
-    public async Task History_from_the_workspace_reaches_the_portal_and_needs_a_target()
+    public async Task History_from_the_workspace_reaches_the_portal_and_act_and_needs_a_target()
     {
-        var service = Build(portal.Settings());
-        var sessionId = await DialAsync(service, "030 5550202", "Bernd Kaiser");
+        var service = Build(ActJobsTests.SdkSettings(_folder) with { PortalBaseUrl = portal.BaseUrl, ApiKey = "key-1", TenantIdentifier = "T1" });
+        // Anna Müller's number in the ACT! SDK stand-in.
+        var sessionId = await DialAsync(service, "+49 30 9876543", "Anna Müller");
 
         var noTarget = await service.CreateHistoryFromWorkspaceAsync(new CallProtocolHistoryRequest { SessionId = sessionId }, None);
-        var sent = await service.CreateHistoryFromWorkspaceAsync(
-            new CallProtocolHistoryRequest { SessionId = sessionId, SendToPortal = true, PortalSubject = "Rückruf wegen Angebot" }, None);
+        var sent = await service.CreateHistoryFromWorkspaceAsync(new CallProtocolHistoryRequest
+        {
+            SessionId = sessionId, SendToPortal = true, SendToAct = true, Subject = "Rückruf wegen Angebot", ActDescription = "Angebot bis Freitag",
+        }, None);
 
         Assert.Equal((false, "Bitte mindestens ein Ziel auswählen."), (noTarget.Success, noTarget.Message));
         Assert.True(sent.Success, sent.Message);
         var activity = Assert.Single(portal.Store.Read(d => d.Activities.Where(a => a.Subject == "Rückruf wegen Angebot").ToList()));
-        Assert.Contains("Rufnummer: 030 5550202", activity.Description);
+        Assert.Contains("Rufnummer: +49 30 9876543", activity.Description);
+        var history = Assert.Single(XDocument.Load(Path.Combine(_folder, "Demo.xml")).Root!.Element("Histories")!.Elements());
+        Assert.Equal(("Rückruf wegen Angebot", "Angebot bis Freitag"), (history.Attribute("regarding")!.Value, history.Element("Details")!.Value));
         Assert.True(Assert.Single((await service.GetWorkspaceSnapshotAsync(None)).Sessions, s => s.SessionId == sessionId).Captured);
     }
 
@@ -88,6 +94,22 @@ public sealed class CallProtocolJobsTests(PortalStandInFixture portal) : IClassF
         Assert.Equal("completed", session.TranscriptionStatus);
         Assert.StartsWith("Aufnahme 20261213_150000_in_+49305550303.mp3: MP3", session.TranscriptText);
         Assert.False(string.IsNullOrWhiteSpace(session.SummaryText));
+    }
+
+    [Fact]
+    public async Task A_call_with_an_unknown_number_is_researched_with_its_region_and_the_local_contact()
+    {
+        await new LocalContactDirectoryStore(NullLogger<LocalContactDirectoryStore>.Instance, Path.Combine(_folder, "local-contacts.json"))
+            .SaveAsync([new ContactDirectoryEntryResponse("Dora Weiss", "+49 30 5550505", "", "", "", "Weiss GmbH", "17", "", false)], None);
+        var service = Build(portal.Settings() with { UnknownNumberResearchAutoRun = true });
+
+        await service.TrackCallEventAsync(Event("call-start", "+49 30 5550505", "call-505", DateTimeOffset.Now), None);
+        var sessionId = (await service.GetWorkspaceSnapshotAsync(None)).Sessions.Single(s => s.PhoneNumber == "+49 30 5550505").SessionId;
+        var research = (await WaitForAsync(service, sessionId, s => s.UnknownNumberResearch is not null)).UnknownNumberResearch!;
+
+        Assert.Equal(("DE", "30", "Berlin"), (research.CountryIso, research.AreaCode, research.RegionName));
+        var lookup = Assert.Single(research.InternalLookups!);
+        Assert.Equal(("Dora Weiss", $"{portal.BaseUrl}/contacts/17?tenant=T1"), (lookup.ResolvedName, lookup.Url));
     }
 
     [Fact]
@@ -128,8 +150,8 @@ public sealed class CallProtocolJobsTests(PortalStandInFixture portal) : IClassF
         builder.Configuration["ConnectorSite:SettingsFilePath"] = Path.Combine(_folder, "connector-settings.json");
         builder.Services.AddConnectorServices(builder.Configuration);
         builder.Services.AddSingleton<IConnectorSettingsStore>(new SettingsStub(settings));
-        builder.Services.AddSingleton(DispatchProxy.Create<IActWebApiDirectoryClient, ConnectorStoreTests.NotCalled>());
-        builder.Services.AddSingleton(DispatchProxy.Create<INumberResearchProvider, ConnectorStoreTests.NotCalled>());
+        builder.Services.AddSingleton<ILocalContactDirectoryStore>(
+            new LocalContactDirectoryStore(NullLogger<LocalContactDirectoryStore>.Instance, Path.Combine(_folder, "local-contacts.json")));
         var app = builder.Build();
         _apps.Add(app);
         return app.Services.GetRequiredService<CallProtocolWindowService>();
