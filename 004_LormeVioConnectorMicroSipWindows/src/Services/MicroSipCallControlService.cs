@@ -130,25 +130,8 @@ public sealed class MicroSipCallControlService : IMicroSipCallControlService
             return Record(ConnectorActionResult.Fail("MicroSIP läuft nicht — es gibt kein Gespräch."));
         }
 
-        try
-        {
-            var startInfo = new System.Diagnostics.ProcessStartInfo
-            {
-                FileName = executablePath,
-                Arguments = command,
-                WorkingDirectory = Path.GetDirectoryName(executablePath) ?? AppContext.BaseDirectory,
-                UseShellExecute = true
-            };
-
-            using var process = System.Diagnostics.Process.Start(startInfo);
-            _logger.LogInformation("MicroSIP-Befehl {Command} gesendet.", command);
-            return Record(ConnectorActionResult.Ok(successMessage));
-        }
-        catch (Exception exception)
-        {
-            _logger.LogWarning(exception, "MicroSIP-Befehl {Command} konnte nicht gesendet werden.", command);
-            return Record(ConnectorActionResult.Fail($"MicroSIP-Befehl konnte nicht gesendet werden: {exception.Message}"));
-        }
+        return Record(MicroSipProcessService.StartExecutable(executablePath, command, "MicroSIP", _logger)
+            ?? ConnectorActionResult.Ok(successMessage));
     }
 
     private ConnectorActionResult Record(ConnectorActionResult result)

@@ -295,7 +295,7 @@ public sealed class MicroSipInstallerService : IMicroSipInstallerService
             .FirstOrDefault();
     }
 
-    private static string? TryReadFileVersion(string executable)
+    internal static string? TryReadFileVersion(string executable)
     {
         try
         {

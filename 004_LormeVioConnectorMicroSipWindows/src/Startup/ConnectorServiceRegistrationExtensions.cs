@@ -45,17 +45,17 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<IOptimizationAuditService, OptimizationAuditService>();
         services.AddSingleton<IConnectorRuntimeState, ConnectorRuntimeState>();
         services.AddSingleton<IAudioDeviceCatalogService, AudioDeviceCatalogService>();
-        // pending: MicroSipProcessService services.AddSingleton<IMicroSipProcessService, MicroSipProcessService>();
+        services.AddSingleton<IMicroSipProcessService, MicroSipProcessService>();
         services.AddSingleton<IMicroSipCallControlService, MicroSipCallControlService>();
-        // pending: TapiLineService services.AddSingleton<ITapiLineService, TapiLineService>();
-        // pending: DesktopCallClientService services.AddSingleton<IDesktopCallClientService, DesktopCallClientService>();
-        // pending: MicroSipConfigurationService services.AddSingleton<IMicroSipConfigurationService, MicroSipConfigurationService>();
+        services.AddSingleton<ITapiLineService, TapiLineService>();
+        services.AddSingleton<IDesktopCallClientService, DesktopCallClientService>();
+        services.AddSingleton<IMicroSipConfigurationService, MicroSipConfigurationService>();
         // pending: CallRecordingForwarder services.AddSingleton<ICallRecordingForwarder, CallRecordingForwarder>();
         services.AddSingleton<IConnectorPermissionsService, ConnectorPermissionsService>();
         services.AddSingleton<ILicenseStateService, LicenseStateService>();
         services.AddSingleton<ICallJournalPortalForwarder, CallJournalPortalForwarder>();
         // pending: BridgeUpdateService services.AddSingleton<IBridgeUpdateService, BridgeUpdateService>();
-        // pending: MicroSipUpdateService services.AddSingleton<IMicroSipUpdateService, MicroSipUpdateService>();
+        services.AddSingleton<IMicroSipUpdateService, MicroSipUpdateService>();
         services.AddSingleton<IWindowsAutoStartService, WindowsAutoStartService>();
         // pending: GoogleContactsOAuthService services.AddSingleton<GoogleContactsOAuthService>();
         // pending: MicrosoftContactsOAuthService services.AddSingleton<MicrosoftContactsOAuthService>();
@@ -94,10 +94,10 @@ public static class ConnectorServiceRegistrationExtensions
         // pending: UserDirectoryWarmupHostedService services.AddHostedService<UserDirectoryWarmupHostedService>();
 
         services.AddSingleton<ITranscriptionCacheStore, TranscriptionCacheStore>();
-        // pending: MicroSipConfigurationService services.AddSingleton<MicroSipInstallerService>();
+        services.AddSingleton<MicroSipInstallerService>();
         // The concrete type is registered first and the interface forwards to it, so code asking
         // for MicroSipInstallerService or IMicroSipInstallerService shares one instance.
-        // pending: MicroSipConfigurationService services.AddSingleton<IMicroSipInstallerService>(sp => sp.GetRequiredService<MicroSipInstallerService>());
+        services.AddSingleton<IMicroSipInstallerService>(sp => sp.GetRequiredService<MicroSipInstallerService>());
         // pending: MeetingRecorderService services.AddSingleton<MeetingRecorderService>();
         services.AddSingleton<ILocalContactDirectoryStore, LocalContactDirectoryStore>();
         services.AddSingleton<IPrivateContactStore, PrivateContactStore>();
@@ -105,7 +105,7 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<ICallListGroupSourceService, CallListGroupSourceService>();
         services.AddSingleton<IAudioRetentionCleanupService, AudioRetentionCleanupService>();
         services.AddHostedService<AudioRetentionCleanupHostedService>();
-        // pending: MicroSipContactSyncService services.AddSingleton<IMicroSipContactSyncService, MicroSipContactSyncService>();
+        services.AddSingleton<IMicroSipContactSyncService, MicroSipContactSyncService>();
         services.AddSingleton<ISipProviderCatalogService, SipProviderCatalogService>();
         services.AddSingleton<IPortalConnectFlowService, PortalConnectFlowService>();
         // pending: AudioAutomationService services.AddSingleton<AudioAutomationService>();
@@ -166,11 +166,11 @@ public static class ConnectorServiceRegistrationExtensions
 
         // pending: BridgeUpdateCheckHostedService services.AddHostedService<BridgeUpdateCheckHostedService>();
 
-        // pending: MicroSipUpdateCheckHostedService services.AddHostedService<MicroSipUpdateCheckHostedService>();
+        services.AddHostedService<MicroSipUpdateCheckHostedService>();
 
-        // pending: MicroSipManagedEnforcementHostedService services.AddHostedService<MicroSipManagedEnforcementHostedService>();
+        services.AddHostedService<MicroSipManagedEnforcementHostedService>();
 
-        // pending: MicroSipProcessWatchdogHostedService services.AddHostedService<MicroSipProcessWatchdogHostedService>();
+        services.AddHostedService<MicroSipProcessWatchdogHostedService>();
 
         services.AddHostedService<PortalAiSettingsRefreshHostedService>();
 
