@@ -273,6 +273,40 @@ public static class PortalStandInApp
             d.Provisioning.SipAccounts,
         })));
 
+        // MicroSIP release feed (MicroSipUpdateService) and the portable package it names: a zip
+        // with the release notes of the version held in PortalData.MicroSipRelease.
+        const string microSipDownloadRoute = "/integrations/v1/lormevio/releases/microsip-portable/download";
+        static byte[] MicroSipPackage(PortalMicroSipRelease release)
+        {
+            using var zip = new MemoryStream();
+            using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create))
+            {
+                var entry = archive.CreateEntry("release-notes.txt");
+                entry.LastWriteTime = release.PublishedAt;
+                using var writer = new StreamWriter(entry.Open());
+                writer.Write($"MicroSIP {release.Version}\r\n{release.ReleaseNotes}\r\n");
+            }
+
+            return zip.ToArray();
+        }
+
+        api.MapGet(PortalRoutes.LormeVioMicroSipLatestRelease, () => store.Read(d =>
+        {
+            var package = MicroSipPackage(d.MicroSipRelease);
+            return Ok(new
+            {
+                latestVersion = d.MicroSipRelease.Version,
+                downloadUrl = microSipDownloadRoute,
+                downloadSha256 = Convert.ToHexStringLower(SHA256.HashData(package)),
+                downloadSize = package.Length,
+                releaseNotes = d.MicroSipRelease.ReleaseNotes,
+                publishedAt = d.MicroSipRelease.PublishedAt,
+            });
+        }));
+
+        api.MapGet(microSipDownloadRoute, () => store.Read(d =>
+            Results.File(MicroSipPackage(d.MicroSipRelease), "application/zip", $"MicroSIP-{d.MicroSipRelease.Version}.zip")));
+
         return app;
     }
 

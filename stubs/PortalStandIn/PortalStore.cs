@@ -21,6 +21,8 @@ public sealed record PortalSipAccount(
     string ProfileId, int AccountId, string SipServer, string SipDomain, string SipUsername,
     string SipAuthId, string SipDisplayName, string SipTransport);
 
+public sealed record PortalMicroSipRelease(string Version, string ReleaseNotes, DateTimeOffset PublishedAt);
+
 public sealed record PortalProvisioning(string Version, bool WizardCompleted, IReadOnlyList<PortalSipAccount> SipAccounts);
 
 public sealed class PortalPermissions
@@ -57,6 +59,8 @@ public sealed class PortalData
     public UpsertTenantComplianceSettingsRequest Compliance { get; set; } = new();
     public PortalProvisioning Provisioning { get; set; } = new("1", true,
         [new("portal-1001", 1, "127.0.0.1", "127.0.0.1", "1001", "1001", "Anna Berger", "udp")]);
+    public PortalMicroSipRelease MicroSipRelease { get; set; } =
+        new("3.22.1", "Stand-in-Paket: nur diese Versionshinweise.", DateTimeOffset.Parse("2026-01-05T08:00:00Z"));
 
     public List<CallEventRequest> CallEvents { get; set; } = [];
     public List<CreateActivityRequest> Activities { get; set; } = [];
