@@ -119,7 +119,8 @@ public sealed class MicroSipJobsTests(PortalStandInFixture portal) : IClassFixtu
         {
             MicroSipProfiles = snapshot.Profiles,
             ActiveMicroSipProfileId = snapshot.Profiles.First().ProfileId,
-            SipDomain = "sipgate.de",
+            // The root fields mirror the active profile, as an import hands them over.
+            SipServer = "sipgate.de", SipDomain = "sipgate.de", SipUsername = "1001", SipPassword = "geheim",
             EnableCallRecording = true,
             CallRecordingDirectory = recordings,
             CallRecordingFormat = "wav",
@@ -132,6 +133,7 @@ public sealed class MicroSipJobsTests(PortalStandInFixture portal) : IClassFixtu
         Assert.Equal(["Settings", "Account1", "Account2"], written.Keys);
         Assert.Equal(("1", "bell.wav", "never"), (written["Settings"]["accountId"], written["Settings"]["ringtone"], written["Settings"]["updatesInterval"]));
         Assert.Equal((recordings, "wav", "1"), (written["Settings"]["recordingPath"], written["Settings"]["recordingFormat"], written["Settings"]["autoRecording"]));
+        Assert.Equal(("1001", "geheim", "sipgate.de"), (written["Account1"]["username"], written["Account1"]["password"], written["Account1"]["proxy"]));
         Assert.Equal(("22", "auth22", "1"), (written["Account2"]["username"], written["Account2"]["authID"], written["Account2"]["srtp"]));
         Assert.EndsWith("call-end", written["Settings"]["cmdCallEnd"]);
         Assert.Contains("http://127.0.0.1:6061/api/hooks/microsip",

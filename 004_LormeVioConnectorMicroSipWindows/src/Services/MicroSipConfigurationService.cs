@@ -175,12 +175,16 @@ public sealed class MicroSipConfigurationService(
         try
         {
             var ini = MicroSipIniFile.Load(path);
-            foreach (var stale in AccountIds(ini).Except(settings.MicroSipProfiles.Select(p => p.AccountId)).ToList())
+            // A profile without user name or server is not an account MicroSIP could register.
+            var profiles = settings.MicroSipProfiles
+                .Where(p => !string.IsNullOrWhiteSpace(p.SipUsername) && !string.IsNullOrWhiteSpace(p.SipServer + p.SipDomain))
+                .ToArray();
+            foreach (var stale in AccountIds(ini).Except(profiles.Select(p => p.AccountId)).ToList())
             {
                 ini.RemoveSection(AccountSectionPrefix + stale);
             }
 
-            foreach (var profile in settings.MicroSipProfiles)
+            foreach (var profile in profiles)
             {
                 var section = AccountSectionPrefix + profile.AccountId;
                 ini.Set(section, "label", string.IsNullOrWhiteSpace(profile.SipDisplayName) ? profile.SipUsername : profile.SipDisplayName);
@@ -195,7 +199,7 @@ public sealed class MicroSipConfigurationService(
                 ini.Set(section, "voicemailNumber", profile.SipVoicemailNumber);
             }
 
-            var active = settings.MicroSipProfiles.FirstOrDefault(p =>
+            var active = profiles.FirstOrDefault(p =>
                 string.Equals(p.ProfileId, settings.ActiveMicroSipProfileId, StringComparison.OrdinalIgnoreCase));
             ini.Set(SettingsSection, "accountId", active?.AccountId.ToString());
             ApplyAudioDevices(ini, settings);
@@ -222,7 +226,7 @@ public sealed class MicroSipConfigurationService(
             }
 
             ini.Save(path);
-            logger.LogInformation("MicroSIP-Konfiguration {Path} geschrieben ({Count} Konten).", path, settings.MicroSipProfiles.Count);
+            logger.LogInformation("MicroSIP-Konfiguration {Path} geschrieben ({Count} Konten).", path, profiles.Length);
             return ConnectorActionResult.Ok($"MicroSIP-Konfiguration geschrieben: {path}",
                 new Dictionary<string, string> { ["configurationPath"] = path });
         }
