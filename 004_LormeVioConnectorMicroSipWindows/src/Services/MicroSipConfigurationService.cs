@@ -205,9 +205,7 @@ public sealed class MicroSipConfigurationService(
             ApplyAudioDevices(ini, settings);
             if (settings.EnableLormeVioManagedRecording)
             {
-                var recordings = string.IsNullOrWhiteSpace(settings.CallRecordingDirectory)
-                    ? ConnectorStoragePaths.ResolveSharedRecordingsRootPath()
-                    : ConnectorStoragePaths.ResolveConfiguredPath(settings.CallRecordingDirectory);
+                var recordings = CallRecordingForwarder.ResolveRecordingDirectory(settings);
                 Directory.CreateDirectory(recordings);
                 ini.Set(SettingsSection, "recordingPath", recordings);
                 ini.Set(SettingsSection, "recordingFormat", settings.CallRecordingFormat);
