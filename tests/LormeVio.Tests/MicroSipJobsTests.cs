@@ -210,6 +210,44 @@ public sealed class MicroSipJobsTests(PortalStandInFixture portal) : IClassFixtu
         Assert.False(Service<IConnectorRuntimeState>().IsMicroSipMaintenance);
     }
 
+    [Fact]
+    public async Task Bundled_package_is_installed_into_the_managed_folder_and_installations_are_consolidated()
+    {
+        var bundle = Path.Combine(AppContext.BaseDirectory, "third-party", "microsip");
+        Directory.CreateDirectory(bundle);
+        try
+        {
+            using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(bundle, "MicroSIP-3.22.1.zip"), System.IO.Compression.ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry("MicroSIP/microsip.exe").Open()))
+            {
+                writer.Write("MicroSIP");
+            }
+
+            await SaveSettingsAsync(s => s with { MicroSipExecutablePath = string.Empty });
+            var installed = await Service<MicroSipInstallerService>().InstallPortableAsync(CancellationToken.None);
+            var managed = Path.Combine(MicroSipConfigurationService.ResolveManagedInstallDirectory(), "MicroSIP", "microsip.exe");
+
+            Assert.True(installed.Success, installed.Message);
+            Assert.Equal(managed, (await Service<IConnectorSettingsStore>().GetAsync(CancellationToken.None)).MicroSipExecutablePath);
+            Assert.Contains("updatesInterval=never", File.ReadAllText(Path.Combine(Path.GetDirectoryName(managed)!, "microsip.ini")));
+
+            await SaveSettingsAsync(s => s with { MicroSipExecutablePath = StandIn });
+            var configuration = Service<IMicroSipConfigurationService>();
+            var found = await configuration.ScanInstallationsAsync(CancellationToken.None);
+            var consolidated = await configuration.ConsolidateInstallationsAsync(CancellationToken.None);
+
+            Assert.Equal([(StandIn, true, false), (managed, false, true)], found.Select(i => (i.ExecutablePath, i.IsConfigured, i.IsManaged)));
+            Assert.True(consolidated.Success, consolidated.Message);
+            Assert.Equal((StandIn, managed), (consolidated.ExecutablePath, Assert.Single(consolidated.OtherInstallations)));
+            Assert.Contains("updatesInterval=never", File.ReadAllText(Path.Combine(_folder, "microsip.ini")));
+        }
+        finally
+        {
+            Directory.Delete(Path.GetDirectoryName(bundle)!, recursive: true);
+            Directory.Delete(MicroSipConfigurationService.ResolveManagedInstallDirectory(), recursive: true);
+        }
+    }
+
     private async Task SaveSettingsAsync(Func<ConnectorSettings, ConnectorSettings> change)
     {
         var store = Service<IConnectorSettingsStore>();

@@ -243,8 +243,9 @@ public sealed class MicroSipConfigurationService(
     {
         var configured = (await settingsStore.GetAsync(cancellationToken)).MicroSipExecutablePath;
         var configuredPath = string.IsNullOrWhiteSpace(configured) ? null : Path.GetFullPath(configured);
-        var managed = Path.Combine(ResolveManagedInstallDirectory(), "microsip.exe");
-        string[] candidates =
+        var managedDirectory = ResolveManagedInstallDirectory();
+        var managed = Directory.Exists(managedDirectory) ? MicroSipInstallerService.ResolveExtractedExecutable(managedDirectory) : null;
+        string?[] candidates =
         [
             configured,
             managed,
@@ -256,7 +257,7 @@ public sealed class MicroSipConfigurationService(
 
         return candidates
             .Where(path => !string.IsNullOrWhiteSpace(path) && File.Exists(path))
-            .Select(Path.GetFullPath)
+            .Select(path => Path.GetFullPath(path!))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Select(path => new MicroSipInstallationInfo(
                 path,

@@ -282,7 +282,7 @@ public sealed class MicroSipInstallerService : IMicroSipInstallerService
         }
     }
 
-    private static string? ResolveExtractedExecutable(string targetDirectory)
+    internal static string? ResolveExtractedExecutable(string targetDirectory)
     {
         string direct = Path.Combine(targetDirectory, "microsip.exe");
         if (File.Exists(direct))
