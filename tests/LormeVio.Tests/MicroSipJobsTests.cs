@@ -75,6 +75,7 @@ public sealed class MicroSipJobsTests(PortalStandInFixture portal) : IClassFixtu
         if (!OperatingSystem.IsWindows())
         {
             Assert.Contains("nur unter Windows", (await client.DialAsync(new DialCommand { PhoneNumber = "030 1234" }, CancellationToken.None)).Message);
+            Assert.Contains("nur unter Windows", (await Service<IMicroSipCallControlService>().ReconnectAudioAsync(CancellationToken.None)).Message);
         }
     }
 
@@ -83,7 +84,9 @@ public sealed class MicroSipJobsTests(PortalStandInFixture portal) : IClassFixtu
     {
         var process = Service<IMicroSipProcessService>();
         await RunStandInAsync("0301112223", calls => calls.Count == 1);
-        await RunStandInAsync("/hangupall", calls => calls.All(c => c.EndedAt is not null));
+        var hungUp = await Service<IMicroSipCallControlService>().HangUpAsync(CancellationToken.None);
+        await EventuallyAsync(async () => (await process.GetCallHistoryAsync(CancellationToken.None)).Items.All(c => c.EndedAt is not null));
+        Assert.True(hungUp.Success, hungUp.Message);
         await RunStandInAsync("/incoming:089555", calls => calls.Count == 2);
 
         var first = await process.CapturePendingEventsAsync(CancellationToken.None);

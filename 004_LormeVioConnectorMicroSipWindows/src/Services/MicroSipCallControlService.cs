@@ -97,6 +97,11 @@ public sealed class MicroSipCallControlService : IMicroSipCallControlService
     /// </summary>
     public async Task<ConnectorActionResult> ReconnectAudioAsync(CancellationToken cancellationToken)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            return Record(ConnectorActionResult.Fail("Audio neu verbinden ist nur unter Windows möglich."));
+        }
+
         var settings = await _settingsStore.GetAsync(cancellationToken);
         var windows = FindMainWindows(settings.MicroSipExecutablePath);
         if (windows.Count == 0)
@@ -124,8 +129,9 @@ public sealed class MicroSipCallControlService : IMicroSipCallControlService
             return Record(ConnectorActionResult.Fail("MicroSIP wurde nicht gefunden."));
         }
 
-        // Ohne laufendes MicroSIP würde das Kommando stumm wirkungslos bleiben.
-        if (FindMainWindows(executablePath).Count == 0)
+        // Ohne laufendes MicroSIP würde das Kommando stumm wirkungslos bleiben. Fenster gibt es nur
+        // unter Windows; sonst zählt der Prozess.
+        if (OperatingSystem.IsWindows() ? FindMainWindows(executablePath).Count == 0 : !MicroSipProcessService.IsProgramRunning(executablePath))
         {
             return Record(ConnectorActionResult.Fail("MicroSIP läuft nicht — es gibt kein Gespräch."));
         }

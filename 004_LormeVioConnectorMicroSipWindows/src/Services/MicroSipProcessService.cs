@@ -20,6 +20,7 @@ public sealed partial class MicroSipProcessService(
     public const string CallsFileName = "Calls.xml";
 
     private static readonly TimeSpan ExitTimeout = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(100);
 
     // Calls that ended before this service was created are history, not pending events.
     private readonly DateTimeOffset _captureSince = DateTimeOffset.UtcNow;
@@ -61,24 +62,26 @@ public sealed partial class MicroSipProcessService(
     public async Task<ConnectorActionResult> StopIfRunningAsync(CancellationToken cancellationToken)
     {
         var executablePath = (await settingsStore.GetAsync(cancellationToken)).MicroSipExecutablePath;
-        var processes = FindProcesses(executablePath);
-        if (processes.Count == 0)
+        if (!IsProgramRunning(executablePath))
         {
             return ConnectorActionResult.Ok("MicroSIP läuft nicht.");
         }
 
-        // MicroSIP closes itself on /exit and saves its state; what is still there afterwards is ended.
+        // MicroSIP closes itself on /exit and saves its state (the start that hands /exit over ends
+        // too); what is still there afterwards is ended.
         StartExecutable(executablePath, "/exit", "MicroSIP", logger);
-        foreach (var process in processes)
+        for (var waited = TimeSpan.Zero; waited < ExitTimeout && IsProgramRunning(executablePath); waited += PollInterval)
+        {
+            await Task.Delay(PollInterval, cancellationToken);
+        }
+
+        foreach (var process in FindProcesses(executablePath))
         {
             using (process)
             {
-                if (!process.WaitForExit(ExitTimeout))
-                {
-                    logger.LogWarning("MicroSIP (PID {ProcessId}) hat sich nicht beendet und wird abgebrochen.", process.Id);
-                    process.Kill();
-                    await process.WaitForExitAsync(cancellationToken);
-                }
+                logger.LogWarning("MicroSIP (PID {ProcessId}) hat sich nicht beendet und wird abgebrochen.", process.Id);
+                process.Kill();
+                await process.WaitForExitAsync(cancellationToken);
             }
         }
 
