@@ -438,7 +438,7 @@ public sealed class CallRecordingForwarder(
         ScanRecordings(ResolveRecordingDirectory(settings))
             .FirstOrDefault(file => string.Equals(file.ExternalRecordingId, recordingId?.Trim(), StringComparison.OrdinalIgnoreCase));
 
-    private static string ResolveRecordingDirectory(ConnectorSettings settings) =>
+    internal static string ResolveRecordingDirectory(ConnectorSettings settings) =>
         string.IsNullOrWhiteSpace(settings.CallRecordingDirectory)
             ? ConnectorStoragePaths.ResolveSharedRecordingsRootPath()
             : ConnectorStoragePaths.ResolveConfiguredPath(settings.CallRecordingDirectory);

@@ -46,17 +46,17 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<IOptimizationAuditService, OptimizationAuditService>();
         services.AddSingleton<IConnectorRuntimeState, ConnectorRuntimeState>();
         services.AddSingleton<IAudioDeviceCatalogService, AudioDeviceCatalogService>();
-        // pending: MicroSipProcessService services.AddSingleton<IMicroSipProcessService, MicroSipProcessService>();
+        services.AddSingleton<IMicroSipProcessService, MicroSipProcessService>();
         services.AddSingleton<IMicroSipCallControlService, MicroSipCallControlService>();
-        // pending: TapiLineService services.AddSingleton<ITapiLineService, TapiLineService>();
-        // pending: DesktopCallClientService services.AddSingleton<IDesktopCallClientService, DesktopCallClientService>();
-        // pending: MicroSipConfigurationService services.AddSingleton<IMicroSipConfigurationService, MicroSipConfigurationService>();
+        services.AddSingleton<ITapiLineService, TapiLineService>();
+        services.AddSingleton<IDesktopCallClientService, DesktopCallClientService>();
+        services.AddSingleton<IMicroSipConfigurationService, MicroSipConfigurationService>();
         services.AddSingleton<ICallRecordingForwarder, CallRecordingForwarder>();
         services.AddSingleton<IConnectorPermissionsService, ConnectorPermissionsService>();
         services.AddSingleton<ILicenseStateService, LicenseStateService>();
         services.AddSingleton<ICallJournalPortalForwarder, CallJournalPortalForwarder>();
         services.AddSingleton<IBridgeUpdateService, BridgeUpdateService>();
-        // pending: MicroSipUpdateService services.AddSingleton<IMicroSipUpdateService, MicroSipUpdateService>();
+        services.AddSingleton<IMicroSipUpdateService, MicroSipUpdateService>();
         services.AddSingleton<IWindowsAutoStartService, WindowsAutoStartService>();
         services.AddSingleton<GoogleContactsOAuthService>();
         services.AddSingleton<MicrosoftContactsOAuthService>();
@@ -95,10 +95,10 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddHostedService<UserDirectoryWarmupHostedService>();
 
         services.AddSingleton<ITranscriptionCacheStore, TranscriptionCacheStore>();
-        // pending: MicroSipConfigurationService services.AddSingleton<MicroSipInstallerService>();
+        services.AddSingleton<MicroSipInstallerService>();
         // The concrete type is registered first and the interface forwards to it, so code asking
         // for MicroSipInstallerService or IMicroSipInstallerService shares one instance.
-        // pending: MicroSipConfigurationService services.AddSingleton<IMicroSipInstallerService>(sp => sp.GetRequiredService<MicroSipInstallerService>());
+        services.AddSingleton<IMicroSipInstallerService>(sp => sp.GetRequiredService<MicroSipInstallerService>());
         services.AddSingleton<MeetingRecorderService>();
         services.AddSingleton<ILocalContactDirectoryStore, LocalContactDirectoryStore>();
         services.AddSingleton<IPrivateContactStore, PrivateContactStore>();
@@ -106,7 +106,7 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddSingleton<ICallListGroupSourceService, CallListGroupSourceService>();
         services.AddSingleton<IAudioRetentionCleanupService, AudioRetentionCleanupService>();
         services.AddHostedService<AudioRetentionCleanupHostedService>();
-        // pending: MicroSipContactSyncService services.AddSingleton<IMicroSipContactSyncService, MicroSipContactSyncService>();
+        services.AddSingleton<IMicroSipContactSyncService, MicroSipContactSyncService>();
         services.AddSingleton<ISipProviderCatalogService, SipProviderCatalogService>();
         services.AddSingleton<IPortalConnectFlowService, PortalConnectFlowService>();
         services.AddSingleton<AudioAutomationService>();
@@ -169,11 +169,11 @@ public static class ConnectorServiceRegistrationExtensions
 
         services.AddHostedService<BridgeUpdateCheckHostedService>();
 
-        // pending: MicroSipUpdateCheckHostedService services.AddHostedService<MicroSipUpdateCheckHostedService>();
+        services.AddHostedService<MicroSipUpdateCheckHostedService>();
 
-        // pending: MicroSipManagedEnforcementHostedService services.AddHostedService<MicroSipManagedEnforcementHostedService>();
+        services.AddHostedService<MicroSipManagedEnforcementHostedService>();
 
-        // pending: MicroSipProcessWatchdogHostedService services.AddHostedService<MicroSipProcessWatchdogHostedService>();
+        services.AddHostedService<MicroSipProcessWatchdogHostedService>();
 
         services.AddHostedService<PortalAiSettingsRefreshHostedService>();
 
