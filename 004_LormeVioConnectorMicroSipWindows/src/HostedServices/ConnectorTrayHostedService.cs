@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace LormeVio.Connector.MicroSip.Windows.HostedServices;
 
 /// <summary>
-/// The bridge's icon in the notification area (open, exit), the global hotkey for a region capture
+/// The bridge's icon in the notification area (open, call protocol, exit), the global hotkey for a region capture
 /// (EnableScreenCaptureHotkey, ScreenCaptureHotkey; read at start), the region selection it starts and the
 /// incoming-call overlay (EnableIncomingCallOverlay, IncomingCallOverlayDurationSeconds), all on an STA UI
 /// thread of its own. Only on Windows with a desktop, as AppWindowService; elsewhere nothing starts and no
@@ -16,6 +16,7 @@ namespace LormeVio.Connector.MicroSip.Windows.HostedServices;
 public sealed class ConnectorTrayHostedService(
     ScreenCaptureService screenCaptureService,
     IAppWindowService appWindowService,
+    CallProtocolWindowService callProtocolWindowService,
     IConnectorSettingsStore settingsStore,
     IHostApplicationLifetime applicationLifetime,
     ILogger<ConnectorTrayHostedService> logger) : IHostedService, IIncomingCallNotificationPresenter, IScreenRegionCaptureTrigger
@@ -100,6 +101,7 @@ public sealed class ConnectorTrayHostedService(
             _ = _dispatcher.Handle;
             var menu = new ContextMenuStrip();
             menu.Items.Add("LormeVio Bridge öffnen", null, (_, _) => OpenAppWindow());
+            menu.Items.Add("Anrufprotokoll", null, (_, _) => _ = callProtocolWindowService.RequestOpenWindowAsync());
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Beenden", null, (_, _) => applicationLifetime.StopApplication());
             _notifyIcon = new NotifyIcon { Icon = LoadIcon(), Text = "LormeVio Bridge", ContextMenuStrip = menu, Visible = true };
