@@ -3,8 +3,27 @@ namespace LormeVio.Connector.MicroSip.Windows.Models;
 // Parts of ConnectorStatusSnapshot. A part whose service is not written yet stays empty; the
 // service that fills it gives it its fields.
 
+/// <summary>
+/// The AI settings in force (from the portal or the local settings, as Source says), without the
+/// key itself: only whether one is set and when it expires.
+/// </summary>
 public sealed class AiSettingsStatusSnapshot
 {
+    public string Source { get; init; } = string.Empty;
+
+    public string? StatusMessage { get; init; }
+
+    public bool EnableRecordingTranscription { get; init; }
+
+    public string MistralBaseUrl { get; init; } = string.Empty;
+
+    public bool MistralApiKeyConfigured { get; init; }
+
+    public DateTimeOffset? MistralApiKeyExpiresAt { get; init; }
+
+    public string MistralTranscriptionModel { get; init; } = string.Empty;
+
+    public string MistralTextModel { get; init; } = string.Empty;
 }
 
 /// <summary>

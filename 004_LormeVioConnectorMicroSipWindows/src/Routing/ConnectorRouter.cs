@@ -8,10 +8,10 @@ public static class ConnectorRouter
     public static RouteGroupBuilder MapConnectorRoutes(this IEndpointRouteBuilder endpoints)
     {
         var api = endpoints.MapGroup("/api");
-        // pending: ConnectorAdministrationService api.MapConnectorQueryRoutes();
-        // pending: ConnectorAdministrationService api.MapConnectorMutationRoutes();
+        api.MapConnectorQueryRoutes();
+        api.MapConnectorMutationRoutes();
         // pending: CallProtocolWindowService api.MapConnectorActionRoutes();
-        // pending: ConnectorAdministrationService api.MapConnectorHookRoutes();
+        api.MapConnectorHookRoutes();
         api.MapConnectorCallControlRoutes();
         api.MapConnectorLicenseRoutes();
         api.MapConnectorProvisioningRoutes();

@@ -125,7 +125,7 @@ public static class ConnectorServiceRegistrationExtensions
         services.AddHttpClient<ScreenCaptureUploadService>();
         services.AddHostedService<ScreenCaptureRetentionHostedService>();
         services.AddSingleton<IVirtualAudioAdapterService, VirtualAudioAdapterService>();
-        // pending: ConnectorAdministrationService services.AddSingleton<IConnectorAdministrationService, ConnectorAdministrationService>();
+        services.AddSingleton<IConnectorAdministrationService, ConnectorAdministrationService>();
         // All eight administration interfaces resolve to the single
         // IConnectorAdministrationService instance, so state changed through one facet is visible
         // through the others. Registering any of them with its own implementation type would split
