@@ -1,4 +1,3 @@
-using System.Reflection;
 using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Routing;
 using LormeVio.Connector.MicroSip.Windows.Services;
@@ -22,8 +21,7 @@ public sealed class AudioJobsTests : IDisposable
     [Fact]
     public async Task Incoming_call_start_rings_until_answer_end_or_busy_and_not_with_the_setting_off()
     {
-        await using var app = BuildConnector(services =>
-            services.AddSingleton(DispatchProxy.Create<IConnectorAdministrationService, HookAccepted>()));
+        await using var app = BuildConnector(_ => { });
         app.UseRouting();
         app.MapGroup("/api").MapConnectorHookRoutes();
         app.UseEndpoints(_ => { });
@@ -93,16 +91,5 @@ public sealed class AudioJobsTests : IDisposable
         public IReadOnlyCollection<AudioDeviceDescriptor> GetDevices() => devices;
 
         public AudioDeviceDescriptor? GetDeviceById(string deviceId) => devices.FirstOrDefault(device => device.Id == deviceId);
-    }
-
-    /// <summary>
-    /// The administration facade is not written yet; the hook route only needs its hook call.
-    /// </summary>
-    public class HookAccepted : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
-            => targetMethod?.Name == nameof(IConnectorAdministrationService.HandleMicroSipHookAsync)
-                ? Task.CompletedTask
-                : throw new InvalidOperationException(targetMethod?.Name);
     }
 }

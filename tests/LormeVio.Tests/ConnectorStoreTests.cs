@@ -40,8 +40,6 @@ public sealed class ConnectorStoreTests : IDisposable
         // A folder that does not exist yet is created by the first write.
         var path = Path.Combine(_root, "nested", "private-contacts.json");
         builder.Services.AddSingleton<IPrivateContactStore>(new PrivateContactStore(NullLogger<PrivateContactStore>.Instance, path));
-        // Only there so the other mutation routes bind; no call reaches it here.
-        builder.Services.AddSingleton(DispatchProxy.Create<IConnectorAdministrationService, NotCalled>());
         await using var app = builder.Build();
         app.UseRouting();
         app.MapGroup("/api").MapConnectorMutationRoutes();
