@@ -759,7 +759,7 @@ public static class ConnectorActionRoutes
             var fullPath = Path.GetFullPath(filePath);
             var baseFull = Path.GetFullPath(baseDir);
             if (!fullPath.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
-                return Results.Forbid();
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             if (!System.IO.File.Exists(fullPath))
                 return Results.NotFound("Datei nicht gefunden.");
@@ -820,8 +820,9 @@ public static class ConnectorActionRoutes
             }
             try
             {
-                BrowserLauncher.TryOpenUrl(request.Url.Trim());
-                return Results.Ok(ConnectorActionResult.Ok(""));
+                return Results.Ok(BrowserLauncher.TryOpenUrl(request.Url.Trim())
+                    ? ConnectorActionResult.Ok("")
+                    : ConnectorActionResult.Fail("URL konnte nicht geöffnet werden: nur http(s)-Adressen, nur unter Windows."));
             }
             catch (Exception ex)
             {

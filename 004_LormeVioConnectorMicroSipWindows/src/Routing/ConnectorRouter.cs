@@ -10,7 +10,7 @@ public static class ConnectorRouter
         var api = endpoints.MapGroup("/api");
         api.MapConnectorQueryRoutes();
         api.MapConnectorMutationRoutes();
-        // pending: CallProtocolWindowService api.MapConnectorActionRoutes();
+        api.MapConnectorActionRoutes();
         api.MapConnectorHookRoutes();
         api.MapConnectorCallControlRoutes();
         api.MapConnectorLicenseRoutes();
