@@ -2,13 +2,10 @@ using System.Net;
 using System.Text.Json;
 using LormeVio.Connector.MicroSip.Windows.HostedServices;
 using LormeVio.Connector.MicroSip.Windows.Models;
-using LormeVio.Connector.MicroSip.Windows.Routing;
 using LormeVio.Connector.MicroSip.Windows.Services;
-using LormeVio.Connector.MicroSip.Windows.Startup;
 using LormeVio.Contracts.Contacts;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -34,23 +31,11 @@ public sealed class AdministrationJobsTests(PortalStandInFixture portal) : IClas
 
     public async Task InitializeAsync()
     {
-        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "MicroSipStandIn*"))
-        {
-            File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
-        }
-
-        var builder = WebApplication.CreateBuilder();
-        builder.Configuration["ConnectorSite:SettingsFilePath"] = Path.Combine(_folder, "connector-settings.json");
-        builder.Logging.ClearProviders();
-        builder.Services.AddConnectorServices(builder.Configuration);
-        builder.Services.AddSingleton<ILocalContactDirectoryStore>(
-            new LocalContactDirectoryStore(NullLogger<LocalContactDirectoryStore>.Instance, Path.Combine(_folder, "local-contacts.json")));
-        builder.Services.AddSingleton<IActCallHistoryStore>(
-            new ActCallHistoryStore(NullLogger<ActCallHistoryStore>.Instance, Path.Combine(_folder, "act-call-history.json")));
-        _app = builder.Build();
-        _app.UseRouting();
-        _app.MapConnectorRoutes();
-        _app.UseEndpoints(_ => { });
+        _app = RoutePipeline.Connector(_folder, services => services
+            .AddSingleton<ILocalContactDirectoryStore>(
+                new LocalContactDirectoryStore(NullLogger<LocalContactDirectoryStore>.Instance, Path.Combine(_folder, "local-contacts.json")))
+            .AddSingleton<IActCallHistoryStore>(
+                new ActCallHistoryStore(NullLogger<ActCallHistoryStore>.Instance, Path.Combine(_folder, "act-call-history.json"))));
         _pipeline = new RoutePipeline(_app);
         await Store.SaveAsync(portal.Settings() with { MicroSipExecutablePath = StandIn }, None);
     }
@@ -245,9 +230,9 @@ public sealed class AdministrationJobsTests(PortalStandInFixture portal) : IClas
         Assert.Equal((false, "Es ist keine Kontaktquelle ausgewählt."), (none.Success, none.Message));
     }
 
-    private static T Json<T>(string body) => JsonSerializer.Deserialize<T>(body, JsonSerializerOptions.Web)!;
+    internal static T Json<T>(string body) => JsonSerializer.Deserialize<T>(body, JsonSerializerOptions.Web)!;
 
-    private static async Task EventuallyAsync(Func<Task<bool>> condition)
+    internal static async Task EventuallyAsync(Func<Task<bool>> condition)
     {
         for (var attempt = 0; attempt < 100 && !await condition(); attempt++)
         {

@@ -4,7 +4,10 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
+using LormeVio.Connector.MicroSip.Windows.Routing;
+using LormeVio.Connector.MicroSip.Windows.Startup;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace LormeVio.Tests;
 
@@ -20,7 +23,9 @@ internal sealed class RoutePipeline(WebApplication app)
     {
         await using var scope = app.Services.CreateAsyncScope();
         var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        (context.Request.Method, context.Request.Path, context.Response.Body) = (method, url, new MemoryStream());
+        var (path, query) = url.Split('?', 2) is [var p, var q] ? (p, "?" + q) : (url, null);
+        (context.Request.Method, context.Request.Path, context.Request.QueryString, context.Response.Body) =
+            (method, path, new QueryString(query), new MemoryStream());
         if (body is not null)
         {
             var json = JsonSerializer.SerializeToUtf8Bytes(body, JsonSerializerOptions.Web);
@@ -30,6 +35,29 @@ internal sealed class RoutePipeline(WebApplication app)
 
         await _pipeline(context);
         return ((HttpStatusCode)context.Response.StatusCode, Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray()));
+    }
+
+    /// <summary>
+    /// The connector's own registration and router without the licence gate, with its settings file
+    /// and a copy of the MicroSIP stand-in in the given folder; more registrations may replace its own.
+    /// </summary>
+    public static WebApplication Connector(string folder, Action<IServiceCollection>? replace = null)
+    {
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "MicroSipStandIn*"))
+        {
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+        }
+
+        var builder = WebApplication.CreateBuilder();
+        builder.Configuration["ConnectorSite:SettingsFilePath"] = Path.Combine(folder, "connector-settings.json");
+        builder.Logging.ClearProviders();
+        builder.Services.AddConnectorServices(builder.Configuration);
+        replace?.Invoke(builder.Services);
+        var app = builder.Build();
+        app.UseRouting();
+        app.MapConnectorRoutes();
+        app.UseEndpoints(_ => { });
+        return app;
     }
 
     private sealed class HasBody : IHttpRequestBodyDetectionFeature
