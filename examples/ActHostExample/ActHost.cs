@@ -1,16 +1,13 @@
 // Stand-in for the ACT! host program: it does what ACT! does for a plug-in and no more. It builds the
 // stand-in application with one company and one contact, shows the contact's detail view, loads the
-// plug-in and raises ACT!'s events. DialogUser answers the dialogs a user would answer, LoopbackBridge
-// listens where the connector's dial routes would be, and Navigate speaks to the plug-in's pipe as the
-// connector does.
+// plug-in, raises ACT!'s events and keeps its window's messages flowing. DialogUser answers the dialogs
+// a user would answer. The plug-in dials the running connector and serves the connector's navigation
+// requests on its pipe.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Pipes;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -141,28 +138,16 @@ namespace LormeVio.ActHostExample
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
         }
 
-        /// <summary>Sends one request line on the plug-in's pipe and returns the answer line, while this UI thread keeps pumping messages.</summary>
-        public static string Navigate(string request)
+        /// <summary>Waits for the task while this UI thread keeps pumping ACT!'s messages (the plug-in opens records on it).</summary>
+        public static T Pump<T>(Task<T> task)
         {
-            Task<string> exchange = Task.Run(() =>
-            {
-                // Mono serves one pipe client at a time and needs a moment to open the next instance.
-                Thread.Sleep(300);
-                using (var pipe = new NamedPipeClientStream(".", "LormeVio.ActPlugin.Navigation", PipeDirection.InOut))
-                {
-                    pipe.Connect(4000);
-                    var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
-                    writer.WriteLine(request);
-                    return new StreamReader(pipe, Encoding.UTF8).ReadLine();
-                }
-            });
-            while (!exchange.IsCompleted)
+            while (!task.IsCompleted)
             {
                 System.Windows.Forms.Application.DoEvents();
                 Thread.Sleep(10);
             }
 
-            return exchange.GetAwaiter().GetResult();
+            return task.GetAwaiter().GetResult();
         }
 
         public void Dispose()
@@ -238,60 +223,6 @@ namespace LormeVio.ActHostExample
         public void Dispose()
         {
             _timer.Dispose();
-        }
-    }
-
-    /// <summary>Listens on 127.0.0.1 where the connector's dial routes would be, records each request and answers it.</summary>
-    public sealed class LoopbackBridge : IDisposable
-    {
-        private readonly HttpListener _listener = new HttpListener();
-        private readonly Action<string> _report;
-
-        public LoopbackBridge(int port, Action<string> report)
-        {
-            _report = report;
-            _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            _listener.Start();
-            _listener.BeginGetContext(OnRequest, null);
-        }
-
-        /// <summary>Status and JSON body for a request path; by default every dial succeeds.</summary>
-        public Func<string, Tuple<int, string>> Answer { get; set; } = path => Tuple.Create(200, "{\"success\":true,\"message\":\"Wahl gestartet\"}");
-
-        public List<string> Requests { get; } = new List<string>();
-
-        private void OnRequest(IAsyncResult pending)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = _listener.EndGetContext(pending);
-                _listener.BeginGetContext(OnRequest, null);
-            }
-            catch (Exception)
-            {
-                return;
-            }
-
-            string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-            string request = context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " " + body;
-            Tuple<int, string> answer = Answer(context.Request.Url.AbsolutePath);
-            lock (Requests)
-            {
-                Requests.Add(request);
-            }
-
-            _report("Bridge received " + request + " -> " + answer.Item1);
-            byte[] bytes = Encoding.UTF8.GetBytes(answer.Item2);
-            context.Response.StatusCode = answer.Item1;
-            context.Response.ContentType = "application/json; charset=utf-8";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
-        }
-
-        public void Dispose()
-        {
-            _listener.Close();
         }
     }
 }

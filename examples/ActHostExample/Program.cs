@@ -1,12 +1,14 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace LormeVio.ActHostExample
 {
     /// <summary>
-    /// Runs each job of the ACT! plug-in on the stand-in host and prints what happens. Run it under
-    /// Mono with a display, for example: xvfb-run -a mono examples/ActHostExample/bin/Debug/net48/ActHostExample.exe
+    /// Runs each job of the ACT! plug-in on the stand-in host against the running connector and prints
+    /// what happens. Start the connector first, then run this under Mono with a display, for example:
+    /// xvfb-run -a mono examples/ActHostExample/bin/Debug/net48/ActHostExample.exe
     /// </summary>
     internal static class Program
     {
@@ -14,11 +16,9 @@ namespace LormeVio.ActHostExample
         private static void Main()
         {
             Action<string> print = line => Console.WriteLine("  " + line.Replace("\n", "\n    "));
-            int port = ActHost.BridgePort();
             using (var host = new ActHost())
             using (var user = new DialogUser(print))
             {
-                var bridge = new LoopbackBridge(port, print);
                 host.Application.CurrentContactChanged += delegate { print("ACT! shows contact " + (host.Application.ApplicationState.CurrentContact?.FullName ?? "-")); };
                 host.Application.CurrentCompanyChanged += delegate { print("ACT! shows company " + (host.Application.ApplicationState.CurrentCompany?.Name ?? "-")); };
 
@@ -30,7 +30,7 @@ namespace LormeVio.ActHostExample
                     print(toolbar + ": button '" + button.Caption + "' (" + button.ToolTip + ") runs command " + button.UniqueName);
                 }
 
-                Console.WriteLine("2. Toolbar command -> number picker -> dial (bridge on 127.0.0.1:" + port + ")");
+                Console.WriteLine("2. Toolbar command -> number picker -> dial (connector on 127.0.0.1:" + ActHost.BridgePort() + ")");
                 user.NumberToPick = "+49 171 2345678";
                 host.Application.RunCommand("LormeVio.Contact.Detail");
 
@@ -45,23 +45,11 @@ namespace LormeVio.ActHostExample
                 print("User clicks " + phoneIcon.Name);
                 ActHost.Click(phoneIcon);
 
-                Console.WriteLine("4. Navigation pipe LormeVio.ActPlugin.Navigation");
-                foreach (string request in new[]
-                {
-                    "{\"entityType\":\"company\",\"entityId\":\"" + host.Company.ID + "\"}",
-                    "{\"entityType\":\"contact\",\"entityId\":\"" + host.Contact.ID + "\"}"
-                })
-                {
-                    print("Connector sends " + request);
-                    print("Plug-in answers " + ActHost.Navigate(request));
-                }
+                Console.WriteLine("4. ACT! stays open for the connector's navigation requests (pipe LormeVio.ActPlugin.Navigation) until Enter");
+                print("Company " + host.Company.ID + ", contact " + host.Contact.ID + ": the connector opens them with POST /api/actions/open-act-contact {\"entityType\":\"contact\",\"entityId\":\"<id>\"}");
+                ActHost.Pump(Task.Run(() => Console.In.ReadLine()));
 
-                Console.WriteLine("5. Bridge unreachable -> firewall offer");
-                bridge.Dispose();
-                print("Bridge stopped; user clicks " + host.DialIcons().First().Name);
-                ActHost.Click(host.DialIcons().First());
-
-                Console.WriteLine("6. Logoff and unload");
+                Console.WriteLine("5. Logoff and unload");
                 host.Stop();
                 print("Commands left: " + host.Application.RegisteredCommands.Count() + ", toolbar buttons left: " + host.ToolbarButtons().Count() + ", dial icons left: " + host.DialIcons().Count());
             }

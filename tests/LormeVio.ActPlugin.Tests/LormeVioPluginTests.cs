@@ -79,10 +79,10 @@ namespace LormeVio.ActPlugin.Tests
         public void NavigationPipeOpensCompanyAndContact()
         {
             _host.Start();
-            Assert.Equal("{\"message\":\"ACT!-Firma wurde geöffnet.\",\"success\":true}", ActHost.Navigate("{\"entityType\":\"company\",\"entityId\":\"" + _host.Company.ID + "\"}"));
+            Assert.Equal("{\"message\":\"ACT!-Firma wurde geöffnet.\",\"success\":true}", NavigationPipe.Send("{\"entityType\":\"company\",\"entityId\":\"" + _host.Company.ID + "\"}"));
             Assert.Same(_host.Company, _host.Application.ApplicationState.CurrentCompany);
 
-            Assert.Equal("{\"message\":\"ACT!-Kontakt wurde geöffnet.\",\"success\":true}", ActHost.Navigate("{\"entityType\":\"Contact \",\"entityId\":\"{" + _host.Contact.ID + "}\"}"));
+            Assert.Equal("{\"message\":\"ACT!-Kontakt wurde geöffnet.\",\"success\":true}", NavigationPipe.Send("{\"entityType\":\"Contact \",\"entityId\":\"{" + _host.Contact.ID + "}\"}"));
             Assert.Same(_host.Contact, _host.Application.ApplicationState.CurrentContact);
         }
 
@@ -94,7 +94,7 @@ namespace LormeVio.ActPlugin.Tests
         public void NavigationPipeRefusesBadRequests(string request, string message)
         {
             _host.Start();
-            Assert.Equal("{\"message\":\"" + message + "\",\"success\":false}", ActHost.Navigate(request));
+            Assert.Equal("{\"message\":\"" + message + "\",\"success\":false}", NavigationPipe.Send(request));
         }
 
         [Fact]
