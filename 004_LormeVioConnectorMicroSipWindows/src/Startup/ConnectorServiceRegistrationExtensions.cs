@@ -183,7 +183,7 @@ public static class ConnectorServiceRegistrationExtensions
 
         // MicroSipConnectorWorker is registered after every other hosted service, so the host
         // starts it last and stops it first.
-        // pending: MicroSipConnectorWorker services.AddHostedService<MicroSipConnectorWorker>();
+        services.AddHostedService<MicroSipConnectorWorker>();
 
         return services;
     }
