@@ -227,6 +227,7 @@ public sealed class MicroSipConnectorWorker(
         var compliance = await complianceResolver.GetResolvedSettingsAsync(settings, cancellationToken);
         foreach (var item in fresh)
         {
+            _trackedRecordingIds.Add(item.RecordingId);
             var transcript = item.ArtifactPath is null
                 ? null
                 : JsonSerializer.Deserialize<MistralRecordingProcessingResult>(await File.ReadAllTextAsync(item.ArtifactPath, cancellationToken), JsonSerializerOptions.Web);
@@ -237,7 +238,6 @@ public sealed class MicroSipConnectorWorker(
                 !settings.ForwardCallRecordingsToPortal ? null
                     : item.PortalUploadedAt is null ? ConnectorActionResult.Fail(item.PortalOutcome ?? "Aufnahme noch nicht übertragen.") : ConnectorActionResult.Ok(item.PortalOutcome ?? string.Empty),
                 item.TranscriptHistoryWrittenAt is null ? null : ConnectorActionResult.Ok("Transkript als ACT!-Historie geschrieben.")), cancellationToken);
-            _trackedRecordingIds.Add(item.RecordingId);
         }
     }
 }
