@@ -1,5 +1,4 @@
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using LormeVio.Connector.MicroSip.Windows.Models;
@@ -253,11 +252,5 @@ public sealed class ConnectorStoreTests : IDisposable
         File.WriteAllText(path, name);
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-daysAgo));
         return path;
-    }
-
-    public class NotCalled : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
-            => throw new InvalidOperationException(targetMethod?.Name);
     }
 }

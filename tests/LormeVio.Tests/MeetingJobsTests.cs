@@ -1,4 +1,3 @@
-using System.Reflection;
 using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Services;
 using LormeVio.Connector.MicroSip.Windows.Startup;
@@ -139,8 +138,6 @@ public sealed class MeetingJobsTests(PortalStandInFixture portal) : IClassFixtur
         builder.Services.AddSingleton<IConnectorSettingsStore>(new SettingsStub(portal.Settings() with { MeetingRecordingDirectory = Path.Combine(_folder, "meetings") }));
         builder.Services.AddSingleton<IPortalAiSettingsCacheService>(sp => new PortalAiSettingsCacheService(sp.GetRequiredService<IPortalEventPublisher>(),
             NullLogger<PortalAiSettingsCacheService>.Instance, Path.Combine(_folder, "ai.json"), () => DateTimeOffset.UtcNow));
-        // The ACT! web client is issue 10's; no call reaches it here.
-        builder.Services.AddSingleton(DispatchProxy.Create<IActWebApiDirectoryClient, ConnectorStoreTests.NotCalled>());
         _app = builder.Build();
         return _app.Services;
     }
