@@ -1,5 +1,4 @@
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using LormeVio.Connector.MicroSip.Windows.Models;
@@ -40,8 +39,6 @@ public sealed class ConnectorStoreTests : IDisposable
         // A folder that does not exist yet is created by the first write.
         var path = Path.Combine(_root, "nested", "private-contacts.json");
         builder.Services.AddSingleton<IPrivateContactStore>(new PrivateContactStore(NullLogger<PrivateContactStore>.Instance, path));
-        // Only there so the other mutation routes bind; no call reaches it here.
-        builder.Services.AddSingleton(DispatchProxy.Create<IConnectorAdministrationService, NotCalled>());
         await using var app = builder.Build();
         app.UseRouting();
         app.MapGroup("/api").MapConnectorMutationRoutes();
@@ -255,11 +252,5 @@ public sealed class ConnectorStoreTests : IDisposable
         File.WriteAllText(path, name);
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-daysAgo));
         return path;
-    }
-
-    public class NotCalled : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
-            => throw new InvalidOperationException(targetMethod?.Name);
     }
 }
