@@ -267,7 +267,7 @@ public sealed class MicroSipJobsTests(PortalStandInFixture portal) : IClassFixtu
         await EventuallyAsync(async () => done((await Service<IMicroSipProcessService>().GetCallHistoryAsync(CancellationToken.None)).Items));
     }
 
-    private static async Task EventuallyAsync(Func<Task<bool>> condition)
+    internal static async Task EventuallyAsync(Func<Task<bool>> condition)
     {
         for (var attempt = 0; !await condition(); attempt++)
         {
