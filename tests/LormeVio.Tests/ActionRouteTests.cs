@@ -5,6 +5,7 @@ using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using static LormeVio.Tests.AdministrationJobsTests;
 
@@ -26,7 +27,9 @@ public sealed class ActionRouteTests(PortalStandInFixture portal, ActWebApiStand
 
     public async Task InitializeAsync()
     {
-        _app = RoutePipeline.Connector(_folder);
+        // AI settings cached from this test's portal stand-in, not another's.
+        _app = RoutePipeline.Connector(_folder, services => services.AddSingleton<IPortalAiSettingsCacheService>(sp => new PortalAiSettingsCacheService(
+            sp.GetRequiredService<IPortalEventPublisher>(), NullLogger<PortalAiSettingsCacheService>.Instance, Path.Combine(_folder, "ai.json"), () => DateTimeOffset.UtcNow)));
         _pipeline = new RoutePipeline(_app);
         var web = actWeb.Settings();
         await _app.Services.GetRequiredService<IConnectorSettingsStore>().SaveAsync(portal.Settings() with
