@@ -21,33 +21,36 @@ namespace LormeVio.Tests;
 
 /// <summary>
 /// The portal stand-in, started in-process on a free loopback port for the portal tests, with the
-/// Mistral stand-in that its AI settings hand out.
+/// Mistral stand-in that its AI settings hand out. The Mistral stand-in is one for the whole test run:
+/// the connector caches the portal's AI settings in the shared data folder, so every portal stand-in
+/// hands out the same Mistral address.
 /// </summary>
 public sealed class PortalStandInFixture : IAsyncLifetime
 {
+    private static readonly Lazy<Task<WebApplication>> Mistral = new(async () =>
+    {
+        var mistral = MistralStandInApp.Build(["--port", "0", "--Logging:LogLevel:Default", "Warning"]);
+        await mistral.StartAsync();
+        return mistral;
+    });
+
     private WebApplication _app = null!;
-    private WebApplication _mistral = null!;
 
     public string BaseUrl => _app.Urls.First();
 
-    public string MistralUrl => _mistral.Urls.First();
+    public string MistralUrl { get; private set; } = string.Empty;
 
     public PortalStore Store => _app.Services.GetRequiredService<PortalStore>();
 
     public async Task InitializeAsync()
     {
-        _mistral = MistralStandInApp.Build(["--port", "0", "--Logging:LogLevel:Default", "Warning"]);
-        await _mistral.StartAsync();
+        MistralUrl = (await Mistral.Value).Urls.First();
         _app = PortalStandInApp.Build(["--port", "0", "--tenant", "T1", "--api-key", "key-1", "--mistral-url", MistralUrl,
             "--Logging:LogLevel:Default", "Warning"]);
         await _app.StartAsync();
     }
 
-    public async Task DisposeAsync()
-    {
-        await _app.DisposeAsync();
-        await _mistral.DisposeAsync();
-    }
+    public async Task DisposeAsync() => await _app.DisposeAsync();
 
     public ConnectorSettings Settings(string apiKey = "key-1") =>
         new() { PortalBaseUrl = BaseUrl, ApiKey = apiKey, TenantIdentifier = "T1", ClientId = "PC-1" };
