@@ -18,7 +18,6 @@ public static class ConnectorHookRoutes
         api.MapPost("/hooks/microsip", async (
             MicroSipHookRequest request,
             IConnectorAdministrationService administrationService,
-            IAudioAutomationService audioAutomationService,
             IConnectorRuntimeState runtimeState,
             CancellationToken cancellationToken) =>
         {
@@ -37,9 +36,8 @@ public static class ConnectorHookRoutes
                     break;
             }
 
-            // The administration service and the audio automation also get unknown and call events,
-            // after the active flag has been updated.
-            await audioAutomationService.HandleMicroSipHookAsync(request, cancellationToken);
+            // The administration service also gets unknown and call events, after the active flag
+            // has been updated.
             await administrationService.HandleMicroSipHookAsync(request, cancellationToken);
             return Results.Ok(new { accepted = true });
         });

@@ -449,13 +449,14 @@ public sealed class ConnectorAdministrationService(
         microSipProcessService.GetCallHistoryAsync(cancellationToken);
 
     /// <summary>
-    /// The hook route has already set the call flag and handed the hook to the audio automation;
-    /// here an incoming call (call-start) starts ACT! when AutoStartActOnIncomingCall is on.
+    /// The hook route has already set the call flag; the audio automation gets every hook, and an
+    /// incoming call (call-start) starts ACT! when AutoStartActOnIncomingCall is on.
     /// </summary>
     public async Task HandleMicroSipHookAsync(MicroSipHookRequest request, CancellationToken cancellationToken)
     {
         var eventType = request.EventType?.Trim().ToLowerInvariant();
         logger.LogInformation("MicroSIP-Hook {EventType} ({Parameter}).", eventType, request.Parameter);
+        await audioAutomationService.HandleMicroSipHookAsync(request, cancellationToken);
         if (eventType == "call-start" && (await settingsStore.GetAsync(cancellationToken)).AutoStartActOnIncomingCall)
         {
             var started = await StartActAsync(cancellationToken);
