@@ -1,7 +1,6 @@
 namespace LormeVio.Connector.MicroSip.Windows.Models;
 
-// Parts of ConnectorStatusSnapshot. A part whose service is not written yet stays empty; the
-// service that fills it gives it its fields.
+// Parts of ConnectorStatusSnapshot, each filled by the service it reports on.
 
 /// <summary>
 /// The AI settings in force (from the portal or the local settings, as Source says), without the
