@@ -23,7 +23,7 @@ const groups = [
     ['Erfasst setzen', 'POST', '/call-protocol/actions/set-captured', 'sessionId captured:b'],
     ['Texte speichern', 'POST', '/call-protocol/actions/update-text', 'sessionId summaryText:t transcriptText:t protocolText:t'],
     ['Historie anlegen', 'POST', '/call-protocol/actions/history', 'sessionId subject description sendToPortal:b sendToAct:b sendToActWeb:b'],
-    ['Wiedervorlage anlegen', 'POST', '/call-protocol/actions/follow-up', 'sessionId subject description dueAt:o'],
+    ['Wiedervorlage anlegen', 'POST', '/call-protocol/actions/follow-up', 'sessionId subject scheduledForUserId:o priority:o'],
     ['Datensatz öffnen', 'POST', '/call-protocol/actions/open-record', 'sessionId target'],
     ['Einwilligung erteilen', 'POST', '/call-protocol/actions/grant-consent', 'sessionId'],
     ['Transkription starten', 'POST', '/call-protocol/actions/start-transcription', 'sessionId'],
@@ -190,7 +190,7 @@ const settingsGroup = ['Einstellungen: Hilfen', [
 const labels = {
   phoneNumber: 'Rufnummer', displayName: 'Name', digits: 'Ziffern', sessionId: 'Sitzung',
   captured: 'erfasst', summaryText: 'Zusammenfassung', transcriptText: 'Transkript', protocolText: 'Protokoll',
-  subject: 'Betreff', description: 'Beschreibung', dueAt: 'fällig am', target: 'Ziel', action: 'Aktion',
+  subject: 'Betreff', description: 'Beschreibung', scheduledForUserId: 'für Benutzer', priority: 'Priorität', target: 'Ziel', action: 'Aktion',
   sendToPortal: 'ans Portal', sendToAct: 'an ACT!', sendToActWeb: 'an ACT! Web', sendToActLocal: 'an ACT! lokal',
   preset: 'Vorlage', customerName: 'Kunde', customerCompany: 'Firma', additionalContext: 'Zusatz',
   contacts: 'Kontakte (JSON)', externalId: 'ID', name: 'Name', number: 'Nummer', phone: 'Telefon',
