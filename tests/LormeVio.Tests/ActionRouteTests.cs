@@ -50,19 +50,6 @@ public sealed class ActionRouteTests(PortalStandInFixture portal, ActWebApiStand
     }
 
     [Fact]
-    public async Task Dial_route_reaches_the_microsip_stand_in()
-    {
-        var process = _app.Services.GetRequiredService<IMicroSipProcessService>();
-
-        var (status, body) = await _pipeline.SendAsync("POST", "/api/actions/dial", new TestDialRequest { PhoneNumber = "+49 30 7770202", Source = "act-plugin" });
-        await EventuallyAsync(async () => (await process.GetCallHistoryAsync(None)).Items.Count == 1);
-
-        Assert.Equal(HttpStatusCode.OK, status);
-        Assert.True(Json<ConnectorActionResult>(body).Success, body);
-        Assert.Equal("+49307770202", (await process.GetCallHistoryAsync(None)).Items.Single().PhoneNumber);
-    }
-
-    [Fact]
     public async Task Simulated_call_protocol_session_keeps_its_texts_and_an_offer_is_made_from_them()
     {
         var workspace = _app.Services.GetRequiredService<CallProtocolWindowService>();

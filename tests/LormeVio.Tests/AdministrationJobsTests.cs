@@ -92,18 +92,20 @@ public sealed class AdministrationJobsTests(PortalStandInFixture portal) : IClas
     }
 
     [Fact]
-    public async Task Dial_reaches_the_stand_in_opens_a_protocol_session_and_no_restart_drops_the_call()
+    public async Task Dial_route_reaches_the_stand_in_opens_a_protocol_session_and_no_restart_drops_the_call()
     {
         var process = _app.Services.GetRequiredService<IMicroSipProcessService>();
 
-        var dialled = await Admin.DialAsync(new TestDialRequest
+        var (status, body) = await _pipeline.SendAsync("POST", "/api/actions/dial", new TestDialRequest
         {
             PhoneNumber = " 030 7770101 ", DisplayName = "Clara Hahn", EntityType = "contact", EntityId = "4711", Source = "act-sdk",
-        }, None);
+        });
+        var dialled = Json<ConnectorActionResult>(body);
         await EventuallyAsync(async () => (await process.GetCallHistoryAsync(None)).Items.Count == 1);
         var session = (await _app.Services.GetRequiredService<CallProtocolWindowService>().GetWorkspaceSnapshotAsync(None))
             .Sessions.Single(s => s.PhoneNumber == "030 7770101");
 
+        Assert.Equal(HttpStatusCode.OK, status);
         Assert.True(dialled.Success, dialled.Message);
         Assert.Equal("0307770101", (await process.GetCallHistoryAsync(None)).Items.Single().PhoneNumber);
         Assert.Equal(("Clara Hahn", "Outbound"), (session.DisplayName, session.Direction));
