@@ -8,7 +8,6 @@ using LormeVio.Connector.MicroSip.Windows.Routing;
 using LormeVio.Connector.MicroSip.Windows.Services;
 using LormeVio.Connector.MicroSip.Windows.Startup;
 using LormeVio.Contracts.Routes;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace LormeVio.Tests;
@@ -100,14 +99,7 @@ public sealed class ConnectorStartTests
     [Fact]
     public async Task In_call_control_checks_the_digits_and_needs_a_running_softphone()
     {
-        var builder = WebApplication.CreateBuilder();
-        var folder = Directory.CreateTempSubdirectory("lormevio-callcontrol-").FullName;
-        builder.Configuration["ConnectorSite:SettingsFilePath"] = Path.Combine(folder, "connector-settings.json");
-        builder.Services.AddConnectorServices(builder.Configuration);
-        await using var app = builder.Build();
-        app.UseRouting();
-        app.MapConnectorRoutes();
-        app.UseEndpoints(_ => { });
+        await using var app = RoutePipeline.Connector(Directory.CreateTempSubdirectory("lormevio-callcontrol-").FullName);
         var pipeline = new RoutePipeline(app);
 
         var dtmf = await pipeline.SendAsync("POST", "/api/actions/call/dtmf", new { digits = "12a" });
