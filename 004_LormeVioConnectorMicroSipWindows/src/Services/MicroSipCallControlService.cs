@@ -153,12 +153,6 @@ public sealed class MicroSipCallControlService : IMicroSipCallControlService
     private static List<nint> FindMainWindows(string? executablePath)
     {
         var windows = new List<nint>();
-        // Window enumeration is user32; elsewhere no MicroSIP window can be found.
-        if (!OperatingSystem.IsWindows())
-        {
-            return windows;
-        }
-
         var expectedPath = string.IsNullOrWhiteSpace(executablePath) ? null : Path.GetFullPath(executablePath);
 
         EnumWindows((window, _) =>
