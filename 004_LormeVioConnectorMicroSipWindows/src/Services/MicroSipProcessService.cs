@@ -11,7 +11,7 @@ namespace LormeVio.Connector.MicroSip.Windows.Services;
 /// it is started, given a number to dial and told to exit through its command line, and its call
 /// list is read from the calls file beside its configuration.
 /// </summary>
-public sealed partial class MicroSipProcessService(
+public sealed class MicroSipProcessService(
     IConnectorSettingsStore settingsStore,
     IConnectorRuntimeState runtimeState,
     ILogger<MicroSipProcessService> logger) : IMicroSipProcessService
