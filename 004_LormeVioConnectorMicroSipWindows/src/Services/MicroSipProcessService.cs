@@ -25,7 +25,6 @@ public sealed class MicroSipProcessService(
     // Calls that ended before this service was created are history, not pending events.
     private readonly DateTimeOffset _captureSince = DateTimeOffset.UtcNow;
     private readonly HashSet<string> _capturedCallIds = new(StringComparer.Ordinal);
-    private readonly SemaphoreSlim _captureGate = new(1, 1);
 
     /// <summary>
     /// Keeps what MicroSIP can dial: digits, * and #, and a leading +. Spaces, dashes, slashes,
@@ -161,28 +160,20 @@ public sealed class MicroSipProcessService(
     public async Task<IReadOnlyCollection<MicroSipClientEvent>> CapturePendingEventsAsync(CancellationToken cancellationToken)
     {
         var history = await GetCallHistoryAsync(cancellationToken);
-        await _captureGate.WaitAsync(cancellationToken);
-        try
-        {
-            return history.Items
-                .Where(call => call.EndedAt >= _captureSince && _capturedCallIds.Add(call.CallId))
-                .OrderBy(call => call.EndedAt)
-                .Select(call => new MicroSipClientEvent
-                {
-                    Direction = call.Direction,
-                    PhoneNumber = call.PhoneNumber,
-                    CallId = call.CallId,
-                    OccurredAt = call.StartedAt,
-                    AnsweredAt = call.AnsweredAt,
-                    CompletedAt = call.EndedAt,
-                    DurationSeconds = call.DurationSeconds,
-                })
-                .ToArray();
-        }
-        finally
-        {
-            _captureGate.Release();
-        }
+        return history.Items
+            .Where(call => call.EndedAt >= _captureSince && _capturedCallIds.Add(call.CallId))
+            .OrderBy(call => call.EndedAt)
+            .Select(call => new MicroSipClientEvent
+            {
+                Direction = call.Direction,
+                PhoneNumber = call.PhoneNumber,
+                CallId = call.CallId,
+                OccurredAt = call.StartedAt,
+                AnsweredAt = call.AnsweredAt,
+                CompletedAt = call.EndedAt,
+                DurationSeconds = call.DurationSeconds,
+            })
+            .ToArray();
     }
 
     /// <summary>
