@@ -31,11 +31,11 @@ public sealed class MicroSipUpdateCheckHostedService(
                     var due = lastCheckedAt is null || DateTimeOffset.UtcNow - lastCheckedAt >= TimeSpan.FromDays(settings.MicroSipUpdateCheckIntervalDays);
                     if (settings.EnableMicroSipAutoUpdate && due)
                     {
-                        var check = await updateService.CheckForUpdateAsync(stoppingToken);
-                        var applied = check.UpdateAvailable ? await updateService.DownloadAndApplyAsync(stoppingToken) : null;
-                        // A skipped or failed update is tried again at the next pass.
-                        lastCheckedAt = check.Success && applied?.Success != false ? DateTimeOffset.UtcNow : lastCheckedAt;
-                        logger.LogInformation("MicroSIP-Update-Prüfung: {Message} {Applied}", check.Message, applied?.Message);
+                        // The update checks the feed itself; a failed check or a skipped or failed update is
+                        // tried again at the next pass.
+                        var applied = await updateService.DownloadAndApplyAsync(stoppingToken);
+                        lastCheckedAt = applied.Success ? DateTimeOffset.UtcNow : lastCheckedAt;
+                        logger.LogInformation("MicroSIP-Update-Prüfung: {Message}", applied.Message);
                     }
                 }
                 catch (OperationCanceledException)
