@@ -26,11 +26,6 @@ public sealed class TapiLineService(ILogger<TapiLineService> logger) : ITapiLine
             return ConnectorActionResult.Fail(UnavailableMessage);
         }
 
-        if (string.IsNullOrWhiteSpace(phoneNumber))
-        {
-            return ConnectorActionResult.Fail("Keine gültige Rufnummer zum Wählen angegeben.");
-        }
-
         if (!string.IsNullOrWhiteSpace(configuredLineName)
             && !(await GetAvailableLinesAsync(configuredLineName, cancellationToken)).Any(line => line.IsConfigured))
         {
