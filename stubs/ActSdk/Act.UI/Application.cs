@@ -112,11 +112,6 @@ namespace Act.UI
         {
             CurrentCompanyChanged?.Invoke(this, EventArgs.Empty);
         }
-
-        internal void RaiseCurrentGroupChanged()
-        {
-            CurrentGroupChanged?.Invoke(this, EventArgs.Empty);
-        }
     }
 
     /// <summary>The record shown in the current detail view; only one kind is current at a time.</summary>

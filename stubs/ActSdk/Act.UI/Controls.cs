@@ -132,18 +132,4 @@ namespace Act.UI.PickList
         {
         }
     }
-
-    public sealed class CompanyPickListControl : PickListControl
-    {
-        public CompanyPickListControl(DBFieldDescriptor descriptor) : base(descriptor)
-        {
-        }
-    }
-
-    public sealed class GroupPickListControl : PickListControl
-    {
-        public GroupPickListControl(DBFieldDescriptor descriptor) : base(descriptor)
-        {
-        }
-    }
 }
