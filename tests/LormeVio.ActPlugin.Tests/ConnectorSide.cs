@@ -19,11 +19,9 @@ namespace LormeVio.ActPlugin.Tests
     internal sealed class LoopbackBridge : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
-        private readonly Action<string> _report;
 
-        public LoopbackBridge(int port, Action<string> report)
+        public LoopbackBridge(int port)
         {
-            _report = report;
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             _listener.Start();
             _listener.BeginGetContext(OnRequest, null);
@@ -55,7 +53,6 @@ namespace LormeVio.ActPlugin.Tests
                 Requests.Add(request);
             }
 
-            _report("Bridge received " + request + " -> " + answer.Item1);
             byte[] bytes = Encoding.UTF8.GetBytes(answer.Item2);
             context.Response.StatusCode = answer.Item1;
             context.Response.ContentType = "application/json; charset=utf-8";

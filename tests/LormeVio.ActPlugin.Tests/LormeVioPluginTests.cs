@@ -36,7 +36,7 @@ namespace LormeVio.ActPlugin.Tests
             _port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             WriteRuntimePort(_port);
-            _bridge = new LoopbackBridge(_port, line => { });
+            _bridge = new LoopbackBridge(_port);
         }
 
         [Fact]
