@@ -83,6 +83,11 @@ public sealed class MeetingJobsTests(PortalStandInFixture portal) : IClassFixtur
     [Fact]
     public async Task Recording_answers_only_on_windows()
     {
+        if (OperatingSystem.IsWindows())
+        {
+            return;
+        }
+
         var recorder = Services().GetRequiredService<MeetingRecorderService>();
 
         var start = await recorder.StartAsync(null, null, CancellationToken.None);
