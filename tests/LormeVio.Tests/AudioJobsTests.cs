@@ -1,8 +1,5 @@
 using LormeVio.Connector.MicroSip.Windows.Models;
-using LormeVio.Connector.MicroSip.Windows.Routing;
 using LormeVio.Connector.MicroSip.Windows.Services;
-using LormeVio.Connector.MicroSip.Windows.Startup;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -21,12 +18,11 @@ public sealed class AudioJobsTests : IDisposable
     [Fact]
     public async Task Incoming_call_start_rings_until_answer_end_or_busy_and_not_with_the_setting_off()
     {
-        await using var app = BuildConnector(_ => { });
-        app.UseRouting();
-        app.MapGroup("/api").MapConnectorHookRoutes();
-        app.UseEndpoints(_ => { });
+        await using var app = RoutePipeline.Connector(_root);
         var pipeline = new RoutePipeline(app);
         var automation = app.Services.GetRequiredService<IAudioAutomationService>();
+        var store = app.Services.GetRequiredService<IConnectorSettingsStore>();
+        await store.SaveAsync(await store.GetAsync(CancellationToken.None) with { EnableCustomRingingSignal = true }, CancellationToken.None);
         async Task<AudioAutomationStatusSnapshot> Hook(string eventType)
         {
             await pipeline.SendAsync("POST", "/api/hooks/microsip", new { eventType, parameter = "+49301234567" });
@@ -40,7 +36,6 @@ public sealed class AudioJobsTests : IDisposable
         }
 
         // The saved pattern reaches the automation once it re-reads the settings.
-        var store = app.Services.GetRequiredService<IConnectorSettingsStore>();
         await store.SaveAsync(await store.GetAsync(CancellationToken.None) with { EnableCustomRingingSignal = false, CustomRingingSignalPattern = "Classic" }, CancellationToken.None);
         await automation.RefreshConfigurationAsync(CancellationToken.None);
         var off = await Hook("call-start");
@@ -61,7 +56,7 @@ public sealed class AudioJobsTests : IDisposable
             new AudioDeviceDescriptor("{speaker}", "Lautsprecher", "render", IsDefault: true, IsDefaultCommunications: false),
             new AudioDeviceDescriptor("{headset}", "Headset", "render", IsDefault: false, IsDefaultCommunications: true),
             new AudioDeviceDescriptor("{mic}", "Mikrofon", "capture", IsDefault: true, IsDefaultCommunications: true));
-        await using var app = BuildConnector(services => services.AddSingleton<IAudioDeviceCatalogService>(catalog));
+        await using var app = RoutePipeline.Connector(_root, services => services.AddSingleton<IAudioDeviceCatalogService>(catalog));
         var watchdog = app.Services.GetRequiredService<AudioWatchdogService>();
 
         watchdog.Check(new ConnectorSettings
@@ -74,16 +69,6 @@ public sealed class AudioJobsTests : IDisposable
         Assert.Equal(["MicroSipAudioInputDeviceId: {gone}"], status.MissingDevices);
         Assert.Equal(("Lautsprecher", "Headset"), (status.DefaultDevices["Wiedergabe"], status.DefaultDevices["Kommunikation Wiedergabe"]));
         Assert.NotNull(status.LastCheckAt);
-    }
-
-    private WebApplication BuildConnector(Action<IServiceCollection> replace)
-    {
-        var builder = WebApplication.CreateBuilder();
-        builder.Configuration["ConnectorSite:SettingsFilePath"] = Path.Combine(_root, "connector-settings.json");
-        builder.Configuration["MicroSipConnector:EnableCustomRingingSignal"] = "true";
-        builder.Services.AddConnectorServices(builder.Configuration);
-        replace(builder.Services);
-        return builder.Build();
     }
 
     private sealed class CatalogStub(params AudioDeviceDescriptor[] devices) : IAudioDeviceCatalogService
