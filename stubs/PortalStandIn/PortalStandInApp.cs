@@ -73,7 +73,7 @@ public static class PortalStandInApp
 
         app.MapGet("/stand-in/received", () => store.Read(d => Results.Json(new
         {
-            d.CallEvents, d.Activities, d.ContactHistory, d.Recordings, d.Feedback, d.TermsAcceptances, d.QuotaRegistrations,
+            d.CallEvents, d.Activities, d.ContactHistory, d.Recordings, d.Feedback, d.TermsAcceptances, d.QuotaRegistrations, d.ScreenCaptures,
         })));
 
         // Every portal route below needs the key; a tenant header, where sent, must name the tenant.
@@ -307,7 +307,7 @@ public static class PortalStandInApp
 
         // The upload target of screen captures (the connector's ScreenCaptureUploadEndpointUrl, here
         // /stand-in/screen-captures): takes the multipart upload ("kind", "file") with the key in the header
-        // --screen-upload-key-header (X-Api-Key) and keeps what it got (/stand-in/received/screen-captures).
+        // --screen-upload-key-header (X-Api-Key) and keeps what it got (shown by /stand-in/received).
         var screenKeyHeader = config["screen-upload-key-header"] ?? "X-Api-Key";
         app.MapPost("/stand-in/screen-captures", async (HttpRequest request) =>
         {
@@ -330,7 +330,6 @@ public static class PortalStandInApp
                 return Ok(new { stored = d.ScreenCaptures.Count });
             });
         });
-        app.MapGet("/stand-in/received/screen-captures", () => store.Read(d => Results.Json(d.ScreenCaptures)));
 
         // MicroSIP release feed (MicroSipUpdateService) and the portable package it names: a zip
         // with the release notes of the version held in PortalData.MicroSipRelease.
