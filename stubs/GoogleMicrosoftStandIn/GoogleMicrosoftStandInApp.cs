@@ -107,7 +107,7 @@ public static class GoogleMicrosoftStandInApp
         app.MapPost("/token", (HttpRequest request) => Token("google", request));
         app.MapGet("/v1/people/me/connections", (HttpRequest request, int? pageSize, string? pageToken) =>
             Page("google", request, int.TryParse(pageToken, out var skip) ? skip : 0, pageSize, out var page, out var next)
-            ?? Results.Json(new { connections = page, nextPageToken = next?.ToString(), totalPeople = data.Google.Contacts.Count }));
+            ?? Results.Json(new { connections = page, nextPageToken = next?.ToString() }));
 
         app.MapGet("/common/oauth2/v2.0/authorize", (HttpRequest request) => Authorize("microsoft", request));
         app.MapPost("/common/oauth2/v2.0/token", (HttpRequest request) => Token("microsoft", request));
