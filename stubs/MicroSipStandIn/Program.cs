@@ -3,7 +3,7 @@
 // later start hands its command line to the running instance (as MicroSIP does) and ends. Commands:
 // a number to dial, /answer, /hangupall, /hangupincoming, /transfer:<number>, /dtmf:<digits>, /exit,
 // and /incoming:<number> (stand-in only: a call arrives). Each call is kept in Calls.xml beside
-// microsip.ini; the [Settings] commands cmdCallStart, cmdCallAnswer and cmdCallEnd are run with the
+// microsip.ini; the [Settings] commands cmdIncomingCall, cmdCallStart, cmdCallAnswer and cmdCallEnd are run with the
 // other party's number appended, and with autoRecording=1 an ended call leaves a short silent WAV
 // file "yyyyMMdd_HHmmss_<in|out>_<number>.wav" in recordingPath. No SIP, no audio.
 using System.Diagnostics;
@@ -125,10 +125,7 @@ internal sealed class StandInPhone
 
         _calls.Root!.AddFirst(_current);
         Save();
-        if (direction == "out")
-        {
-            RunHook("cmdCallStart", _current);
-        }
+        RunHook(direction == "out" ? "cmdCallStart" : "cmdIncomingCall", _current);
     }
 
     private void End()

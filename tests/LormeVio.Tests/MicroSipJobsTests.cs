@@ -139,6 +139,8 @@ public sealed class MicroSipJobsTests(PortalStandInFixture portal) : IClassFixtu
         Assert.Equal(("1001", "geheim", "sipgate.de"), (written["Account1"]["username"], written["Account1"]["password"], written["Account1"]["proxy"]));
         Assert.Equal(("22", "auth22", "1"), (written["Account2"]["username"], written["Account2"]["authID"], written["Account2"]["srtp"]));
         Assert.EndsWith("call-end", written["Settings"]["cmdCallEnd"]);
+        // Only an arriving call is the hook's call-start; a dialled call that starts counts as answered.
+        Assert.Equal(("call-start", "call-answer"), (written["Settings"]["cmdIncomingCall"].Split(' ')[^1], written["Settings"]["cmdCallStart"].Split(' ')[^1]));
         Assert.Contains("http://127.0.0.1:6061/api/hooks/microsip",
             File.ReadAllText(Path.Combine(_folder, OperatingSystem.IsWindows() ? "lormevio-hook.cmd" : "lormevio-hook.sh")));
         Assert.True(Directory.Exists(recordings));

@@ -23,10 +23,15 @@ public sealed class MicroSipConfigurationService(
     private const string AccountSectionPrefix = "Account";
     private const string CustomPresetId = "custom";
 
-    /// <summary>MicroSIP runs these with the caller's number appended; each names its hook event.</summary>
+    /// <summary>
+    /// MicroSIP runs these with the caller's number appended; each names its hook event. An arriving
+    /// call is the hook's call-start (ringing signal, ACT! on an incoming call); a call that starts or
+    /// is answered, in either direction, counts as answered.
+    /// </summary>
     private static readonly (string Key, string EventType)[] HookCommands =
     [
-        ("cmdCallStart", "call-start"),
+        ("cmdIncomingCall", "call-start"),
+        ("cmdCallStart", "call-answer"),
         ("cmdCallAnswer", "call-answer"),
         ("cmdCallBusy", "call-busy"),
         ("cmdCallEnd", "call-end"),
