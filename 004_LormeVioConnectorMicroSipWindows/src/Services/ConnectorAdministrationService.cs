@@ -751,18 +751,12 @@ public sealed class ConnectorAdministrationService(
         ConnectorSettings settings,
         string source,
         ContactDirectoryFetchRequest request,
-        CancellationToken cancellationToken) => source switch
-        {
-            ContactDirectorySourceModes.Portal => await portalEventPublisher.FetchContactDirectoryAsync(request, cancellationToken),
-            ContactDirectorySourceModes.Outlook => await portalEventPublisher.FetchContactDirectoryBySourceAsync(
-                request, string.IsNullOrWhiteSpace(settings.OutlookDirectorySourceToken) ? source : settings.OutlookDirectorySourceToken, cancellationToken),
-            ContactDirectorySourceModes.Google => await portalEventPublisher.FetchContactDirectoryBySourceAsync(
-                request, string.IsNullOrWhiteSpace(settings.GoogleDirectorySourceToken) ? source : settings.GoogleDirectorySourceToken, cancellationToken),
-            ContactDirectorySourceModes.ActSdk => await actFrameworkDirectoryClient.FetchContactDirectoryAsync(request, cancellationToken),
-            ContactDirectorySourceModes.ActWebApi => await actWebApiDirectoryClient.FetchContactDirectoryAsync(request, cancellationToken),
-            ContactDirectorySourceModes.Auto => ContactDirectoryFetchResult.Fail("Es ist keine Kontaktquelle ausgewählt."),
-            _ => ContactDirectoryFetchResult.Fail($"Unbekannte Kontaktquelle '{source}'."),
-        };
+        CancellationToken cancellationToken) => source == ContactDirectorySourceModes.Auto
+            ? ContactDirectoryFetchResult.Fail("Es ist keine Kontaktquelle ausgewählt.")
+            : await MicroSipContactSyncService.FetchFromSourceAsync(
+                source,
+                source == ContactDirectorySourceModes.Outlook ? settings.OutlookDirectorySourceToken : settings.GoogleDirectorySourceToken,
+                request, portalEventPublisher, actFrameworkDirectoryClient, actWebApiDirectoryClient, cancellationToken);
 
     private sealed record StatusProbes(
         int AvailableTapiLineCount,

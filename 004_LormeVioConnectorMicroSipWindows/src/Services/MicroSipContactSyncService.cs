@@ -66,17 +66,9 @@ public sealed class MicroSipContactSyncService(
         };
         try
         {
-            return profile.SourceType switch
-            {
-                ContactDirectorySourceModes.Portal => await portalEventPublisher.FetchContactDirectoryAsync(request, cancellationToken),
-                ContactDirectorySourceModes.Outlook or ContactDirectorySourceModes.Google => await portalEventPublisher.FetchContactDirectoryBySourceAsync(
-                    request,
-                    profile.Options.TryGetValue("sourceToken", out var token) && !string.IsNullOrWhiteSpace(token) ? token : profile.SourceType,
-                    cancellationToken),
-                ContactDirectorySourceModes.ActSdk => await actFrameworkDirectoryClient.FetchContactDirectoryAsync(request, cancellationToken),
-                ContactDirectorySourceModes.ActWebApi => await actWebApiDirectoryClient.FetchContactDirectoryAsync(request, cancellationToken),
-                _ => ContactDirectoryFetchResult.Fail($"Unbekannte Kontaktquelle '{profile.SourceType}'."),
-            };
+            return await FetchFromSourceAsync(
+                profile.SourceType, profile.Options.TryGetValue("sourceToken", out var token) ? token : null, request,
+                portalEventPublisher, actFrameworkDirectoryClient, actWebApiDirectoryClient, cancellationToken);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
@@ -84,6 +76,27 @@ public sealed class MicroSipContactSyncService(
             return ContactDirectoryFetchResult.Fail(exception.Message);
         }
     }
+
+    /// <summary>
+    /// Contacts of one source: the portal, Outlook or Google through the portal (by the source token,
+    /// else the source's name), the ACT! SDK or the ACT! web API.
+    /// </summary>
+    internal static async Task<ContactDirectoryFetchResult> FetchFromSourceAsync(
+        string source,
+        string? sourceToken,
+        ContactDirectoryFetchRequest request,
+        IPortalEventPublisher portalEventPublisher,
+        IActFrameworkDirectoryClient actFrameworkDirectoryClient,
+        IActWebApiDirectoryClient actWebApiDirectoryClient,
+        CancellationToken cancellationToken) => source switch
+        {
+            ContactDirectorySourceModes.Portal => await portalEventPublisher.FetchContactDirectoryAsync(request, cancellationToken),
+            ContactDirectorySourceModes.Outlook or ContactDirectorySourceModes.Google => await portalEventPublisher.FetchContactDirectoryBySourceAsync(
+                request, string.IsNullOrWhiteSpace(sourceToken) ? source : sourceToken, cancellationToken),
+            ContactDirectorySourceModes.ActSdk => await actFrameworkDirectoryClient.FetchContactDirectoryAsync(request, cancellationToken),
+            ContactDirectorySourceModes.ActWebApi => await actWebApiDirectoryClient.FetchContactDirectoryAsync(request, cancellationToken),
+            _ => ContactDirectoryFetchResult.Fail($"Unbekannte Kontaktquelle '{source}'."),
+        };
 
     private async Task<ConnectorActionResult> WriteAsync(
         IEnumerable<ContactDirectoryEntryResponse> contacts,
