@@ -101,7 +101,7 @@ public sealed class AdministrationJobsTests(PortalStandInFixture portal) : IClas
             PhoneNumber = " 030 7770101 ", DisplayName = "Clara Hahn", EntityType = "contact", EntityId = "4711", Source = "act-sdk",
         });
         var dialled = Json<ConnectorActionResult>(body);
-        await EventuallyAsync(async () => (await process.GetCallHistoryAsync(None)).Items.Count == 1);
+        await MicroSipJobsTests.EventuallyAsync(async () => (await process.GetCallHistoryAsync(None)).Items.Count == 1);
         var session = (await _app.Services.GetRequiredService<CallProtocolWindowService>().GetWorkspaceSnapshotAsync(None))
             .Sessions.Single(s => s.PhoneNumber == "030 7770101");
 
@@ -116,10 +116,10 @@ public sealed class AdministrationJobsTests(PortalStandInFixture portal) : IClas
         Assert.False((await Admin.RestartMicroSipAsync(None)).Success);
 
         await _app.Services.GetRequiredService<IMicroSipCallControlService>().HangUpAsync(None);
-        await EventuallyAsync(async () => (await process.GetCallHistoryAsync(None)).Items.All(c => c.EndedAt is not null));
+        await MicroSipJobsTests.EventuallyAsync(async () => (await process.GetCallHistoryAsync(None)).Items.All(c => c.EndedAt is not null));
         var restarted = await Admin.ApplyMicroSipConfigurationAndRestartAsync(None);
         Assert.True(restarted.Success, restarted.Message);
-        await EventuallyAsync(() => process.IsRunningAsync(None));
+        await MicroSipJobsTests.EventuallyAsync(() => process.IsRunningAsync(None));
     }
 
     [Fact]
@@ -141,7 +141,7 @@ public sealed class AdministrationJobsTests(PortalStandInFixture portal) : IClas
         Assert.Contains("\"accepted\":true", started.Body);
         if (!OperatingSystem.IsWindows())
         {
-            await EventuallyAsync(() => Task.FromResult(File.Exists(marker)));
+            await MicroSipJobsTests.EventuallyAsync(() => Task.FromResult(File.Exists(marker)));
         }
 
         await _pipeline.SendAsync("POST", "/api/hooks/microsip", new { eventType = "call-end", parameter = "+49301234567" });
@@ -233,14 +233,4 @@ public sealed class AdministrationJobsTests(PortalStandInFixture portal) : IClas
     }
 
     internal static T Json<T>(string body) => JsonSerializer.Deserialize<T>(body, JsonSerializerOptions.Web)!;
-
-    internal static async Task EventuallyAsync(Func<Task<bool>> condition)
-    {
-        for (var attempt = 0; attempt < 100 && !await condition(); attempt++)
-        {
-            await Task.Delay(100);
-        }
-
-        Assert.True(await condition());
-    }
 }
