@@ -43,7 +43,6 @@ public sealed partial class CallProtocolWindowService(
     /// <summary>A dial, call event or recording belongs to a session of the same number this close in time.</summary>
     private static readonly TimeSpan SessionMatchWindow = TimeSpan.FromMinutes(5);
     private static readonly Regex NumberKeyNonDigit = new(@"\D", RegexOptions.Compiled);
-    private static readonly Regex RecordingFileName = new(@"^(\d{8}_\d{6})_(?:in|out)_(.+)\.(?:wav|mp3)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly JsonSerializerOptions HistorySerializerOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     private static readonly Func<string, ConnectorActionResult> FailedAction = message => ConnectorActionResult.Fail(message);
 
@@ -514,28 +513,15 @@ public sealed partial class CallProtocolWindowService(
     /// </summary>
     private async Task BackfillRecordingFilesAsync(CancellationToken cancellationToken)
     {
-        var settings = await _settingsStore.GetAsync(cancellationToken);
-        var directory = string.IsNullOrWhiteSpace(settings.CallRecordingDirectory)
-            ? ConnectorStoragePaths.ResolveSharedRecordingsRootPath()
-            : ConnectorStoragePaths.ResolveConfiguredPath(settings.CallRecordingDirectory);
-        if (!Directory.Exists(directory))
-        {
-            return;
-        }
-
-        var recordings = Directory.EnumerateFiles(directory)
-            .Select(path => (Path: path, Match: RecordingFileName.Match(System.IO.Path.GetFileName(path))))
-            .Where(file => file.Match.Success)
-            .Select(file => (file.Path, Key: NumberKey(file.Match.Groups[2].Value), StartedAt: new DateTimeOffset(
-                DateTime.ParseExact(file.Match.Groups[1].Value, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal))))
-            .ToList();
+        var recordings = CallRecordingForwarder.ScanRecordings(
+            CallRecordingForwarder.ResolveRecordingDirectory(await _settingsStore.GetAsync(cancellationToken)));
         foreach (var session in _sessions.Values.Where(session => !HasAudioFile(session)))
         {
-            var recording = recordings.FirstOrDefault(file => IsSameNumber(file.Key, NumberKey(session.PhoneNumber))
+            var recording = recordings.FirstOrDefault(file => IsSameNumber(NumberKey(file.PhoneNumber), NumberKey(session.PhoneNumber))
                 && (file.StartedAt - (session.StartedAt ?? session.RequestedAt)).Duration() <= SessionMatchWindow);
-            if (recording.Path is not null)
+            if (recording is not null)
             {
-                session.RecordingFilePath = recording.Path;
+                session.RecordingFilePath = recording.FilePath;
                 UpsertSessionAndRefreshWindow(session);
             }
         }

@@ -444,7 +444,7 @@ public sealed class CallRecordingForwarder(
             : ConnectorStoragePaths.ResolveConfiguredPath(settings.CallRecordingDirectory);
 
     /// <summary>MicroSIP's recordings in the folder, newest first; files named otherwise are not recordings.</summary>
-    private static List<MicroSipRecordingFile> ScanRecordings(string directory) =>
+    internal static List<MicroSipRecordingFile> ScanRecordings(string directory) =>
         !Directory.Exists(directory)
             ? []
             : new DirectoryInfo(directory).EnumerateFiles()
