@@ -54,7 +54,8 @@ public sealed class CallProtocolJobsTests(PortalStandInFixture portal) : IClassF
     [Fact]
     public async Task History_from_the_workspace_reaches_the_portal_and_act_and_needs_a_target()
     {
-        var service = Build(ActJobsTests.SdkSettings(_folder) with { PortalBaseUrl = portal.BaseUrl, ApiKey = "key-1", TenantIdentifier = "T1" });
+        var settings = ActJobsTests.SdkSettings(_folder) with { PortalBaseUrl = portal.BaseUrl, ApiKey = "key-1", TenantIdentifier = "T1" };
+        var service = Build(settings);
         // Anna Müller's number in the ACT! SDK stand-in.
         var sessionId = await DialAsync(service, "+49 30 9876543", "Anna Müller");
 
@@ -71,6 +72,8 @@ public sealed class CallProtocolJobsTests(PortalStandInFixture portal) : IClassF
         var history = Assert.Single(XDocument.Load(Path.Combine(_folder, "Demo.xml")).Root!.Element("Histories")!.Elements());
         Assert.Equal(("Rückruf wegen Angebot", "Angebot bis Freitag"), (history.Attribute("regarding")!.Value, history.Element("Details")!.Value));
         Assert.True(Assert.Single((await service.GetWorkspaceSnapshotAsync(None)).Sessions, s => s.SessionId == sessionId).Captured);
+        // The history file keeps the mark for the next start.
+        Assert.True(Assert.Single((await Build(settings).GetWorkspaceSnapshotAsync(None)).Sessions, s => s.SessionId == sessionId).Captured);
     }
 
     [Fact]

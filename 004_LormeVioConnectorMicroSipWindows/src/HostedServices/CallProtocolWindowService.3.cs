@@ -268,8 +268,9 @@ public sealed partial class CallProtocolWindowService(
         ExecuteWorkspaceActionAsync(() => CreateFollowUpAsync(request), FailedAction, cancellationToken);
 
     /// <summary>
-    /// Runs a workspace action where the sessions live (the UI thread when there is one); an
-    /// exception becomes the failure built from its message.
+    /// Runs a workspace action where the sessions live (the UI thread when there is one) and saves
+    /// the history after it (the summary and the manual history change a session without saving it);
+    /// an exception becomes the failure built from its message.
     /// </summary>
     private async Task<T> ExecuteWorkspaceActionAsync<T>(Func<Task<T>> action, Func<string, T> onFailure, CancellationToken cancellationToken)
     {
@@ -277,7 +278,9 @@ public sealed partial class CallProtocolWindowService(
         {
             Task<T>? running = null;
             await InvokeOnUiThreadAsync(() => running = action(), cancellationToken);
-            return await running!.WaitAsync(cancellationToken);
+            var result = await running!.WaitAsync(cancellationToken);
+            await InvokeOnUiThreadAsync(PersistHistory, cancellationToken);
+            return result;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
