@@ -422,7 +422,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
     public Task RequestOpenWindowAsync()
     {
         // When the UI never started or was torn down, opening is a silent no-op.
-        if (!IsUiThreadAlive())
+        if (!_uiAvailable || _uiDispatcher is null || _uiDispatcher.IsDisposed)
         {
             return Task.CompletedTask;
         }
