@@ -65,8 +65,7 @@ public static class PortalStandInApp
                 ? request.Headers.Authorization != $"Bearer {apiKey}"
                     ? Error(401, "invalid_api_key", "Der API-Key fehlt oder ist ungültig.")
                     : Ok(new PortalSsoLaunchResponse(
-                        $"{request.Scheme}://{request.Host}/auth/sso?code={Convert.ToHexString(RandomNumberGenerator.GetBytes(16))}&redirect={Uri.EscapeDataString(body.RedirectUrl)}",
-                        DateTimeOffset.UtcNow.AddMinutes(2)))
+                        $"{request.Scheme}://{request.Host}/auth/sso?code={Convert.ToHexString(RandomNumberGenerator.GetBytes(16))}&redirect={Uri.EscapeDataString(body.RedirectUrl)}"))
                 : body.Code is not null && connectCodes.TryRemove(body.Code, out var state) && state == body.State
                     ? Results.Json(new { data = new { access_token = apiKey, key_name = "Stand-in", scopes = new[] { "connector" }, customer_code = tenant } })
                     : Error(400, "invalid_code", "Der Anmeldecode ist ungültig oder abgelaufen."));

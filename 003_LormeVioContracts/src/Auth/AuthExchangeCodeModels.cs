@@ -8,12 +8,9 @@ namespace LormeVio.Contracts.Auth;
 public sealed record AuthExchangeCodeRequest(
     string? Code = null,
     string? State = null,
-    string? TenantIdentifier = null,
     string? RedirectUrl = null);
 
 /// <summary>
 /// The single sign-on answer: a one-time link that signs the browser in and lands on RedirectUrl.
 /// </summary>
-public sealed record PortalSsoLaunchResponse(
-    string LaunchUrl,
-    DateTimeOffset ExpiresAt);
+public sealed record PortalSsoLaunchResponse(string LaunchUrl);

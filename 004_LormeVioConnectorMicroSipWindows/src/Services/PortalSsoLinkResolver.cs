@@ -25,7 +25,7 @@ public sealed class PortalSsoLinkResolver(HttpClient httpClient)
         {
             using var request = new HttpRequestMessage(HttpMethod.Post, portalBaseUrl.TrimEnd('/') + PortalRoutes.AuthExchangeCode)
             {
-                Content = JsonContent.Create(new AuthExchangeCodeRequest(TenantIdentifier: tenantIdentifier, RedirectUrl: deepLink)),
+                Content = JsonContent.Create(new AuthExchangeCodeRequest(RedirectUrl: deepLink)),
             };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
             request.Headers.Add(PortalHeaders.TenantId, tenantIdentifier);
