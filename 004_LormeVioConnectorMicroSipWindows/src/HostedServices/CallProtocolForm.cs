@@ -106,7 +106,7 @@ public sealed class CallProtocolForm : Form
         Icon = icon;
         var lines = new List<string?>
         {
-            string.IsNullOrWhiteSpace(session.CompanyName) ? session.DisplayName : $"{session.DisplayName} ({session.CompanyName})",
+            session.DisplayName,
             $"{session.PhoneNumber} · {session.Direction} · {FormatTime(session.StartedAt ?? session.RequestedAt)} · {FormatDuration(session.DurationSeconds)}"
                 + (session.HasAudioFile ? " · Aufzeichnung" : string.Empty),
             session.TranscriptionMessage,

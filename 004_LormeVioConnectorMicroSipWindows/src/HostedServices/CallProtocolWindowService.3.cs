@@ -551,7 +551,7 @@ public sealed partial class CallProtocolWindowService(
         return new CallProtocolSessionSnapshot(
             session.SessionId,
             ResolvePreferredValue(session.DisplayName, session.PhoneNumber, "Unbekannter Anrufer"),
-            session.CompanyName,
+            CompanyName: null,
             session.TranscriptText,
             session.SummaryText,
             session.ProtocolText,
@@ -657,11 +657,6 @@ public sealed partial class CallProtocolWindowService(
             $"Beginn: {FormatLocalTime(session.StartedAt ?? session.RequestedAt)}",
             $"Dauer: {session.DurationSeconds / 60}:{session.DurationSeconds % 60:00} min"
         };
-        if (!string.IsNullOrWhiteSpace(session.CompanyName))
-        {
-            lines.Insert(0, "Firma: " + session.CompanyName);
-        }
-
         foreach (var (title, text) in new[] { ("Zusammenfassung", session.SummaryText), ("Gesprächsprotokoll", ResolvePreferredValue(session.ProtocolText, session.TranscriptText)) })
         {
             if (!string.IsNullOrWhiteSpace(text))

@@ -17,8 +17,6 @@ public sealed class TrackedCallSession
 
     public string? DisplayName { get; set; }
 
-    public string? CompanyName { get; set; }
-
     public DateTimeOffset RequestedAt { get; set; }
 
     public DateTimeOffset? StartedAt { get; set; }
