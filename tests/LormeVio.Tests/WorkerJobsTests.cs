@@ -3,12 +3,10 @@ using System.Xml.Linq;
 using LormeVio.Connector.MicroSip.Windows.HostedServices;
 using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Services;
-using LormeVio.Connector.MicroSip.Windows.Startup;
 using LormeVio.Contracts.Contacts;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -31,11 +29,6 @@ public sealed class WorkerJobsTests(PortalStandInFixture portal) : IClassFixture
 
     public Task InitializeAsync()
     {
-        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "MicroSipStandIn*"))
-        {
-            File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
-        }
-
         // The stand-in records each answered call into the connector's recordings folder.
         File.WriteAllText(Path.Combine(_folder, "microsip.ini"), $"[Settings]\r\nautoRecording=1\r\nrecordingPath={Path.Combine(_folder, "recordings")}\r\n");
         return Task.CompletedTask;
@@ -125,16 +118,14 @@ public sealed class WorkerJobsTests(PortalStandInFixture portal) : IClassFixture
     /// <summary>The connector's registration on the given settings, its worker taken from the hosted services, which are not started.</summary>
     private MicroSipConnectorWorker Build(ConnectorSettings settings)
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.Logging.ClearProviders();
-        builder.Configuration["ConnectorSite:SettingsFilePath"] = Path.Combine(_folder, "connector-settings.json");
-        builder.Services.AddConnectorServices(builder.Configuration);
-        builder.Services.AddSingleton<IConnectorSettingsStore>(new SettingsStub(settings));
-        builder.Services.AddSingleton<ILocalContactDirectoryStore>(
-            new LocalContactDirectoryStore(NullLogger<LocalContactDirectoryStore>.Instance, Path.Combine(_folder, "local-contacts.json")));
-        // The overlay is a window on Windows only; here the test sees what it would show.
-        builder.Services.AddSingleton<IIncomingCallNotificationPresenter>(new OverlayRecorder(_overlays));
-        _app = builder.Build();
+        _app = RoutePipeline.Connector(_folder, services =>
+        {
+            services.AddSingleton<IConnectorSettingsStore>(new SettingsStub(settings));
+            services.AddSingleton<ILocalContactDirectoryStore>(
+                new LocalContactDirectoryStore(NullLogger<LocalContactDirectoryStore>.Instance, Path.Combine(_folder, "local-contacts.json")));
+            // The overlay is a window on Windows only; here the test sees what it would show.
+            services.AddSingleton<IIncomingCallNotificationPresenter>(new OverlayRecorder(_overlays));
+        });
         return _app.Services.GetServices<IHostedService>().OfType<MicroSipConnectorWorker>().Single();
     }
 
