@@ -43,7 +43,6 @@ public sealed partial class CallProtocolWindowService(
     /// <summary>A dial, call event or recording belongs to a session of the same number this close in time.</summary>
     private static readonly TimeSpan SessionMatchWindow = TimeSpan.FromMinutes(5);
     private static readonly Regex NumberKeyNonDigit = new(@"\D", RegexOptions.Compiled);
-    private static readonly Regex RecordingFileName = new(@"^(\d{8}_\d{6})_(?:in|out)_(.+)\.(?:wav|mp3)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly JsonSerializerOptions HistorySerializerOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     private static readonly Func<string, ConnectorActionResult> FailedAction = message => ConnectorActionResult.Fail(message);
 
@@ -269,8 +268,9 @@ public sealed partial class CallProtocolWindowService(
         ExecuteWorkspaceActionAsync(() => CreateFollowUpAsync(request), FailedAction, cancellationToken);
 
     /// <summary>
-    /// Runs a workspace action where the sessions live (the UI thread when there is one); an
-    /// exception becomes the failure built from its message.
+    /// Runs a workspace action where the sessions live (the UI thread when there is one) and saves
+    /// the history after it (the summary and the manual history change a session without saving it);
+    /// an exception becomes the failure built from its message.
     /// </summary>
     private async Task<T> ExecuteWorkspaceActionAsync<T>(Func<Task<T>> action, Func<string, T> onFailure, CancellationToken cancellationToken)
     {
@@ -278,7 +278,9 @@ public sealed partial class CallProtocolWindowService(
         {
             Task<T>? running = null;
             await InvokeOnUiThreadAsync(() => running = action(), cancellationToken);
-            return await running!.WaitAsync(cancellationToken);
+            var result = await running!.WaitAsync(cancellationToken);
+            await InvokeOnUiThreadAsync(PersistHistory, cancellationToken);
+            return result;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -514,28 +516,15 @@ public sealed partial class CallProtocolWindowService(
     /// </summary>
     private async Task BackfillRecordingFilesAsync(CancellationToken cancellationToken)
     {
-        var settings = await _settingsStore.GetAsync(cancellationToken);
-        var directory = string.IsNullOrWhiteSpace(settings.CallRecordingDirectory)
-            ? ConnectorStoragePaths.ResolveSharedRecordingsRootPath()
-            : ConnectorStoragePaths.ResolveConfiguredPath(settings.CallRecordingDirectory);
-        if (!Directory.Exists(directory))
-        {
-            return;
-        }
-
-        var recordings = Directory.EnumerateFiles(directory)
-            .Select(path => (Path: path, Match: RecordingFileName.Match(System.IO.Path.GetFileName(path))))
-            .Where(file => file.Match.Success)
-            .Select(file => (file.Path, Key: NumberKey(file.Match.Groups[2].Value), StartedAt: new DateTimeOffset(
-                DateTime.ParseExact(file.Match.Groups[1].Value, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal))))
-            .ToList();
+        var recordings = CallRecordingForwarder.ScanRecordings(
+            CallRecordingForwarder.ResolveRecordingDirectory(await _settingsStore.GetAsync(cancellationToken)));
         foreach (var session in _sessions.Values.Where(session => !HasAudioFile(session)))
         {
-            var recording = recordings.FirstOrDefault(file => IsSameNumber(file.Key, NumberKey(session.PhoneNumber))
+            var recording = recordings.FirstOrDefault(file => IsSameNumber(NumberKey(file.PhoneNumber), NumberKey(session.PhoneNumber))
                 && (file.StartedAt - (session.StartedAt ?? session.RequestedAt)).Duration() <= SessionMatchWindow);
-            if (recording.Path is not null)
+            if (recording is not null)
             {
-                session.RecordingFilePath = recording.Path;
+                session.RecordingFilePath = recording.FilePath;
                 UpsertSessionAndRefreshWindow(session);
             }
         }
@@ -562,7 +551,7 @@ public sealed partial class CallProtocolWindowService(
         return new CallProtocolSessionSnapshot(
             session.SessionId,
             ResolvePreferredValue(session.DisplayName, session.PhoneNumber, "Unbekannter Anrufer"),
-            session.CompanyName,
+            CompanyName: null,
             session.TranscriptText,
             session.SummaryText,
             session.ProtocolText,
@@ -668,11 +657,6 @@ public sealed partial class CallProtocolWindowService(
             $"Beginn: {FormatLocalTime(session.StartedAt ?? session.RequestedAt)}",
             $"Dauer: {session.DurationSeconds / 60}:{session.DurationSeconds % 60:00} min"
         };
-        if (!string.IsNullOrWhiteSpace(session.CompanyName))
-        {
-            lines.Insert(0, "Firma: " + session.CompanyName);
-        }
-
         foreach (var (title, text) in new[] { ("Zusammenfassung", session.SummaryText), ("Gesprächsprotokoll", ResolvePreferredValue(session.ProtocolText, session.TranscriptText)) })
         {
             if (!string.IsNullOrWhiteSpace(text))
