@@ -92,10 +92,9 @@ public sealed class MicroSipJobsTests(PortalStandInFixture portal) : IClassFixtu
         var first = await process.CapturePendingEventsAsync(CancellationToken.None);
         var second = await process.CapturePendingEventsAsync(CancellationToken.None);
 
-        // The ringing call has not ended, so only the finished one is an event.
-        var captured = Assert.Single(first);
-        Assert.Equal(("call-ended", "0301112223", "Outbound"), (captured.EventType, captured.PhoneNumber, captured.Direction));
-        Assert.NotNull(captured.CompletedAt);
+        // The ringing call is a call-start; the finished one is a call-ended.
+        Assert.Equal([("call-start", "089555", "Inbound", false), ("call-ended", "0301112223", "Outbound", true)],
+            first.Select(e => (e.EventType, e.PhoneNumber, e.Direction, e.CompletedAt is not null)));
         Assert.Empty(second);
     }
 

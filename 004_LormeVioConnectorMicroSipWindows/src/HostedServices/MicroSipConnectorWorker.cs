@@ -37,9 +37,8 @@ public sealed class MicroSipConnectorWorker(
     PhoneNumberLookupService phoneNumberLookupService,
     ILogger<MicroSipConnectorWorker> logger) : BackgroundService
 {
-    /// <summary>Ringing calls and recordings from before the start are history, not news.</summary>
+    /// <summary>Recordings from before the start are history, not news.</summary>
     private readonly DateTimeOffset _startedAt = DateTimeOffset.UtcNow;
-    private readonly HashSet<string> _announcedCallIds = new(StringComparer.Ordinal);
     private readonly HashSet<string> _trackedRecordingIds = new(StringComparer.OrdinalIgnoreCase);
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -109,16 +108,8 @@ public sealed class MicroSipConnectorWorker(
             runtimeState.SetLastPortalPublish(await callJournalForwarder.FlushPendingAsync(cancellationToken));
         }
 
-        var ringing = (await processService.GetCallHistoryAsync(cancellationToken)).Items
-            .Where(call => call.Direction == "Inbound" && call.AnsweredAt is null && call.EndedAt is null
-                && call.StartedAt >= _startedAt && _announcedCallIds.Add(call.CallId))
-            .Select(call => new MicroSipClientEvent
-            {
-                EventType = "call-start", Direction = call.Direction, PhoneNumber = call.PhoneNumber, CallId = call.CallId, OccurredAt = call.StartedAt,
-            })
-            .ToArray();
-        var events = ringing.Concat(await processService.CapturePendingEventsAsync(cancellationToken)).ToArray();
-        if (events.Length > 0)
+        var events = await processService.CapturePendingEventsAsync(cancellationToken);
+        if (events.Count > 0)
         {
             var compliance = await complianceResolver.GetResolvedSettingsAsync(settings, cancellationToken);
             foreach (var callEvent in events)

@@ -154,13 +154,20 @@ public sealed class MicroSipProcessService(
     }
 
     /// <summary>
-    /// The calls that have ended since the last capture (and since this service started), each
-    /// reported once, oldest first.
+    /// What is new since the last capture (and since this service started), each reported once: an
+    /// incoming call that rings (call-start), then the calls that have ended, oldest first.
     /// </summary>
     public async Task<IReadOnlyCollection<MicroSipClientEvent>> CapturePendingEventsAsync(CancellationToken cancellationToken)
     {
-        var history = await GetCallHistoryAsync(cancellationToken);
-        return history.Items
+        var calls = (await GetCallHistoryAsync(cancellationToken)).Items;
+        var ringing = calls
+            .Where(call => call.Direction == "Inbound" && call.AnsweredAt is null && call.EndedAt is null
+                && call.StartedAt >= _captureSince && _capturedCallIds.Add("ringing:" + call.CallId))
+            .Select(call => new MicroSipClientEvent
+            {
+                EventType = "call-start", Direction = call.Direction, PhoneNumber = call.PhoneNumber, CallId = call.CallId, OccurredAt = call.StartedAt,
+            });
+        var ended = calls
             .Where(call => call.EndedAt >= _captureSince && _capturedCallIds.Add(call.CallId))
             .OrderBy(call => call.EndedAt)
             .Select(call => new MicroSipClientEvent
@@ -172,8 +179,8 @@ public sealed class MicroSipProcessService(
                 AnsweredAt = call.AnsweredAt,
                 CompletedAt = call.EndedAt,
                 DurationSeconds = call.DurationSeconds,
-            })
-            .ToArray();
+            });
+        return ringing.Concat(ended).ToArray();
     }
 
     /// <summary>
