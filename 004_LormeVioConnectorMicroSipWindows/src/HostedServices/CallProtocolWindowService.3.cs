@@ -505,9 +505,9 @@ public sealed partial class CallProtocolWindowService(
     }
 
     /// <summary>The digits without leading zeros, so "030 1234567" and "+49 30 1234567" end alike.</summary>
-    private static string NumberKey(string? phoneNumber) => NumberKeyNonDigit.Replace(phoneNumber ?? string.Empty, string.Empty).TrimStart('0');
+    internal static string NumberKey(string? phoneNumber) => NumberKeyNonDigit.Replace(phoneNumber ?? string.Empty, string.Empty).TrimStart('0');
 
-    private static bool IsSameNumber(string key, string otherKey) =>
+    internal static bool IsSameNumber(string key, string otherKey) =>
         key.Length >= 4 && otherKey.Length >= 4 && (key.EndsWith(otherKey, StringComparison.Ordinal) || otherKey.EndsWith(key, StringComparison.Ordinal));
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using LormeVio.Connector.MicroSip.Windows.HostedServices;
 using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Services.PhoneDirectory;
 using LormeVio.Contracts.Activities;
@@ -583,8 +584,7 @@ public sealed class ConnectorAdministrationService(
     /// </summary>
     public async Task<BridgeContactHistoryFetchResult> LoadBridgeContactHistoryAsync(BridgeContactHistoryRequest request, CancellationToken cancellationToken)
     {
-        static string Key(string? number) => new string((number ?? string.Empty).Where(char.IsAsciiDigit).ToArray()).TrimStart('0');
-        var key = Key(request.PhoneNumber);
+        var key = CallProtocolWindowService.NumberKey(request.PhoneNumber);
         if (key.Length < 4)
         {
             return BridgeContactHistoryFetchResult.Fail("Für die Anrufhistorie wird die Rufnummer des Kontakts benötigt.");
@@ -598,7 +598,7 @@ public sealed class ConnectorAdministrationService(
 
         int? contactId = int.TryParse(request.ContactId, out var id) ? id : null;
         var entries = history.Items
-            .Where(call => Key(call.PhoneNumber) is { Length: >= 4 } callKey && (callKey.EndsWith(key, StringComparison.Ordinal) || key.EndsWith(callKey, StringComparison.Ordinal)))
+            .Where(call => CallProtocolWindowService.IsSameNumber(CallProtocolWindowService.NumberKey(call.PhoneNumber), key))
             .OrderByDescending(call => call.StartedAt)
             .Select(call => new CreateContactHistoryResponse
             {
