@@ -247,7 +247,7 @@ public sealed class ConnectorAdministrationService(
         await tapiLineService.GetAvailableLinesAsync((await settingsStore.GetAsync(cancellationToken)).WindowsTapiLineName, cancellationToken);
 
     public Task<IReadOnlyCollection<AudioDeviceDescriptor>> GetAudioDevicesAsync(CancellationToken cancellationToken) =>
-        Task.FromResult(audioDeviceCatalog.GetDevices());
+        Task.FromResult(OperatingSystem.IsWindows() ? audioDeviceCatalog.GetDevices() : Array.Empty<AudioDeviceDescriptor>());
 
     public async Task<ActPhoneFieldCatalog> GetActPhoneFieldCatalogAsync(CancellationToken cancellationToken)
     {
