@@ -98,6 +98,12 @@ public sealed class AppWindowService(
             return ConnectorActionResult.Fail("Das App-Fenster ist in dieser Umgebung nicht verfügbar.");
         }
 
+        return await ShowOnUiThreadAsync(relativeUrl, cancellationToken);
+    }
+
+    // Kept out of ShowAsync for the same reason as ExitUiThreadAsync: off Windows the check above answers first.
+    private async Task<ConnectorActionResult> ShowOnUiThreadAsync(string? relativeUrl, CancellationToken cancellationToken)
+    {
         await _uiStarted.Task.WaitAsync(cancellationToken);
         if (_uiDispatcher is not { IsDisposed: false })
         {
