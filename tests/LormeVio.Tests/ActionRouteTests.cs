@@ -81,6 +81,16 @@ public sealed class ActionRouteTests(PortalStandInFixture portal, ActWebApiStand
     }
 
     [Fact]
+    public async Task Act_plugin_install_takes_the_bundle_beside_the_program_and_then_looks_for_act()
+    {
+        var result = Json<ConnectorActionResult>((await _pipeline.SendAsync("POST", "/api/actions/install-act-plugin")).Body);
+
+        // No ACT! is installed here.
+        Assert.Equal((false, "Es wurden keine ACT!-Installationen gefunden. Bitte ACT! for Web oder ACT! for Windows prüfen."), (result.Success, result.Message));
+        Assert.Equal(Path.Combine(AppContext.BaseDirectory, "ActPluginBundle"), result.Metadata!["bundleDirectory"]);
+    }
+
+    [Fact]
     public async Task Meeting_files_outside_the_meeting_folder_are_refused()
     {
         Directory.CreateDirectory(Path.Combine(_folder, "meetings", Session));
