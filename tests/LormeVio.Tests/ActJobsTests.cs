@@ -91,15 +91,17 @@ public sealed class ActJobsTests(ActWebApiStandInFixture actWeb, PortalStandInFi
     }
 
     [Fact]
-    public async Task Act_web_refuses_a_wrong_password_and_a_history_without_a_record()
+    public async Task Act_web_refuses_a_wrong_password_a_non_http_address_and_a_history_without_a_record()
     {
         var client = Services(actWeb.Settings()).GetRequiredService<IActWebApiDirectoryClient>();
 
         var test = await client.TestConnectionAsync(actWeb.Settings("wrong"), CancellationToken.None);
+        var ftp = await client.TestConnectionAsync(actWeb.Settings() with { ActWebApiBaseUrl = "ftp://127.0.0.1/act" }, CancellationToken.None);
         var history = await client.CreateCallHistoryAsync(new ActWebHistoryCreateRequest { Regarding = "Anruf" }, CancellationToken.None);
 
         Assert.False(test.Success);
         Assert.Equal("ACT! Web API-Anmeldung fehlgeschlagen: ACT! Web API antwortete mit HTTP 401: Benutzer, Kennwort oder Datenbank ist ungültig.", test.Message);
+        Assert.Equal((false, "ACT! Web API-Adresse (ActWebApiBaseUrl) fehlt oder ist ungültig."), (ftp.Success, ftp.Message));
         Assert.True((await client.TestConnectionAsync(CancellationToken.None)).Success);
         Assert.Equal((false, "ACT! Web-Historie benötigt einen Kontakt oder eine Firma."), (history.Success, history.Message));
     }
@@ -206,9 +208,9 @@ public sealed class ActJobsTests(ActWebApiStandInFixture actWeb, PortalStandInFi
     private XElement StoredHistory() => Assert.Single(XDocument.Load(Path.Combine(_database, "Demo.xml")).Root!.Element("Histories")!.Elements());
 
     /// <summary>Puts the powershell.exe stand-in first on PATH until disposed.</summary>
-    private static PathScope PowerShellOnPath() => new(Path.Combine(Root, "stubs", "PowerShell") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    internal static PathScope PowerShellOnPath() => new(Path.Combine(Root, "stubs", "PowerShell") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
-    private sealed class PathScope : IDisposable
+    internal sealed class PathScope : IDisposable
     {
         private readonly string? _previous = Environment.GetEnvironmentVariable("PATH");
 

@@ -168,7 +168,7 @@ public sealed class ActWebApiDirectoryClient(
     /// </summary>
     internal static async Task<(string? Token, string Message)> SignInAsync(HttpClient httpClient, ConnectorSettings settings, CancellationToken cancellationToken)
     {
-        if (!Uri.TryCreate(settings.ActWebApiBaseUrl?.Trim().TrimEnd('/') + "/authorize", UriKind.Absolute, out var uri))
+        if (!Uri.TryCreate(settings.ActWebApiBaseUrl?.Trim().TrimEnd('/') + "/authorize", UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
         {
             return (null, "ACT! Web API-Adresse (ActWebApiBaseUrl) fehlt oder ist ungültig.");
         }
