@@ -77,12 +77,33 @@ public sealed class CallProtocolJobsTests(PortalStandInFixture portal) : IClassF
     }
 
     [Fact]
+    public async Task Follow_up_is_created_in_act_once_and_needs_an_act_contact()
+    {
+        using var path = ActJobsTests.PowerShellOnPath();
+        var service = Build(ActJobsTests.SdkSettings(_folder));
+        // Jonas Weber's number in the ACT! SDK stand-in, and a number no contact has.
+        var sessionId = await DialAsync(service, "+49 40 5551234", "Jonas Weber");
+        var unknownId = await DialAsync(service, "+49 89 0000000", "Unbekannt");
+
+        var created = await service.CreateFollowUpFromWorkspaceAsync(new CallProtocolFollowUpRequest(sessionId, "Angebot nachfassen"), None);
+        var again = await service.CreateFollowUpFromWorkspaceAsync(new CallProtocolFollowUpRequest(sessionId, "Angebot nachfassen"), None);
+        var noContact = await service.CreateFollowUpFromWorkspaceAsync(new CallProtocolFollowUpRequest(unknownId), None);
+
+        Assert.Equal((true, "ACT!-Tätigkeit wurde über die PowerShell-Bridge angelegt."), (created.Success, created.Message));
+        Assert.Equal((true, "Die ACT!-Wiedervorlage besteht bereits und wurde nicht erneut angelegt."), (again.Success, again.Message));
+        Assert.Equal((false, "Keine passenden ACT!-Kontakte für +49 89 0000000 gefunden."), (noContact.Success, noContact.Message));
+        var activity = Assert.Single(XDocument.Load(Path.Combine(_folder, "Demo.xml")).Root!.Element("Activities")!.Elements());
+        Assert.Equal("Angebot nachfassen", activity.Attribute("regarding")!.Value);
+    }
+
+    [Fact]
     public async Task Transcription_of_the_recording_runs_through_mistral_once_consent_is_given()
     {
-        var service = Build(portal.Settings() with { TermsAccepted = true });
+        var service = Build(portal.Settings() with { TermsAccepted = true, CallRecordingDirectory = _folder });
         var startedAt = DateTimeOffset.Now.AddMinutes(-1);
+        var file = $"{startedAt:yyyyMMdd_HHmmss}_in_+49305550303.mp3";
         await service.TrackRecordingAsync(new CallProtocolRecordingUpdate("+49305550303", startedAt, startedAt.AddSeconds(30), 30,
-            Recording("20261213_150000_in_+49305550303.mp3"), "rec-303", "call-303", null, null, null, null, null, false, null, null), None);
+            Recording(file), "rec-303", "call-303", null, null, null, null, null, false, null, null), None);
         var sessionId = (await service.GetWorkspaceSnapshotAsync(None)).Sessions.Single(s => s.PhoneNumber == "+49305550303").SessionId;
         var request = new CallProtocolTranscriptionRequest(sessionId);
 
@@ -90,13 +111,18 @@ public sealed class CallProtocolJobsTests(PortalStandInFixture portal) : IClassF
         await service.GrantSessionConsentAsync(new CallProtocolQuickActionRequest(sessionId, null), None);
         var started = await service.StartTranscriptionFromWorkspaceAsync(request, None);
         var session = await WaitForAsync(service, sessionId, s => s.TranscriptionStatus != "running");
+        // A second call of the number: the recording, linked to the first, is not linked to it too.
+        await service.TrackCallEventAsync(Event("call-start", "+49305550303", "call-304", startedAt.AddSeconds(40)), None);
+        var second = (await service.GetWorkspaceSnapshotAsync(None)).Sessions.Single(s => s.PhoneNumber == "+49305550303" && s.SessionId != sessionId);
+        var secondStarted = await service.StartTranscriptionFromWorkspaceAsync(new CallProtocolTranscriptionRequest(second.SessionId), None);
 
         Assert.Equal("failed", withoutConsent.Status);
         Assert.StartsWith("Für diesen Anruf wurde noch keine Zustimmung", withoutConsent.Message);
         Assert.Equal("running", started.Status);
         Assert.Equal("completed", session.TranscriptionStatus);
-        Assert.StartsWith("Aufnahme 20261213_150000_in_+49305550303.mp3: MP3", session.TranscriptText);
+        Assert.StartsWith($"Aufnahme {file}: MP3", session.TranscriptText);
         Assert.False(string.IsNullOrWhiteSpace(session.SummaryText));
+        Assert.Equal(("failed", "Für diesen Eintrag liegt keine Audio-Datei vor."), (secondStarted.Status, secondStarted.Message));
     }
 
     [Fact]

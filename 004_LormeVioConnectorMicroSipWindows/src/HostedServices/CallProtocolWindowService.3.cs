@@ -379,9 +379,16 @@ public sealed partial class CallProtocolWindowService(
             Subject = subject
         }, _shutdownTokenSource.Token);
         EnsureWindow(session, bringToFront: true);
-        return result.Success
-            ? ConnectorActionResult.Ok(ResolvePreferredValue(result.Message, "Die ACT!-Wiedervorlage wurde angelegt."), ToSnapshot(session))
-            : result;
+        // As for the history, no matching contact ("Keine passenden") is a failure.
+        if (result.Success && result.Message.IndexOf("Keine passenden", StringComparison.OrdinalIgnoreCase) >= 0)
+        {
+            return ConnectorActionResult.Fail(result.Message, result.Metadata);
+        }
+
+        var message = result.Metadata?.GetValueOrDefault("activitySkipped") == "duplicate"
+            ? "Die ACT!-Wiedervorlage besteht bereits und wurde nicht erneut angelegt."
+            : ResolvePreferredValue(result.Message, "Die ACT!-Wiedervorlage wurde angelegt.");
+        return result.Success ? ConnectorActionResult.Ok(message, ToSnapshot(session)) : result;
     }
 
     private async Task<ConnectorActionResult> CreateTranscriptHistoryAsync(CallProtocolQuickActionRequest request)
@@ -513,17 +520,21 @@ public sealed partial class CallProtocolWindowService(
     /// <summary>
     /// Links recordings in the call-recordings folder (yyyyMMdd_HHmmss_in|out_number) to sessions
     /// without one: same number, recording start within SessionMatchWindow of the call start.
+    /// A recording already linked to a session is not linked to another.
     /// </summary>
     private async Task BackfillRecordingFilesAsync(CancellationToken cancellationToken)
     {
         var recordings = CallRecordingForwarder.ScanRecordings(
             CallRecordingForwarder.ResolveRecordingDirectory(await _settingsStore.GetAsync(cancellationToken)));
+        var linked = _sessions.Values.Select(session => session.RecordingFilePath).OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var session in _sessions.Values.Where(session => !HasAudioFile(session)))
         {
-            var recording = recordings.FirstOrDefault(file => IsSameNumber(NumberKey(file.PhoneNumber), NumberKey(session.PhoneNumber))
+            var recording = recordings.FirstOrDefault(file => !linked.Contains(file.FilePath)
+                && IsSameNumber(NumberKey(file.PhoneNumber), NumberKey(session.PhoneNumber))
                 && (file.StartedAt - (session.StartedAt ?? session.RequestedAt)).Duration() <= SessionMatchWindow);
             if (recording is not null)
             {
+                linked.Add(recording.FilePath);
                 session.RecordingFilePath = recording.FilePath;
                 UpsertSessionAndRefreshWindow(session);
             }
