@@ -44,6 +44,18 @@ namespace Act.Framework.Contacts
         public string FullName { get; }
 
         public Guid CompanyID { get; }
+
+        /// <summary>The company, e-mail and mobile field values as properties, which the connector's in-process path reads.</summary>
+        public string Company { get { return FieldText("Contact.Company"); } }
+
+        public string Email { get { return FieldText("Contact.Email"); } }
+
+        public string MobilePhone { get { return FieldText("Contact.Mobile"); } }
+
+        private string FieldText(string fieldName)
+        {
+            return Values.TryGetValue(fieldName, out var value) && value != null ? value.ToString() : null;
+        }
     }
 
     public class ContactManager : EntityManager<Contact>
