@@ -207,7 +207,7 @@ public static class PortalStandInApp
             var text = query is null or "*" ? string.Empty : query.Trim();
             var contacts = d.Contacts
                 .Where(c => string.IsNullOrEmpty(source) || c.Sources?.ContainsKey(source) == true)
-                .Where(c => text.Length == 0 || new[] { c.Name, c.Number, c.Phone, c.Mobile, c.Email }
+                .Where(c => text.Length == 0 || new[] { c.Name, c.Number, c.Phone, c.Mobile, c.Email, c.Info }
                     .Any(v => v.Contains(text, StringComparison.OrdinalIgnoreCase)))
                 .ToList();
             return Ok(new ContactDirectoryResponse(contacts.Take(take is > 0 ? take.Value : 250).ToList(), contacts.Count, DateTimeOffset.UtcNow));
