@@ -81,8 +81,8 @@ public sealed class CallProtocolJobsTests(PortalStandInFixture portal) : IClassF
     {
         using var path = ActJobsTests.PowerShellOnPath();
         var service = Build(ActJobsTests.SdkSettings(_folder));
-        // Jonas Weber's number in the ACT! SDK stand-in, and a number no contact has.
-        var sessionId = await DialAsync(service, "+49 40 5551234", "Jonas Weber");
+        // Anna Müller's mobile in the ACT! SDK stand-in, and a number no contact has.
+        var sessionId = await DialAsync(service, "+49 171 2345678", "Anna Müller");
         var unknownId = await DialAsync(service, "+49 89 0000000", "Unbekannt");
 
         var created = await service.CreateFollowUpFromWorkspaceAsync(new CallProtocolFollowUpRequest(sessionId, "Angebot nachfassen"), None);
