@@ -71,7 +71,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
             // A successful ACT! call whose message reports no matching record ("Keine passenden")
             // is downgraded to a failure, so it neither counts toward Captured nor shows as
             // success in the summary.
-            if (actHistoryResult is { Success: true } && !string.IsNullOrEmpty(actHistoryResult.Message) && actHistoryResult.Message.IndexOf("Keine passenden", StringComparison.OrdinalIgnoreCase) >= 0) actHistoryResult = ConnectorActionResult.Fail(actHistoryResult.Message, actHistoryResult.Metadata);
+            actHistoryResult = FailWhenNoActMatch(actHistoryResult);
             session.ActHistoryStatus = BuildStatusText("ACT!-Historieneintrag", actHistoryResult);
             summaryLines.Add(session.ActHistoryStatus);
         }

@@ -379,17 +379,18 @@ public sealed partial class CallProtocolWindowService(
             Subject = subject
         }, _shutdownTokenSource.Token);
         EnsureWindow(session, bringToFront: true);
-        // As for the history, no matching contact ("Keine passenden") is a failure.
-        if (result.Success && result.Message.IndexOf("Keine passenden", StringComparison.OrdinalIgnoreCase) >= 0)
-        {
-            return ConnectorActionResult.Fail(result.Message, result.Metadata);
-        }
-
+        result = FailWhenNoActMatch(result);
         var message = result.Metadata?.GetValueOrDefault("activitySkipped") == "duplicate"
             ? "Die ACT!-Wiedervorlage besteht bereits und wurde nicht erneut angelegt."
             : ResolvePreferredValue(result.Message, "Die ACT!-Wiedervorlage wurde angelegt.");
         return result.Success ? ConnectorActionResult.Ok(message, ToSnapshot(session)) : result;
     }
+
+    /// <summary>Turns an ACT! answer that succeeded but found no matching record ("Keine passenden") into a failure.</summary>
+    private static ConnectorActionResult FailWhenNoActMatch(ConnectorActionResult result) =>
+        result.Success && !string.IsNullOrEmpty(result.Message) && result.Message.IndexOf("Keine passenden", StringComparison.OrdinalIgnoreCase) >= 0
+            ? ConnectorActionResult.Fail(result.Message, result.Metadata)
+            : result;
 
     private async Task<ConnectorActionResult> CreateTranscriptHistoryAsync(CallProtocolQuickActionRequest request)
     {
