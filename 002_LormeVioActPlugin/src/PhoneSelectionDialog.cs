@@ -183,6 +183,7 @@ namespace LormeVio.ActPlugin
             var buttonPanel = new Panel
             {
                 Dock = DockStyle.Bottom,
+                Width = ClientSize.Width,
                 Height = S(64),
                 Padding = new Padding(S(18), S(8), S(18), S(18)),
                 BackColor = BackColor
