@@ -44,6 +44,12 @@ namespace LormeVio.ActPlugin
         [DataMember(Name = "offerFirewallRuleOnConnectionFailure")]
         public bool OfferFirewallRuleOnConnectionFailure { get; set; } = true;
 
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            OfferFirewallRuleOnConnectionFailure = true;
+        }
+
         [DataMember(Name = "firewallRuleName")]
         public string FirewallRuleName { get; set; } = "LormeVio Connector Bridge Local 6061";
 

@@ -126,6 +126,7 @@ namespace LormeVio.ActPlugin.Tests
                 PluginConfiguration configuration = PluginConfiguration.Load();
 
                 Assert.Equal(expected, configuration.GetBridgeDisplayUrl());
+                Assert.True(configuration.OfferFirewallRuleOnConnectionFailure);
                 Assert.Equal(new[] { expected + "/api/dial", expected + "/api/actions/test-dial" }, configuration.BuildDialEndpoints().Select(uri => uri.ToString()));
             }
             finally
