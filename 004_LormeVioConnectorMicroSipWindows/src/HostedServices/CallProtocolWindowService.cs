@@ -15,8 +15,8 @@ namespace LormeVio.Connector.MicroSip.Windows.HostedServices;
 public sealed partial class CallProtocolWindowService : IHostedService, ICallProtocolPresenter, IDisposable
 {
     /// <summary>
-    /// Order of checks: terms, session, backfill, session again, audio, running job, consent,
-    /// compliance. Only the missing-audio case records a failed state; the other refusals return a
+    /// Order of checks: terms, session, backfill, session again, audio, consent, compliance,
+    /// running job. Only the missing-audio case records a failed state; the other refusals return a
     /// snapshot and leave the stored state unchanged.
     /// </summary>
     private async Task<CallProtocolTranscriptionStatusSnapshot> StartTranscriptionAsync(
@@ -61,19 +61,6 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
             return missingAudioSnapshot;
         }
 
-        CallProtocolTranscriptionJobState? existingState;
-        lock (_transcriptionStateGate)
-        {
-            _transcriptionStates.TryGetValue(session.SessionId, out existingState);
-        }
-
-        // A job already running for this session is reported as is instead of starting a second
-        // upload for the same recording.
-        if (string.Equals(existingState?.Status, TranscriptionStatusRunning, StringComparison.OrdinalIgnoreCase))
-        {
-            return BuildTranscriptionStatusSnapshot(session, existingState);
-        }
-
         // Settings are read a second time because the first read came before the awaited backfill;
         // consent and compliance are judged on the latest values.
         settings = await _settingsStore.GetAsync(_shutdownTokenSource.Token);
@@ -97,15 +84,29 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
         }
 
         var startedAt = DateTimeOffset.Now;
-        // The running state is stored before the background task starts, so a repeated request in
-        // the meantime hits the running check above and returns without a second job.
-        SetTranscriptionState(session.SessionId,
-            new CallProtocolTranscriptionJobState
+        CallProtocolTranscriptionJobState? existingState;
+        bool alreadyRunning;
+        // The running check and the running state are handled under one lock before the background
+        // task starts, so a repeated request returns the running job instead of a second upload.
+        lock (_transcriptionStateGate)
+        {
+            _transcriptionStates.TryGetValue(session.SessionId, out existingState);
+            alreadyRunning = string.Equals(existingState?.Status, TranscriptionStatusRunning, StringComparison.OrdinalIgnoreCase);
+            if (!alreadyRunning)
             {
-                Status = TranscriptionStatusRunning,
-                Message = "Transkription läuft ...",
-                StartedAt = startedAt
-            });
+                _transcriptionStates[session.SessionId] = new CallProtocolTranscriptionJobState
+                {
+                    Status = TranscriptionStatusRunning,
+                    Message = "Transkription läuft ...",
+                    StartedAt = startedAt
+                };
+            }
+        }
+
+        if (alreadyRunning)
+        {
+            return BuildTranscriptionStatusSnapshot(session, existingState);
+        }
         session.TranscriptionStatus = "Transkription läuft ...";
         EnsureWindow(session, bringToFront: true);
         var sessionId = session.SessionId;
@@ -621,8 +622,9 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
     {
         if (_window is not null && !_window.IsDisposed)
         {
-            _window.Close();
-            _window.Dispose();
+            var window = _window;
+            window.Close();
+            window.Dispose();
         }
 
         _window = null;
