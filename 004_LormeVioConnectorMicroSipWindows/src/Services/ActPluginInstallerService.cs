@@ -508,8 +508,10 @@ public sealed class ActPluginInstallerService : IActPluginInstallerService
         }
 
         return haystack.Contains("act for web", StringComparison.OrdinalIgnoreCase)
+               || haystack.Contains("act! for web", StringComparison.OrdinalIgnoreCase)
                || haystack.Contains("actweb", StringComparison.OrdinalIgnoreCase)
-               || haystack.Contains("act for windows", StringComparison.OrdinalIgnoreCase);
+               || haystack.Contains("act for windows", StringComparison.OrdinalIgnoreCase)
+               || haystack.Contains("act! for windows", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
