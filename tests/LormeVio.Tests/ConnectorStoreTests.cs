@@ -78,6 +78,27 @@ public sealed class ConnectorStoreTests : IDisposable
         Assert.Equal(("Ben", 100), (match.Name, match.Score));
     }
 
+    [Fact]
+    public async Task Call_lists_survive_a_first_read_of_their_file_that_fails()
+    {
+        var path = Path.Combine(_root, "call-lists.json");
+        await new CallListStore(path, NullLogger<CallListStore>.Instance).CreateAsync(
+            new CallListCreateRequest("Montag", "manual", "", [new CallListItemInput("Ben", "030 1234567")]), CancellationToken.None);
+        await using var app = RoutePipeline.Connector(_root,
+            services => services.AddSingleton<ICallListStore>(new CallListStore(path, NullLogger<CallListStore>.Instance)));
+        var pipeline = new RoutePipeline(app);
+
+        using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            await Assert.ThrowsAsync<IOException>(() => pipeline.SendAsync("GET", "/api/call-lists"));
+        }
+        var items = new[] { new { name = "Cleo", phoneNumber = "089 7654321" } };
+        Assert.Equal(HttpStatusCode.OK, (await pipeline.SendAsync("POST", "/api/call-lists", new { name = "Dienstag", items })).Status);
+
+        Assert.Equal(["Dienstag", "Montag"], JsonDocument.Parse((await pipeline.SendAsync("GET", "/api/call-lists")).Body)
+            .RootElement.EnumerateArray().Select(list => list.GetProperty("name").GetString()));
+    }
+
     [Theory]
     [InlineData(null)]
     [InlineData("{ not json")]

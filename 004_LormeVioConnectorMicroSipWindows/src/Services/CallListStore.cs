@@ -299,7 +299,7 @@ public sealed class CallListStore : ICallListStore
             // A file that holds only JSON null loads as an empty list instead of a null cache.
             _cache = loaded ?? new System.Collections.Generic.List<Models.CallList>();
         }
-        catch (System.Exception ex)
+        catch (System.Exception ex) when (ex is not System.OperationCanceledException and not System.IO.IOException)
         {
             // Unlesbare Datei: Start mit leerer Liste; der nächste Schreibvorgang
             // überschreibt die Datei.
