@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using LormeVio.Connector.MicroSip.Windows.Models;
 using Microsoft.Extensions.Logging;
 
@@ -917,7 +918,7 @@ public sealed class MistralAudioProcessingService(
 
         var normalizedText = NormalizeConsentText(effectiveText);
         // Denial phrases are checked before consent phrases, so a text containing both yields
-        // Denied. Matching is ordinal substring search on normalized text, so "nicht
+        // Denied. Matching is whole-word search on normalized text, so "nicht
         // einverstanden" also contains "einverstanden"; this order is what keeps that case a
         // denial.
         var deniedMatches = FindConsentMatches(
@@ -967,9 +968,9 @@ public sealed class MistralAudioProcessingService(
     /// </summary>
     private static string[] FindConsentMatches(string normalizedText, params string[] phrases)
     {
-        // Plain Contains with no word boundaries, so short phrases also match inside longer words.
+        // Phrases match only at word boundaries, so short phrases do not match inside longer words.
         return phrases
-            .Where(phrase => normalizedText.Contains(phrase, StringComparison.Ordinal))
+            .Where(phrase => Regex.IsMatch(normalizedText, $@"\b{Regex.Escape(phrase)}\b"))
             .Distinct(StringComparer.Ordinal)
             .ToArray();
     }
