@@ -67,7 +67,7 @@ public sealed class ConnectorStoreTests : IDisposable
     {
         var path = Path.Combine(_root, "local-contacts.json");
         await new LocalContactDirectoryStore(NullLogger<LocalContactDirectoryStore>.Instance, path)
-            .SaveAsync([Contact("Ben", "030 1234567"), Contact("Cleo", "089 7654321")], CancellationToken.None);
+            .SaveAsync([Contact("Ben", "030 1234567"), Contact("Cleo", "+49 89 7654321")], CancellationToken.None);
 
         var lookup = new PhoneNumberLookupService(
             new LocalContactDirectoryStore(NullLogger<LocalContactDirectoryStore>.Instance, path),
@@ -76,6 +76,9 @@ public sealed class ConnectorStoreTests : IDisposable
 
         var match = Assert.Single(await lookup.LookupAsync("+49 30 1234567", CancellationToken.None));
         Assert.Equal(("Ben", 100), (match.Name, match.Score));
+        // One search variant of an international number matches exactly, another only by its end.
+        match = Assert.Single(await lookup.LookupAsync("+49 89 7654321", CancellationToken.None));
+        Assert.Equal(("Cleo", 100), (match.Name, match.Score));
     }
 
     [Fact]

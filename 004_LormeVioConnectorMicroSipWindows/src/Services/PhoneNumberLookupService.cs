@@ -68,10 +68,9 @@ public sealed class PhoneNumberLookupService
                 foreach (var variant in searchVariants)
                 {
                     var matchType = GetMatchType(variant, normalizedContact);
-                    // This keeps the highest enum value across all variants, not the highest
-                    // score. A PrefixMatch from one variant therefore wins over an Exact match
-                    // from another.
-                    if (matchType > bestMatchType) bestMatchType = matchType;
+                    // This keeps the strongest match across all variants. A lower non-None enum
+                    // value means a higher score, so an Exact match wins over a PrefixMatch.
+                    if (matchType != MatchType.None && (bestMatchType == MatchType.None || matchType < bestMatchType)) bestMatchType = matchType;
                 }
 
                 if (bestMatchType == MatchType.None)
