@@ -53,6 +53,7 @@ public sealed class ContactAndNumberRulesTests
 
     [Theory]
     [InlineData("+49 30 1234567", "DE", "30", "Berlin", false)]
+    [InlineData("+49 (0)30 1234567", "DE", "30", "Berlin", false)]
     [InlineData("0681 123456", "DE", "681", "Saarbrücken", false)]
     [InlineData("+49 170 1234567", "DE", "170", "Mobilfunk Deutschland", true)]
     [InlineData("+43 1 5123456", "AT", "1", "Wien", false)]
@@ -67,5 +68,6 @@ public sealed class ContactAndNumberRulesTests
         var parts = decomposer.Decompose(raw, "DE");
 
         Assert.Equal((country, areaCode, region, mobile), (parts.CountryIso, parts.AreaCode, parts.RegionName, parts.IsMobile));
+        Assert.StartsWith(parts.CountryDialPrefix + areaCode, parts.Normalized);
     }
 }

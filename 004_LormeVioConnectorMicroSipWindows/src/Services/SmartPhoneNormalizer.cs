@@ -32,6 +32,10 @@ public sealed class SmartPhoneNormalizer
 
         // Schritt 1: Bereinigung — alles außer Ziffern und "+" entfernen
         string cleaned = NonDigitOrPlus.Replace(phoneNumber.Trim(), "");
+        // A trunk zero in brackets after a country code, as in "+49 (0)30", is not dialled; Italian
+        // numbers keep their zero.
+        if (Regex.IsMatch(cleaned, @"^(\+|00)(?!39)"))
+            cleaned = NonDigitOrPlus.Replace(phoneNumber.Trim().Replace("(0)", ""), "");
 
         // Schritt 2: 00-Präfix → +
         if (cleaned.StartsWith("00"))
@@ -163,10 +167,10 @@ public sealed class SmartPhoneNormalizer
         if (!string.IsNullOrWhiteSpace(ctx.CompanyName))
         {
             // Dictionary enumeration order decides which city wins when a company name contains
-            // several; short names such as "Lich", "Wil" or "Rom" also match inside longer words.
+            // several; a city only matches as a whole word.
             foreach (var (city, country) in CityToCountry)
             {
-                if (ctx.CompanyName.Contains(city, StringComparison.OrdinalIgnoreCase))
+                if (Regex.IsMatch(ctx.CompanyName, $@"(?<!\w){Regex.Escape(city)}(?!\w)", RegexOptions.IgnoreCase))
                     return (country, $"Stadt im Firmennamen ({city})", 90);
             }
         }
@@ -194,10 +198,10 @@ public sealed class SmartPhoneNormalizer
         {
             foreach (var (suffix, country) in CompanySuffixes)
             {
-                // The leading space in each suffix stops it matching inside a word, but Contains
-                // still matches a suffix in the middle of the name. The first entry in array order
+                // The leading space in each suffix stops it matching inside a word, but the match
+                // still finds a suffix in the middle of the name. The first entry in array order
                 // wins, so " AG" is checked before " GmbH".
-                if (ctx.CompanyName.Contains(suffix, StringComparison.OrdinalIgnoreCase))
+                if (Regex.IsMatch(ctx.CompanyName, Regex.Escape(suffix) + @"(?!\w)", RegexOptions.IgnoreCase))
                     return (country, $"Firmenform ({suffix.Trim()})", 60);
             }
         }
