@@ -234,8 +234,9 @@ public sealed class AppWindowService(
     {
         if (_window is not null && !_window.IsDisposed)
         {
-            _window.Close();
-            _window.Dispose();
+            var window = _window;
+            window.Close();
+            window.Dispose();
         }
 
         _window = null;
