@@ -25,7 +25,7 @@ namespace LormeVio.ActPlugin.Tests
         {
             // tests/LormeVio.ActPlugin.Tests/bin/<configuration>/net48 -> the connector's build of the same configuration.
             string folder = Path.GetDirectoryName(typeof(RunningConnectorTests).Assembly.Location);
-            string connector = Path.GetFullPath(Path.Combine(folder, "..", "..", "..", "..", "..", "004_LormeVioConnectorMicroSipWindows",
+            string connector = Path.GetFullPath(Path.Combine(folder, "..", "..", "..", "..", "..", "LormeVio.Connector.MicroSip.Windows",
                 "bin", new DirectoryInfo(folder).Parent.Name, "net10.0-windows", "LormeVio.ConnectorBridge.dll"));
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", "\"" + connector + "\" --urls http://127.0.0.1:0")
             {
