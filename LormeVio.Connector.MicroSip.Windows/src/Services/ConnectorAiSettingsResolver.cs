@@ -109,13 +109,13 @@ public sealed class ConnectorAiSettingsResolver : IConnectorAiSettingsResolver
         => GetQuotaStatusAsync(forceProbe: false, cancellationToken);
 
     /// <summary>
-    /// W1-02c-PB: forceProbe=true → sofortiger Probe-Call ohne Throttle (z.B. direkt nach
+    /// forceProbe=true → sofortiger Probe-Call ohne Throttle (z.B. direkt nach
     /// Recording-Stop, damit das Tray-Popup nicht auf veraltete Zahlen wartet).
     /// Default (false) → wie bisher: nur alle 25 s ein Live-Probe.
     /// </summary>
     public async Task<TranscriptionQuotaStatus> GetQuotaStatusAsync(bool forceProbe, CancellationToken cancellationToken)
     {
-        // W1-02c-PB-7 + forceProbe-Refresh:
+        // Drift-Sync und forceProbe-Refresh:
         //   1. Drift-Sync: Snapshot-Compare (cached vs probe) nach Probe → Auto-Refresh
         //      des AI-Settings-Cache, damit das nächste recordinglist-Item nicht auf
         //      veraltete Werten zeigt.
@@ -167,7 +167,7 @@ public sealed class ConnectorAiSettingsResolver : IConnectorAiSettingsResolver
         var resolved = await GetResolvedSettingsAsync(cancellationToken);
         var portalStatus = resolved.UsageStatus;
 
-        // W1-02c-PB-7: Source-Override — wenn PortalAiSettingsCacheService keinen
+        // Source-Override — wenn PortalAiSettingsCacheService keinen
         // brauchbaren UsageStatus geliefert hat (zB Heal-Pfad oder portalFallback-Quelle),
         // aber wir haben eben den Live-Probe gemacht, nutze den Probe-Status direkt.
         // Ohne das friert der Cache im portalFallback-State ohne UsedSeconds ein.
@@ -282,7 +282,7 @@ public sealed class ConnectorAiSettingsResolver : IConnectorAiSettingsResolver
     }
 
     /// <summary>
-    /// W1-02c-PB-7: Vergleicht Probe-Status mit aktuellem Cache-Status und stößt bei
+    /// Vergleicht Probe-Status mit aktuellem Cache-Status und stößt bei
     /// Drift (Quota-Limit unterscheidet sich) sofort einen Refresh des
     /// AI-Settings-Cache an. Damit bleibt das recordinglist-Item aktuell, sobald ein
     /// neues Bundle live zieht.
@@ -320,8 +320,8 @@ public sealed class ConnectorAiSettingsResolver : IConnectorAiSettingsResolver
         // Only a change in included or extra minutes triggers a refresh. Drift in used seconds
         // would refetch the bundle after every registered recording.
         var quotaChanged = cachedQuotaInc != probeQuotaInc || cachedQuotaExt != probeQuotaExt;
-        // UsedSeconds-Drift wird NICHT als Force-Refresh-Trigger genutzt
-        // (W1-02c-PB-9): jeder erfolgreiche Recording-Start registriert Usage und
+        // UsedSeconds-Drift wird NICHT als Force-Refresh-Trigger genutzt:
+        // jeder erfolgreiche Recording-Start registriert Usage und
         // hätte sonst bei jedem Folge-Probe einen vollen Bundle-Refetch ausgelöst.
         // Nur Limit-Änderungen sind tatsächlich Admin-relevant.
 
