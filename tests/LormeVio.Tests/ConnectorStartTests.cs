@@ -117,7 +117,7 @@ public sealed class ConnectorStartTests
     [InlineData("0171 / 2345 #", false, "01712345#")]
     [InlineData(" - ", false, "")]
     public void Transfer_target_is_cleaned_like_a_dial_and_follows_the_dial_rules(string input, bool national, string expected)
-        => Assert.Equal(expected, MicroSipCallControlService.PrepareTransferTarget(input, new ConnectorSettings { ConvertInternationalToNational = national }));
+        => Assert.Equal(expected, MicroSipCallControlService.PrepareDialTarget(input, new ConnectorSettings { ConvertInternationalToNational = national }));
 
     [Theory]
     [InlineData("/app/index.html", true)]

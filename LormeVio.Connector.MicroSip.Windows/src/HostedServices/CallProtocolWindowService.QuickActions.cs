@@ -37,7 +37,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
             // Details are cut to 5000 characters and the activity subject to 200; the
             // contact-history event below uses a tighter 100-character limit.
             var portalDetails = TruncateForPortal(portalDescription, 5000);
-            var portalEvent = TruncateForPortal(portalSubject, 200);
+            var portalActivitySubject = TruncateForPortal(portalSubject, 200);
             var portalCustomerId = _permissionsService.CustomerId;
             // An explicit portal contact id above zero wins over the session; without a positive
             // contact id and customer id the entry is posted as a generic activity instead of a
@@ -53,7 +53,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
             }
             else
             {
-                portalEventResult = await _portalEventPublisher.CreateActivityAsync(new LormeVio.Contracts.Activities.CreateActivityRequest { Type = "Call", Subject = portalEvent, Description = portalDetails, OccurredAt = session.EndedAt ?? DateTimeOffset.UtcNow, ContactExternalId = contactExternalId, CompanyExternalId = companyExternalId }, _shutdownTokenSource.Token);
+                portalEventResult = await _portalEventPublisher.CreateActivityAsync(new LormeVio.Contracts.Activities.CreateActivityRequest { Type = "Call", Subject = portalActivitySubject, Description = portalDetails, OccurredAt = session.EndedAt ?? DateTimeOffset.UtcNow, ContactExternalId = contactExternalId, CompanyExternalId = companyExternalId }, _shutdownTokenSource.Token);
             }
             session.PortalEventStatus = BuildStatusText("Portal-Historieneintrag", portalEventResult);
             summaryLines.Add(session.PortalEventStatus);

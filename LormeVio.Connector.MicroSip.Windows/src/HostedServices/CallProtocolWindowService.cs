@@ -215,14 +215,14 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
 
                 // Keeps the original start time from the running state so the completed or failed
                 // state reports the full duration.
-                var existingState = ResolveExistingTranscriptionStartedAt(sessionId);
+                var existingStartedAt = ResolveExistingTranscriptionStartedAt(sessionId);
                 if (!result.Success)
                 {
                     SetTranscriptionState(sessionId, new CallProtocolTranscriptionJobState
                     {
                         Status = TranscriptionStatusFailed,
                         Message = result.Message,
-                        StartedAt = existingState,
+                        StartedAt = existingStartedAt,
                         CompletedAt = DateTimeOffset.Now
                     });
                     session.TranscriptionStatus = result.Message;
@@ -249,7 +249,7 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
                     TranscriptText = session.TranscriptText,
                     CorrectedText = session.ProtocolText,
                     SummaryText = session.SummaryText,
-                    StartedAt = existingState,
+                    StartedAt = existingStartedAt,
                     CompletedAt = DateTimeOffset.Now
                 });
                 UpsertSessionAndRefreshWindow(CloneSession(session));

@@ -219,12 +219,12 @@ public sealed class MicroSipConnectorWorker(
         foreach (var item in fresh)
         {
             _trackedRecordingIds.Add(item.RecordingId);
-            var transcript = item.ArtifactPath is null
+            var processingResult = item.ArtifactPath is null
                 ? null
                 : JsonSerializer.Deserialize<MistralRecordingProcessingResult>(await File.ReadAllTextAsync(item.ArtifactPath, cancellationToken), JsonSerializerOptions.Web);
             await callProtocolPresenter.TrackRecordingAsync(new CallProtocolRecordingUpdate(
                 item.PhoneNumber, item.StartedAt, item.EndedAt, item.DurationSeconds, item.FilePath, item.RecordingId, item.RecordingId,
-                transcript?.TranscriptText, transcript?.SummaryText, transcript?.SmoothedText, item.ConsentOutcome, item.ConsentSummary,
+                processingResult?.TranscriptText, processingResult?.SummaryText, processingResult?.SmoothedText, item.ConsentOutcome, item.ConsentSummary,
                 compliance.RequireRecordingConsent && item.ConsentGranted != true && item.PortalUploadedAt is null,
                 !settings.ForwardCallRecordingsToPortal ? null
                     : item.PortalUploadedAt is null ? ConnectorActionResult.Fail(item.PortalOutcome ?? "Aufnahme noch nicht übertragen.") : ConnectorActionResult.Ok(item.PortalOutcome ?? string.Empty),

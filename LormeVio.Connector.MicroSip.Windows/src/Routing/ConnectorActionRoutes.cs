@@ -696,7 +696,7 @@ public static class ConnectorActionRoutes
         // Dateien einer Session (MP3 + WAV) mit Groesse und Erstelldatum
         api.MapGet("/meeting/recordings/files", (string dir, MeetingRecorderService recorder) =>
         {
-            var baseDir = recorder.GetBaseDirectoryPublic();
+            var baseDir = recorder.GetBaseDirectory();
             var sessionPath = Path.Combine(baseDir, dir);
             var fullPath = Path.GetFullPath(sessionPath);
             if (!fullPath.StartsWith(Path.GetFullPath(baseDir), StringComparison.OrdinalIgnoreCase) || !Directory.Exists(fullPath))
@@ -725,7 +725,7 @@ public static class ConnectorActionRoutes
             string filePath;
             if (!string.IsNullOrWhiteSpace(request.Dir) && !string.IsNullOrWhiteSpace(request.File))
             {
-                var baseDir = recorder.GetBaseDirectoryPublic();
+                var baseDir = recorder.GetBaseDirectory();
                 filePath = Path.GetFullPath(Path.Combine(baseDir, request.Dir, request.File));
                 if (!IsWithinDirectory(filePath, baseDir))
                     return Results.Ok(ConnectorActionResult.Fail("Ungültiger Pfad."));
@@ -735,7 +735,7 @@ public static class ConnectorActionRoutes
                 filePath = request.FilePath;
                 if (!string.IsNullOrWhiteSpace(filePath))
                 {
-                    var baseDir = recorder.GetBaseDirectoryPublic();
+                    var baseDir = recorder.GetBaseDirectory();
                     filePath = Path.GetFullPath(Path.Combine(baseDir, filePath));
                     if (!IsWithinDirectory(filePath, baseDir))
                         return Results.Ok(ConnectorActionResult.Fail("Ungültiger Pfad."));
@@ -754,7 +754,7 @@ public static class ConnectorActionRoutes
             if (session is null)
                 return Results.NotFound("Session nicht gefunden.");
 
-            var baseDir = recorder.GetBaseDirectoryPublic();
+            var baseDir = recorder.GetBaseDirectory();
             var filePath = Path.Combine(baseDir, dir, file);
             var fullPath = Path.GetFullPath(filePath);
             var baseFull = Path.GetFullPath(baseDir);

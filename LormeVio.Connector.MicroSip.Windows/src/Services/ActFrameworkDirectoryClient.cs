@@ -1700,9 +1700,9 @@ public sealed class ActFrameworkDirectoryClient : IActFrameworkDirectoryClient
             Info: info,
             ExternalId: GetFirstNonEmptyProperty(source, ExternalIdPropertyNames),
             RecordUrl: GetFirstNonEmptyProperty(source, RecordUrlPropertyNames),
-            Starred: TryGetBooleanProperty(source, "Starred")
-                     || TryGetBooleanProperty(source, "Favorite")
-                     || TryGetBooleanProperty(source, "IsFavorite"));
+            Starred: GetBooleanProperty(source, "Starred")
+                     || GetBooleanProperty(source, "Favorite")
+                     || GetBooleanProperty(source, "IsFavorite"));
         return true;
     }
 
@@ -2753,7 +2753,7 @@ public sealed class ActFrameworkDirectoryClient : IActFrameworkDirectoryClient
         return response;
     }
 
-    private static bool TryGetBooleanProperty(object source, string propertyName)
+    private static bool GetBooleanProperty(object source, string propertyName)
     {
         var property = source.GetType().GetProperty(propertyName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
         if (property is null || !property.CanRead)

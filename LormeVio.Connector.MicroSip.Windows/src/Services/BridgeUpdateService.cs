@@ -108,11 +108,11 @@ public sealed class BridgeUpdateService(
             return ConnectorActionResult.Fail($"Download des Updates fehlgeschlagen: {exception.Message}");
         }
 
-        var installed = new Dictionary<string, string> { ["installerPath"] = installerPath, ["version"] = info.LatestVersion };
+        var downloadedUpdate = new Dictionary<string, string> { ["installerPath"] = installerPath, ["version"] = info.LatestVersion };
         if (!OperatingSystem.IsWindows() || Environment.ProcessPath is not { Length: > 0 } bridgePath)
         {
             return ConnectorActionResult.Fail(
-                $"Update {info.LatestVersion} wurde heruntergeladen; installieren lässt es sich nur unter Windows.", installed);
+                $"Update {info.LatestVersion} wurde heruntergeladen; installieren lässt es sich nur unter Windows.", downloadedUpdate);
         }
 
         // cmd waits for the installer, then starts the new bridge; this process ends now so that
@@ -125,7 +125,7 @@ public sealed class BridgeUpdateService(
         })?.Dispose();
         logger.LogInformation("Bridge-Update {Version} wird installiert; die Bridge wird beendet.", info.LatestVersion);
         lifetime.StopApplication();
-        return ConnectorActionResult.Ok($"Update {info.LatestVersion} wird installiert; die Bridge startet danach neu.", installed);
+        return ConnectorActionResult.Ok($"Update {info.LatestVersion} wird installiert; die Bridge startet danach neu.", downloadedUpdate);
     }
 
     public BridgeOperationalState GetOperationalState()

@@ -180,7 +180,7 @@ public sealed class ConnectorAiSettingsResolver : IConnectorAiSettingsResolver
             var includedMin = resolved.TranscriptionIncludedMinutesPerDay;
             var extraMin = resolved.TranscriptionExtraMinutesPerDay;
             var totalMin = includedMin + extraMin;
-            var useUsed = portalStatus?.UsedSeconds is > 0 ? portalStatus.UsedSeconds : localStatus.UsedSeconds;
+            var usedSeconds = portalStatus?.UsedSeconds is > 0 ? portalStatus.UsedSeconds : localStatus.UsedSeconds;
             var dateKey = !string.IsNullOrWhiteSpace(portalStatus?.DateKey)
                 ? portalStatus!.DateKey
                 : (!string.IsNullOrWhiteSpace(localStatus.DateKey) ? localStatus.DateKey : DateTime.UtcNow.ToString("yyyy-MM-dd"));
@@ -191,8 +191,8 @@ public sealed class ConnectorAiSettingsResolver : IConnectorAiSettingsResolver
                 IncludedMinutesPerDay = includedMin,
                 ExtraMinutesPerDay = extraMin,
                 TotalMinutesPerDay = totalMin,
-                UsedSeconds = useUsed,
-                RemainingSeconds = Math.Max(0, totalMin * 60 - useUsed),
+                UsedSeconds = usedSeconds,
+                RemainingSeconds = Math.Max(0, totalMin * 60 - usedSeconds),
                 ProcessedRecordingsCount = portalStatus?.ProcessedRecordingsCount ?? localStatus.ProcessedRecordingsCount,
                 LimitReached = false,
                 LastProcessedAt = portalStatus?.LastProcessedAt ?? localStatus.LastProcessedAt,
@@ -405,11 +405,11 @@ public sealed class ConnectorAiSettingsResolver : IConnectorAiSettingsResolver
 
         // On the same day the tie-breakers run in a fixed order: later LastProcessedAt, then more
         // used seconds, then more processed recordings. When everything is equal, current is kept.
-        var currentOffset = current.LastProcessedAt ?? DateTimeOffset.MinValue;
-        var candidateOffset = candidate.LastProcessedAt ?? DateTimeOffset.MinValue;
-        if (currentOffset != candidateOffset)
+        var currentLastProcessedAt = current.LastProcessedAt ?? DateTimeOffset.MinValue;
+        var candidateLastProcessedAt = candidate.LastProcessedAt ?? DateTimeOffset.MinValue;
+        if (currentLastProcessedAt != candidateLastProcessedAt)
         {
-            return currentOffset > candidateOffset ? CloneUsageStatus(current) : CloneUsageStatus(candidate);
+            return currentLastProcessedAt > candidateLastProcessedAt ? CloneUsageStatus(current) : CloneUsageStatus(candidate);
         }
 
         if (current.UsedSeconds != candidate.UsedSeconds)

@@ -1361,10 +1361,10 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
 
         // A key the user has set again since loading now has a fresh ciphertext. It is dropped
         // from the store so the old unreadable value never overwrites the new one.
-        var carried = _undecryptableSecrets.Keys
+        var supersededKeys = _undecryptableSecrets.Keys
             .Where(protectedSecrets.ContainsKey)
             .ToList();
-        foreach (var key in carried)
+        foreach (var key in supersededKeys)
         {
             _undecryptableSecrets.Remove(key);
         }

@@ -68,7 +68,7 @@ public sealed class DesktopCallClientService(
             return await microSipProcessService.DialAsync(command, cancellationToken);
         }
 
-        var target = MicroSipCallControlService.PrepareTransferTarget(command.PhoneNumber, settings);
+        var target = MicroSipCallControlService.PrepareDialTarget(command.PhoneNumber, settings);
         if (string.IsNullOrWhiteSpace(target))
         {
             return ConnectorActionResult.Fail("Keine gültige Rufnummer zum Wählen angegeben.");

@@ -45,7 +45,7 @@ public sealed class MeetingRecorderService(
             recording is not null,
             _currentDirectory is null ? null : Path.GetFileName(_currentDirectory),
             recording?.StartedAt,
-            GetBaseDirectoryPublic(),
+            GetBaseDirectory(),
             !OperatingSystem.IsWindows() ? "Die Meeting-Aufnahme ist nur unter Windows verfügbar."
                 : recording is not null ? "Meeting-Aufnahme läuft." : "Bereit.");
     }
@@ -115,7 +115,7 @@ public sealed class MeetingRecorderService(
 
     public IReadOnlyList<MeetingRecordingSession> GetRecordingSessions()
     {
-        var baseDirectory = GetBaseDirectoryPublic();
+        var baseDirectory = GetBaseDirectory();
         if (!Directory.Exists(baseDirectory))
         {
             return Array.Empty<MeetingRecordingSession>();
@@ -225,7 +225,7 @@ public sealed class MeetingRecorderService(
             return MistralRecordingProcessingResult.Fail("Die Audio-Datei wurde nicht gefunden.");
         }
 
-        var recordingId = "meeting:" + Path.GetRelativePath(GetBaseDirectoryPublic(), filePath).Replace('\\', '/');
+        var recordingId = "meeting:" + Path.GetRelativePath(GetBaseDirectory(), filePath).Replace('\\', '/');
         var durationSeconds = ReadDurationSeconds(filePath);
         var quota = await aiSettingsResolver.CanProcessAsync(recordingId, durationSeconds, cancellationToken);
         if (!quota.Allowed)
@@ -256,14 +256,14 @@ public sealed class MeetingRecorderService(
         return result;
     }
 
-    public string GetBaseDirectoryPublic() => ResolveBaseDirectory(settingsStore.GetAsync(CancellationToken.None).GetAwaiter().GetResult());
+    public string GetBaseDirectory() => ResolveBaseDirectory(settingsStore.GetAsync(CancellationToken.None).GetAwaiter().GetResult());
 
     /// <summary>
     /// Deletes a session folder (or a file) given by its path below the meeting folder.
     /// </summary>
     public ConnectorActionResult DeleteRecording(string path)
     {
-        var baseDirectory = Path.GetFullPath(GetBaseDirectoryPublic());
+        var baseDirectory = Path.GetFullPath(GetBaseDirectory());
         var target = Path.GetFullPath(Path.Combine(baseDirectory, path));
         if (!target.StartsWith(Path.TrimEndingDirectorySeparator(baseDirectory) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
@@ -331,7 +331,7 @@ public sealed class MeetingRecorderService(
             return _currentDirectory;
         }
 
-        var baseDirectory = Path.GetFullPath(GetBaseDirectoryPublic());
+        var baseDirectory = Path.GetFullPath(GetBaseDirectory());
         var directory = Path.GetFullPath(Path.Combine(baseDirectory, dir));
         return string.Equals(Path.GetDirectoryName(directory), Path.TrimEndingDirectorySeparator(baseDirectory), StringComparison.OrdinalIgnoreCase)
             && Directory.Exists(directory) ? directory : null;

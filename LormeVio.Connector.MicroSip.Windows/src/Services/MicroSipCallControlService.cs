@@ -49,7 +49,7 @@ public sealed class MicroSipCallControlService : IMicroSipCallControlService
     public async Task<ConnectorActionResult> TransferAsync(string phoneNumber, CancellationToken cancellationToken)
     {
         var settings = await _settingsStore.GetAsync(cancellationToken);
-        var target = PrepareTransferTarget(phoneNumber, settings);
+        var target = PrepareDialTarget(phoneNumber, settings);
         if (string.IsNullOrWhiteSpace(target))
         {
             return Record(ConnectorActionResult.Fail("Keine gültige Rufnummer für die Weiterleitung angegeben."));
@@ -71,11 +71,11 @@ public sealed class MicroSipCallControlService : IMicroSipCallControlService
     }
 
     /// <summary>
-    /// Bereitet die Übergabe-Rufnummer auf: säubert sie wie eine Anwahl und wendet die
-    /// Wählregeln an. Liefert <see cref="string.Empty"/>
+    /// Bereitet eine Rufnummer zum Wählen oder Übergeben auf: säubert sie wie eine Anwahl und
+    /// wendet die Wählregeln an. Liefert <see cref="string.Empty"/>
     /// wenn keine verwertbare Nummer verbleibt.
     /// </summary>
-    internal static string PrepareTransferTarget(string phoneNumber, ConnectorSettings settings)
+    internal static string PrepareDialTarget(string phoneNumber, ConnectorSettings settings)
     {
         var cleaned = MicroSipProcessService.SanitizePhoneNumberForDial(phoneNumber);
         return string.IsNullOrWhiteSpace(cleaned) ? string.Empty : settings.ApplyDialRules(cleaned);

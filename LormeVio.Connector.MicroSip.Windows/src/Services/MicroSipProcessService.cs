@@ -101,7 +101,7 @@ public sealed class MicroSipProcessService(
     public async Task<ConnectorActionResult> DialAsync(DialCommand command, CancellationToken cancellationToken)
     {
         var settings = await settingsStore.GetAsync(cancellationToken);
-        var target = MicroSipCallControlService.PrepareTransferTarget(command.PhoneNumber, settings);
+        var target = MicroSipCallControlService.PrepareDialTarget(command.PhoneNumber, settings);
         if (string.IsNullOrWhiteSpace(target))
         {
             return Record(ConnectorActionResult.Fail("Keine gültige Rufnummer zum Wählen angegeben."));

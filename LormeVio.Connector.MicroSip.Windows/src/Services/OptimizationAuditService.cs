@@ -298,7 +298,7 @@ public sealed class OptimizationAuditService(
 
         // Files that do not exist are skipped silently. The threshold is inclusive: a file with
         // exactly 1200 lines is reported. The largest file comes first in the evidence.
-        var byPath = candidates
+        var largeFiles = candidates
             .Where(File.Exists)
             .Select(filePath => new
             {
@@ -311,7 +311,7 @@ public sealed class OptimizationAuditService(
 
         // The info entry and the warning entry share one Id, so consumers see exactly one
         // "maintainability.large-files" result.
-        if (byPath.Length == 0)
+        if (largeFiles.Length == 0)
         {
             findings.Add(new OptimizationFindingItem(
                 Id: "maintainability.large-files",
@@ -325,7 +325,7 @@ public sealed class OptimizationAuditService(
         }
 
         // Evidence example: "app.js (1500 Zeilen) | CallRecordingForwarder.cs (1250 Zeilen)".
-        var list = string.Join(" | ", byPath.Select(entry => $"{Path.GetFileName(entry.FilePath)} ({entry.LineCount} Zeilen)"));
+        var evidence = string.Join(" | ", largeFiles.Select(entry => $"{Path.GetFileName(entry.FilePath)} ({entry.LineCount} Zeilen)"));
         findings.Add(new OptimizationFindingItem(
             Id: "maintainability.large-files",
             Category: "maintainability",
@@ -333,7 +333,7 @@ public sealed class OptimizationAuditService(
             Title: "Große Codeblöcke erkannt",
             Description: "Mindestens eine Kern-Datei ist deutlich größer als 1200 Zeilen.",
             Recommendation: "Dateien in thematische Module aufsplitten (Routen, Rendering, Domain-Services).",
-            Evidence: list));
+            Evidence: evidence));
     }
 
     private static bool HasPlaintextSecrets(JsonObject settingsNode)

@@ -46,7 +46,7 @@ public sealed class LocalDirectoryFuzzySearch
             : Array.Empty<ContactDirectoryEntryResponse>();
 
         var hits = new List<RegionalContactHint>();
-        var seenIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // The limit is checked before each contact, so at most maxResults hints come back and the
         // list order decides which ones.
@@ -77,12 +77,12 @@ public sealed class LocalDirectoryFuzzySearch
                 // Contacts without ExternalId are deduplicated by name plus raw number; the key
                 // comparison ignores case.
                 var dedupeKey = contact.ExternalId ?? $"{contact.Name}|{raw}";
-                if (!seenIds.Add(dedupeKey))
+                if (!seenKeys.Add(dedupeKey))
                 {
                     continue;
                 }
 
-                var context = decomposition.IsMobile
+                var reason = decomposition.IsMobile
                     ? $"Gleicher Mobilfunk-Prefix +{cc} {decomposition.AreaCode}"
                     : $"Gleiche Vorwahl +{cc} {decomposition.AreaCode} ({decomposition.RegionName})";
                 hits.Add(new RegionalContactHint(
@@ -91,7 +91,7 @@ public sealed class LocalDirectoryFuzzySearch
                     contact.Info?.Split('|').FirstOrDefault()?.Trim(),
                     contact.Email,
                     contact.ExternalId,
-                    context));
+                    reason));
                 // One hint per contact: the first matching number wins and the others are not
                 // checked.
                 break;

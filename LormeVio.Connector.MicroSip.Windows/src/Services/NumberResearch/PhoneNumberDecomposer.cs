@@ -54,9 +54,8 @@ public sealed class PhoneNumberDecomposer
             : normResult.E164;
 
         // The shown prefix table wins over the normalizer's country. The normalizer's country,
-        // then the default, is used only when no prefix matches. The third tuple element is the
-        // country name from CountryPrefixes, not the "+" prefix.
-        var (detectedCountryIso, dialingCode, countryPrefix)
+        // then the default, is used only when no prefix matches.
+        var (detectedCountryIso, dialingCode, countryName)
             = ResolveCountry(e164, normResult.DetectedCountry ?? defaultCountryIso);
 
         // Nationale Nummer ohne Ländervorwahl: +49301234567 → 301234567
@@ -81,7 +80,7 @@ public sealed class PhoneNumberDecomposer
             Input:             input,
             Normalized:        e164,
             CountryDialPrefix: dialingCode,
-            CountryName:       countryPrefix,
+            CountryName:       countryName,
             CountryIso:        detectedCountryIso,
             AreaCode:          areaCode,
             RegionName:        area,
@@ -130,7 +129,7 @@ public sealed class PhoneNumberDecomposer
     /// Returns the first table entry whose prefix starts the number, so table order decides
     /// matches. Example: "+4930…" matches "+49" and never reaches "+43".
     /// </summary>
-    private static (string isoCode, string dialingCode, string prefix) ResolveCountry(
+    private static (string isoCode, string dialingCode, string countryName) ResolveCountry(
         string e164, string fallbackIso)
     {
         foreach (var (iso, prefix, name) in CountryPrefixes)
@@ -142,11 +141,11 @@ public sealed class PhoneNumberDecomposer
         }
 
         // Fallback auf Land aus Einstellungen
-        var iso_ = string.IsNullOrWhiteSpace(fallbackIso) ? "DE" : fallbackIso.ToUpperInvariant();
+        var isoCode = string.IsNullOrWhiteSpace(fallbackIso) ? "DE" : fallbackIso.ToUpperInvariant();
         // For an ISO code missing from the table, FirstOrDefault returns a default tuple with null
         // fields, so the prefix becomes "" and the name becomes the ISO code.
-        var p    = CountryPrefixes.FirstOrDefault(p2 => string.Equals(p2.iso, iso_, StringComparison.OrdinalIgnoreCase));
-        return (iso_, p.prefix ?? string.Empty, p.name ?? iso_);
+        var match = CountryPrefixes.FirstOrDefault(entry => string.Equals(entry.iso, isoCode, StringComparison.OrdinalIgnoreCase));
+        return (isoCode, match.prefix ?? string.Empty, match.name ?? isoCode);
     }
 
     /// <summary>
