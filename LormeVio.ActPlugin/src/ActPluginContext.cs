@@ -1323,11 +1323,11 @@ namespace LormeVio.ActPlugin
         private static void DrawCompanyMarker(Graphics graphics, Brush brush, int width, int height)
         {
             float buildingLeft = width * 0.18f;
-            float roofHeight = height * 0.20f;
+            float buildingTop = height * 0.20f;
             float buildingWidth = width * 0.64f;
             float buildingHeight = height * 0.62f;
 
-            graphics.FillRectangle(brush, buildingLeft, roofHeight, buildingWidth, buildingHeight);
+            graphics.FillRectangle(brush, buildingLeft, buildingTop, buildingWidth, buildingHeight);
             graphics.FillRectangle(brush, width * 0.44f, height * 0.08f, width * 0.16f, height * 0.14f);
             graphics.FillRectangle(brush, width * 0.12f, height * 0.82f, width * 0.76f, height * 0.08f);
 

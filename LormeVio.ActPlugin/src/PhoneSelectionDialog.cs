@@ -35,12 +35,12 @@ namespace LormeVio.ActPlugin
             BackColor = Color.FromArgb(244, 247, 251);
             // Layout numbers are written for 96 DPI and scaled by this factor, so at 144 DPI the
             // 940x460 client size becomes 1410x690.
-            float dpi; using (var screen = Graphics.FromHwnd(IntPtr.Zero)) dpi = screen.DpiX / 96F;
-            ClientSize = new Size((int)(940 * dpi), (int)(460 * dpi));
-            MinimumSize = new Size((int)(700 * dpi), (int)(300 * dpi));
+            float dpiScale; using (var screen = Graphics.FromHwnd(IntPtr.Zero)) dpiScale = screen.DpiX / 96F;
+            ClientSize = new Size((int)(940 * dpiScale), (int)(460 * dpiScale));
+            MinimumSize = new Size((int)(700 * dpiScale), (int)(300 * dpiScale));
 
             // Truncates rather than rounds, so S(1) at 1.25 scale is still 1 pixel.
-            int S(int px) => (int)(px * dpi);
+            int S(int px) => (int)(px * dpiScale);
 
             var headline = "Verfügbare Rufnummern";
             // The first non-blank display name goes into the header text; if every name is blank,
@@ -125,7 +125,7 @@ namespace LormeVio.ActPlugin
                 BackColor = BackColor
             };
 
-            _numberGrid = CreateGrid(dpi);
+            _numberGrid = CreateGrid(dpiScale);
             var tableSurface = new Panel
             {
                 Dock = DockStyle.Fill,
@@ -257,9 +257,9 @@ namespace LormeVio.ActPlugin
             }
         }
 
-        private static DataGridView CreateGrid(float dpi)
+        private static DataGridView CreateGrid(float dpiScale)
         {
-            int S(int px) => (int)(px * dpi);
+            int S(int px) => (int)(px * dpiScale);
 
             var grid = new DataGridView
             {
