@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Options;
 using LormeVio.Connector.MicroSip.Windows.Startup;
+using LormeVio.Contracts.Routes;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -17,7 +18,7 @@ public sealed class AppWindowService(
     ILogger<AppWindowService> logger) : IHostedService, IAppWindowService
 {
     private readonly ILogger<AppWindowService> _logger = logger;
-    private readonly string _configuredSiteUrl = (siteOptions.Value.Url ?? "http://127.0.0.1:6061").TrimEnd('/');
+    private readonly string _configuredSiteUrl = (siteOptions.Value.Url ?? BridgeDefaults.DefaultBaseUrl).TrimEnd('/');
     private readonly string _bridgeDataDirectory = System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LormeVio Bridge", "data");
     private Thread? _uiThread;

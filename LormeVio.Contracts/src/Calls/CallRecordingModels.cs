@@ -34,18 +34,18 @@ public sealed class CallRecordingUploadRequest
     /// validation unless a value is set.
     /// </summary>
     [Required]
-    [MaxLength(128)]
+    [MaxLength(CallRecordingUploadLimits.ExternalRecordingIdMaxLength)]
     public string ExternalRecordingId { get; init; } = string.Empty;
 
-    [MaxLength(128)]
+    [MaxLength(CallRecordingUploadLimits.ExternalCallIdMaxLength)]
     public string? ExternalCallId { get; init; }
 
     [Required]
-    [MaxLength(50)]
+    [MaxLength(CallRecordingUploadLimits.DirectionMaxLength)]
     public string Direction { get; init; } = "Unknown";
 
     [Required]
-    [MaxLength(64)]
+    [MaxLength(CallRecordingUploadLimits.PhoneNumberMaxLength)]
     public string PhoneNumber { get; init; } = string.Empty;
 
     /// <summary>
@@ -58,12 +58,12 @@ public sealed class CallRecordingUploadRequest
 
     public int DurationSeconds { get; init; }
 
-    [MaxLength(32)]
+    [MaxLength(CallRecordingUploadLimits.ConsentStatusMaxLength)]
     public string? ConsentStatus { get; init; }
 
     public bool? ConsentGranted { get; init; }
 
-    [MaxLength(1000)]
+    [MaxLength(CallRecordingUploadLimits.ConsentSummaryMaxLength)]
     public string? ConsentSummary { get; init; }
 
     /// <summary>
