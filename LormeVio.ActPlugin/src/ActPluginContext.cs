@@ -747,8 +747,7 @@ namespace LormeVio.ActPlugin
             object value = property.GetValue(descriptor, null);
             if (value is FieldDataType)
             {
-                FieldDataType type = (FieldDataType)value;
-                return type == FieldDataType.PhoneNumber;
+                return (FieldDataType)value == FieldDataType.PhoneNumber;
             }
 
             return false;

@@ -146,8 +146,7 @@ namespace LormeVio.ActPlugin
                     return;
                 }
 
-                NavigationResponse response = ExecuteOnUiThread(request);
-                WriteResponse(writer, response);
+                WriteResponse(writer, ExecuteOnUiThread(request));
             }
         }
 
@@ -169,8 +168,7 @@ namespace LormeVio.ActPlugin
             {
                 // Invoke blocks this listener until the UI thread has run OpenEntity, so a busy UI
                 // thread delays every later client.
-                var result = _uiDispatcher.Invoke(new Func<NavigationResponse>(() => OpenEntity(request)));
-                return (NavigationResponse)result;
+                return (NavigationResponse)_uiDispatcher.Invoke(new Func<NavigationResponse>(() => OpenEntity(request)));
             }
             catch (Exception ex)
             {

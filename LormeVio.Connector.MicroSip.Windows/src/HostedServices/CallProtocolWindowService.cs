@@ -461,10 +461,9 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
     {
         if (_window is null || _window.IsDisposed)
         {
-            var icon = ResolveWindowIcon();
             _window = new CallProtocolForm(CreateFollowUpAsync, CreateTranscriptHistoryAsync, CreateTranscriptFollowUpAsync, SelectSessionFromTable)
             {
-                Icon = icon
+                Icon = ResolveWindowIcon()
             };
             // On close the reference and selection are cleared so the next request builds a fresh
             // form.
@@ -505,10 +504,9 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
     {
         if (_window is null || _window.IsDisposed)
         {
-            var icon = ResolveWindowIcon();
             _window = new CallProtocolForm(CreateFollowUpAsync, CreateTranscriptHistoryAsync, CreateTranscriptFollowUpAsync, SelectSessionFromTable)
             {
-                Icon = icon
+                Icon = ResolveWindowIcon()
             };
             _window.FormClosed += (_, _) =>
             {
@@ -675,12 +673,11 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
         var capturedSessionId = session.SessionId;
         var capturedPhoneNumber = session.PhoneNumber;
 
-        var settingsStore = _settingsStore;
         _ = Task.Run(async () =>
         {
             try
             {
-                var settings = await settingsStore.GetAsync(_shutdownTokenSource.Token);
+                var settings = await _settingsStore.GetAsync(_shutdownTokenSource.Token);
                 if (!settings.EnableUnknownNumberResearch)
                 {
                     ResetResearchFlight(capturedSessionId);

@@ -697,8 +697,7 @@ public static class ConnectorActionRoutes
         api.MapGet("/meeting/recordings/files", (string dir, MeetingRecorderService recorder) =>
         {
             var baseDir = recorder.GetBaseDirectory();
-            var sessionPath = Path.Combine(baseDir, dir);
-            var fullPath = Path.GetFullPath(sessionPath);
+            var fullPath = Path.GetFullPath(Path.Combine(baseDir, dir));
             if (!fullPath.StartsWith(Path.GetFullPath(baseDir), StringComparison.OrdinalIgnoreCase) || !Directory.Exists(fullPath))
                 return Results.NotFound("Session nicht gefunden.");
 
@@ -749,14 +748,12 @@ public static class ConnectorActionRoutes
 
         api.MapGet("/meeting/audio", (string dir, string file, MeetingRecorderService recorder) =>
         {
-            var recordings = recorder.GetRecordingSessions();
-            var session = recordings.FirstOrDefault(s => s.DirectoryName == dir);
+            var session = recorder.GetRecordingSessions().FirstOrDefault(s => s.DirectoryName == dir);
             if (session is null)
                 return Results.NotFound("Session nicht gefunden.");
 
             var baseDir = recorder.GetBaseDirectory();
-            var filePath = Path.Combine(baseDir, dir, file);
-            var fullPath = Path.GetFullPath(filePath);
+            var fullPath = Path.GetFullPath(Path.Combine(baseDir, dir, file));
             var baseFull = Path.GetFullPath(baseDir);
             if (!fullPath.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);

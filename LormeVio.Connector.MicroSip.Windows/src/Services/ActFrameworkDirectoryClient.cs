@@ -150,8 +150,7 @@ public sealed class ActFrameworkDirectoryClient : IActFrameworkDirectoryClient
                 return ActSdkUserListResult.Fail(bridgeResult.Message);
             }
 
-            var users = bridgeResult.Users ?? [];
-            return ActSdkUserListResult.Ok(bridgeResult.Message, users);
+            return ActSdkUserListResult.Ok(bridgeResult.Message, bridgeResult.Users ?? []);
         }
         catch (Exception ex)
         {
@@ -2202,11 +2201,9 @@ public sealed class ActFrameworkDirectoryClient : IActFrameworkDirectoryClient
             return false;
         }
 
-        var match = historyTypes.FirstOrDefault(item => TryGetIntProperty(item!, "HistoryTypeId", "ID", "Id") == requestedHistoryTypeId)
-                    ?? historyTypes.FirstOrDefault(item => TryGetIntProperty(item!, "HistoryTypeId", "ID", "Id") == 1)
-                    ?? historyTypes[0];
-
-        historyType = match;
+        historyType = historyTypes.FirstOrDefault(item => TryGetIntProperty(item!, "HistoryTypeId", "ID", "Id") == requestedHistoryTypeId)
+                      ?? historyTypes.FirstOrDefault(item => TryGetIntProperty(item!, "HistoryTypeId", "ID", "Id") == 1)
+                      ?? historyTypes[0];
         metadata["requestedActHistoryTypeId"] = requestedHistoryTypeId.ToString();
         metadata["actHistoryTypeId"] = (TryGetIntProperty(historyType!, "HistoryTypeId", "ID", "Id") ?? requestedHistoryTypeId).ToString();
         var historyTypeName = TryResolveHistoryTypeName(historyType!);

@@ -563,8 +563,7 @@ public sealed class ActPluginInstallerService : IActPluginInstallerService
     {
         foreach (var fileName in RequiredPluginFiles)
         {
-            var filePath = Path.Combine(pluginDirectory, fileName);
-            if (!File.Exists(filePath))
+            if (!File.Exists(Path.Combine(pluginDirectory, fileName)))
             {
                 return false;
             }

@@ -89,8 +89,7 @@ public sealed class CallJournalPortalForwarder : ICallJournalPortalForwarder
         };
 
         Directory.CreateDirectory(_pendingDirectory);
-        var fileName = entry.CallId + ".json";
-        var filePath = Path.Combine(_pendingDirectory, fileName);
+        var filePath = Path.Combine(_pendingDirectory, entry.CallId + ".json");
         var tempPath = filePath + ".tmp";
         var json = JsonSerializer.Serialize(entry, SerializerOptions);
         // Writing to a temp file and then renaming means a flush never reads a half-written JSON

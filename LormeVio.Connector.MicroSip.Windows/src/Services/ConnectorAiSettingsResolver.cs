@@ -481,8 +481,7 @@ public sealed class ConnectorAiSettingsResolver : IConnectorAiSettingsResolver
                 portalResult.Message);
         }
 
-        var localDecision = await _localQuotaStore.CanProcessAsync(recordingId, durationSeconds, localSettings, cancellationToken);
-        return localDecision;
+        return await _localQuotaStore.CanProcessAsync(recordingId, durationSeconds, localSettings, cancellationToken);
     }
 
     public async Task<TranscriptionQuotaStatus> RegisterProcessedAsync(

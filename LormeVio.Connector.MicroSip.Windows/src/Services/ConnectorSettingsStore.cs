@@ -352,8 +352,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
             {
                 // Quarantine applies only when the wrapper is readable but the inner settings do
                 // not bind to ConnectorSettings. Unreadable wrappers take the legacy path first.
-                var recovered = await RecoverCorruptSettingsFileAsync(exception, cancellationToken);
-                return recovered;
+                return await RecoverCorruptSettingsFileAsync(exception, cancellationToken);
             }
 
             // The store-wide set is replaced only when this load hit decryption failures. It is
@@ -433,8 +432,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
         }
         catch (JsonException exception)
         {
-            var recovered = await RecoverCorruptSettingsFileAsync(exception, cancellationToken);
-            return recovered;
+            return await RecoverCorruptSettingsFileAsync(exception, cancellationToken);
         }
         // Legacy flat files have no schema version, so 7 days is always treated as the old default
         // here.
@@ -972,7 +970,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
             ? $"{provider} {username}".Trim()
             : rawProfile.SipDisplayName.Trim();
 
-        var normalized = new MicroSipProfileSettings
+        return new MicroSipProfileSettings
         {
             ProfileId = ResolveUniqueProfileId(rawProfile.ProfileId, provider, username, server, position, usedIds),
             AccountId = position,
@@ -988,7 +986,6 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
             SipTransport = transport is "tcp" or "tls" ? transport : "udp",
             SipVoicemailNumber = voicemailNumber
         };
-        return normalized;
     }
 
     /// <summary>
@@ -1707,8 +1704,7 @@ public sealed class ConnectorSettingsStore : IConnectorSettingsStore
 
     private static bool HasText(JsonNode? node)
     {
-        var value = node?.GetValue<string>();
-        return !string.IsNullOrWhiteSpace(value);
+        return !string.IsNullOrWhiteSpace(node?.GetValue<string>());
     }
 
     /// <summary>

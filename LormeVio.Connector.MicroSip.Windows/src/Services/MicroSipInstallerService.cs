@@ -69,8 +69,7 @@ public sealed class MicroSipInstallerService : IMicroSipInstallerService
             else
             {
                 _logger.LogInformation("Kein gebündeltes MicroSIP-ZIP gefunden — lade aktuelle Stable-Version aus dem Web nach.");
-                string download = await DownloadStableAsync(cancellationToken);
-                packagePath = download;
+                packagePath = await DownloadStableAsync(cancellationToken);
                 source = "web";
             }
         }
@@ -116,8 +115,7 @@ public sealed class MicroSipInstallerService : IMicroSipInstallerService
         {
             try
             {
-                ConnectorSettings updated = settings with { MicroSipExecutablePath = executable };
-                await _settingsStore.SaveAsync(updated, cancellationToken);
+                await _settingsStore.SaveAsync(settings with { MicroSipExecutablePath = executable }, cancellationToken);
             }
             catch (Exception ex)
             {

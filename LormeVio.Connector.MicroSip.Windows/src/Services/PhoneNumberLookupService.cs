@@ -95,7 +95,7 @@ public sealed class PhoneNumberLookupService
                     MatchType: bestMatchType.ToString(),
                     Score: score,
                     CompanyName: contact.Info?.Split('|').FirstOrDefault()?.Trim(),
-                    Email: (contact as ContactDirectoryEntryResponse)?.Email,
+                    Email: contact.Email,
                     ExternalId: contact.ExternalId));
             }
         }

@@ -38,8 +38,7 @@ internal static class AutoStartLaunch
                 return true;
             }
 
-            var json = File.ReadAllText(settingsFilePath);
-            using var document = JsonDocument.Parse(json);
+            using var document = JsonDocument.Parse(File.ReadAllText(settingsFilePath));
             if (document.RootElement.ValueKind != JsonValueKind.Object)
             {
                 return true;

@@ -66,8 +66,6 @@ public sealed class NumberResearchAggregator
                 Array.Empty<WebResearchHit>());
         }
 
-        var deeplinks = _deeplinkBuilder.Build(decomposition);
-
         return new NumberResearchResult(
             RetrievedAt: DateTimeOffset.UtcNow,
             Query: phoneNumber,
@@ -76,6 +74,6 @@ public sealed class NumberResearchAggregator
             WebHits: webResponse.Hits,
             WebProvider: webResponse.Provider,
             WebStatus: webResponse.Status,
-            DirectoryDeeplinks: deeplinks);
+            DirectoryDeeplinks: _deeplinkBuilder.Build(decomposition));
     }
 }

@@ -31,8 +31,7 @@ public sealed class PhoneNumberDecomposer
         // The default country is read from the stored settings on every call, so a changed setting
         // applies to the next number without rebuilding this service.
         var settings = await _settingsStore.GetAsync(cancellationToken);
-        var defaultIso = ResolveDefaultCountryIso(settings);
-        return Decompose(rawPhone, defaultIso);
+        return Decompose(rawPhone, ResolveDefaultCountryIso(settings));
     }
 
     /// <summary>Synchrone Version – ermittelt das Land selbst.</summary>
