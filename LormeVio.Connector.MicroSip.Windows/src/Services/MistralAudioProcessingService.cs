@@ -963,8 +963,8 @@ public sealed class MistralAudioProcessingService(
     }
 
     /// <summary>
-    /// Returns each phrase found anywhere in the text, in list order, with duplicates removed. An
-    /// empty or blank text yields an empty array.
+    /// Returns each phrase found as whole words in the text, in list order, with duplicates
+    /// removed. An empty or blank text yields an empty array.
     /// </summary>
     private static string[] FindConsentMatches(string normalizedText, params string[] phrases)
     {
