@@ -84,29 +84,24 @@ public sealed partial class CallProtocolWindowService : IHostedService, ICallPro
         }
 
         var startedAt = DateTimeOffset.Now;
-        CallProtocolTranscriptionJobState? existingState;
-        bool alreadyRunning;
         // The running check and the running state are handled under one lock before the background
         // task starts, so a repeated request returns the running job instead of a second upload.
         lock (_transcriptionStateGate)
         {
-            _transcriptionStates.TryGetValue(session.SessionId, out existingState);
-            alreadyRunning = string.Equals(existingState?.Status, TranscriptionStatusRunning, StringComparison.OrdinalIgnoreCase);
-            if (!alreadyRunning)
+            if (_transcriptionStates.TryGetValue(session.SessionId, out var existingState)
+                && string.Equals(existingState.Status, TranscriptionStatusRunning, StringComparison.OrdinalIgnoreCase))
             {
-                _transcriptionStates[session.SessionId] = new CallProtocolTranscriptionJobState
-                {
-                    Status = TranscriptionStatusRunning,
-                    Message = "Transkription läuft ...",
-                    StartedAt = startedAt
-                };
+                return BuildTranscriptionStatusSnapshot(session, existingState);
             }
+
+            _transcriptionStates[session.SessionId] = new CallProtocolTranscriptionJobState
+            {
+                Status = TranscriptionStatusRunning,
+                Message = "Transkription läuft ...",
+                StartedAt = startedAt
+            };
         }
 
-        if (alreadyRunning)
-        {
-            return BuildTranscriptionStatusSnapshot(session, existingState);
-        }
         session.TranscriptionStatus = "Transkription läuft ...";
         EnsureWindow(session, bringToFront: true);
         var sessionId = session.SessionId;
