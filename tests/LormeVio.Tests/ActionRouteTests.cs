@@ -95,16 +95,21 @@ public sealed class ActionRouteTests(PortalStandInFixture portal, ActWebApiStand
     {
         Directory.CreateDirectory(Path.Combine(_folder, "meetings", Session));
         File.WriteAllText(Path.Combine(_folder, "outside.wav"), "not a meeting");
+        Directory.CreateDirectory(Path.Combine(_folder, "meetings-old"));
+        File.WriteAllText(Path.Combine(_folder, "meetings-old", "beside.wav"), "beside the meeting folder");
 
         var byDirAndFile = await _pipeline.SendAsync("POST", "/api/actions/meeting-transcribe",
             new MeetingTranscribeRequest { ConsentConfirmed = true, Dir = Session, File = "../../outside.wav" });
         var byPath = await _pipeline.SendAsync("POST", "/api/actions/meeting-transcribe",
             new MeetingTranscribeRequest { ConsentConfirmed = true, FilePath = "../outside.wav" });
         var audio = await _pipeline.SendAsync("GET", $"/api/meeting/audio?dir={Session}&file=../../outside.wav");
+        var besideAudio = await _pipeline.SendAsync("GET", $"/api/meeting/audio?dir={Session}&file=../../meetings-old/beside.wav");
+        var besideFiles = await _pipeline.SendAsync("GET", "/api/meeting/recordings/files?dir=../meetings-old");
 
         Assert.Equal("Ungültiger Pfad.", Json<ConnectorActionResult>(byDirAndFile.Body).Message);
         Assert.Equal("Ungültiger Pfad.", Json<ConnectorActionResult>(byPath.Body).Message);
         Assert.Equal(HttpStatusCode.Forbidden, audio.Status);
+        Assert.Equal((HttpStatusCode.Forbidden, HttpStatusCode.NotFound), (besideAudio.Status, besideFiles.Status));
     }
 
     [Fact]

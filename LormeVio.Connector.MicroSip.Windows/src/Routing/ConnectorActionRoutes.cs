@@ -698,7 +698,7 @@ public static class ConnectorActionRoutes
         {
             var baseDir = recorder.GetBaseDirectory();
             var fullPath = Path.GetFullPath(Path.Combine(baseDir, dir));
-            if (!fullPath.StartsWith(Path.GetFullPath(baseDir), StringComparison.OrdinalIgnoreCase) || !Directory.Exists(fullPath))
+            if (!IsWithinDirectory(fullPath, baseDir) || !Directory.Exists(fullPath))
                 return Results.NotFound("Session nicht gefunden.");
 
             var files = Directory.GetFiles(fullPath)
@@ -754,8 +754,7 @@ public static class ConnectorActionRoutes
 
             var baseDir = recorder.GetBaseDirectory();
             var fullPath = Path.GetFullPath(Path.Combine(baseDir, dir, file));
-            var baseFull = Path.GetFullPath(baseDir);
-            if (!fullPath.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
+            if (!IsWithinDirectory(fullPath, baseDir))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             if (!System.IO.File.Exists(fullPath))
