@@ -18,6 +18,13 @@ public sealed class ContactAndNumberRulesTests
     public void Directory_source_selection_is_normalised(string? source, string? tenant, string expected)
         => Assert.Equal(expected, ContactDirectorySourceModes.NormalizeSelection(source, tenant));
 
+    [Theory]
+    [InlineData("+49 30 1234567", "0301234567")]
+    [InlineData("0043 1 234567", "+431234567")]
+    public void National_format_drops_only_the_own_country_code(string input, string expected)
+        => Assert.Equal(expected, new PhoneNumberFormatter(new SettingsStub(new ConnectorSettings()))
+            .FormatWithProfile(input, PhoneNumberFormatter.ProfileGermanNationalWith0, "+49"));
+
     [Fact]
     public async Task Profile_resolver_reads_the_same_source_aliases()
     {

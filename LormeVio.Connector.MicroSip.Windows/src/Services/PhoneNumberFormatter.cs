@@ -146,8 +146,13 @@ public sealed class PhoneNumberFormatter : IPhoneNumberFormatter
         {
             var stripped = cleaned[1..];
             // The country code is removed only when it equals the default. "+49301234567" gives
-            // "301234567", while "+43123456" keeps "43123456".
-            national = stripped.StartsWith(ccDigits, StringComparison.Ordinal) ? stripped[ccDigits.Length..] : stripped;
+            // "301234567", while a foreign "+43123456" stays international as it is.
+            if (!stripped.StartsWith(ccDigits, StringComparison.Ordinal))
+            {
+                return cleaned;
+            }
+
+            national = stripped[ccDigits.Length..];
         }
         else if (cleaned.StartsWith("0", StringComparison.Ordinal))
         {
@@ -158,8 +163,7 @@ public sealed class PhoneNumberFormatter : IPhoneNumberFormatter
             national = cleaned;
         }
 
-        // For example, "301234567" becomes "0301234567", and a foreign "43123456" becomes
-        // "043123456".
+        // For example, "301234567" becomes "0301234567".
         return withLeadingZero ? "0" + national : national;
     }
 
