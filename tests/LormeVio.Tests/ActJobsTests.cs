@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Xml.Linq;
 using LormeVio.Connector.MicroSip.Windows.Models;
 using LormeVio.Connector.MicroSip.Windows.Services;
@@ -8,6 +10,7 @@ using LormeVio.Stubs.ActWebApiStandIn;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace LormeVio.Tests;
@@ -156,6 +159,22 @@ public sealed class ActJobsTests(ActWebApiStandInFixture actWeb, PortalStandInFi
         Assert.Equal(["Anna Berger"], lists[0].Users.Select(user => user.DisplayName));
         Assert.Equal(("u-2", "Ben Vogel"), (lists[1].CurrentUserId, lists[1].Users.Single(user => user.IsCurrentUser).DisplayName));
         Assert.Equal(("a1f0c2d4-0000-4000-8000-000000000001", 2), (lists[2].CurrentUserId, lists[2].Users.Count));
+    }
+
+    [Fact]
+    public async Task Portal_user_list_that_does_not_answer_in_time_falls_back_to_the_current_user()
+    {
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var provider = new PortalUserDirectoryProvider(new HttpClient { Timeout = TimeSpan.FromMilliseconds(300) },
+            new SettingsStub(portal.Settings() with { PortalBaseUrl = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}" }),
+            Services(portal.Settings()).GetRequiredService<IConnectorPermissionsService>(), NullLogger<PortalUserDirectoryProvider>.Instance);
+
+        var list = await provider.ListUsersAsync(CancellationToken.None);
+
+        Assert.True(list.Success, list.Message);
+        Assert.StartsWith("Portal-User-Endpoint nicht erreichbar", list.Message);
+        Assert.True(Assert.Single(list.Users).IsCurrentUser);
     }
 
     [Fact]
