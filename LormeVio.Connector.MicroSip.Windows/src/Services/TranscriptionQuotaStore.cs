@@ -49,7 +49,15 @@ public sealed class TranscriptionQuotaStore : ITranscriptionQuotaStore
     {
         var state = await GetStateAsync(cancellationToken).ConfigureAwait(false);
         var todayKey = GetTodayKey();
-        return BuildStatus(settings, state, todayKey);
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            return BuildStatus(settings, state, todayKey);
+        }
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     public async Task<TranscriptionQuotaDecision> CanProcessAsync(
@@ -62,40 +70,48 @@ public sealed class TranscriptionQuotaStore : ITranscriptionQuotaStore
         var normalizedDurationSeconds = NormalizeDurationSeconds(durationSeconds);
         var state = await GetStateAsync(cancellationToken).ConfigureAwait(false);
         var todayKey = GetTodayKey();
-        // This reads the cache without holding the gate, so the decision can be stale if a
-        // registration runs concurrently; the later registration is what actually records usage.
-        state.Days.TryGetValue(todayKey, out var usage);
-        usage ??= new TranscriptionQuotaDayUsage();
-        var status = BuildStatus(settings, state, todayKey);
-
-        // An id already counted today is allowed again without checking the limit, so reprocessing
-        // the same recording never consumes quota twice; a blank id skips this check.
-        if (!string.IsNullOrWhiteSpace(normalizedRecordingId) &&
-            usage.Recordings.ContainsKey(normalizedRecordingId))
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
+            // The decision can be stale once the gate is released if a registration follows; the
+            // later registration is what actually records usage.
+            state.Days.TryGetValue(todayKey, out var usage);
+            usage ??= new TranscriptionQuotaDayUsage();
+            var status = BuildStatus(settings, state, todayKey);
+
+            // An id already counted today is allowed again without checking the limit, so reprocessing
+            // the same recording never consumes quota twice; a blank id skips this check.
+            if (!string.IsNullOrWhiteSpace(normalizedRecordingId) &&
+                usage.Recordings.ContainsKey(normalizedRecordingId))
+            {
+                return new TranscriptionQuotaDecision(
+                    Allowed: true,
+                    AlreadyCounted: true,
+                    Message: "Recording wurde für das heutige Transkriptionskontingent bereits angerechnet.",
+                    Status: status);
+            }
+
+            // The limit is in seconds: total minutes times 60, so 60 included plus 30 extra minutes
+            // allows 5400 seconds, and a 120-second recording with 5300 already used is refused.
+            if ((status.UsedSeconds + normalizedDurationSeconds) > (status.TotalMinutesPerDay * IncludedTranscriptionMinutesPerDay))
+            {
+                return new TranscriptionQuotaDecision(
+                    Allowed: false,
+                    AlreadyCounted: false,
+                    Message: BuildLimitReachedMessage(status),
+                    Status: status);
+            }
+
             return new TranscriptionQuotaDecision(
                 Allowed: true,
-                AlreadyCounted: true,
-                Message: "Recording wurde für das heutige Transkriptionskontingent bereits angerechnet.",
-                Status: status);
-        }
-
-        // The limit is in seconds: total minutes times 60, so 60 included plus 30 extra minutes
-        // allows 5400 seconds, and a 120-second recording with 5300 already used is refused.
-        if ((status.UsedSeconds + normalizedDurationSeconds) > (status.TotalMinutesPerDay * IncludedTranscriptionMinutesPerDay))
-        {
-            return new TranscriptionQuotaDecision(
-                Allowed: false,
                 AlreadyCounted: false,
-                Message: BuildLimitReachedMessage(status),
+                Message: "Recording liegt innerhalb des heutigen Transkriptionskontingents.",
                 Status: status);
         }
-
-        return new TranscriptionQuotaDecision(
-            Allowed: true,
-            AlreadyCounted: false,
-            Message: "Recording liegt innerhalb des heutigen Transkriptionskontingents.",
-            Status: status);
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     public async Task<TranscriptionQuotaStatus> RegisterProcessedAsync(
